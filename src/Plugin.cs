@@ -44,6 +44,7 @@ public class Plugin : BaseUnityPlugin
         Apply(nameof(TerminalHelp), () => harmony.PatchAll(typeof(TerminalHelp)));
         Apply(nameof(TerminalQuality), () => TerminalQuality.Apply(harmony, Config));
         Apply(nameof(TerminalLook), () => TerminalLook.Apply(harmony, Config));
+        Apply(nameof(StarMap), () => StarMap.Apply(harmony, Config));
         Apply(nameof(PageColors), () => PageColors.Apply(harmony));
         Apply(nameof(ModernPages), () => ApplyModernPages(harmony));
         Apply(nameof(ShipScreen), () => harmony.PatchAll(typeof(ShipScreen)));

@@ -322,3 +322,11 @@ internal static class StarMap {
         if (Mode != null) Mode.Value = preset;
     }
 }
+
+// The settings' choices. SettingsRows writes a dropdown index back as the enum value, so each
+// runs 0, 1, 2… in declaration order; Off stays 0, the default that closes the map.
+internal enum StarMapMode { Off, Classic, ByRisk, ByMod }
+internal enum StarMapGrouping { Auto, Price, Risk, Mod, Custom }
+internal enum StarMapConnections { Auto, HubOnly, Chain, CustomOnly, None }
+internal enum StarMapGordion { Orbit, Box, Hidden }
+internal enum StarMapExtraPlanets { None, Few, Many }

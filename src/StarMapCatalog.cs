@@ -358,9 +358,9 @@ internal static class StarMapCatalog
                 // The config type is resolved inside the plugin's own assembly, and with
                 // throwOnError false, so a missing type gives null instead of an exception.
                 var tfCfg = tfInfoR.Instance.GetType().Assembly.GetType("TerminalFormatter.ConfigManager", false);
-                // A static field holding a config entry object; GetValue(null) returns the entry
+                // A static property holding a config entry object; GetValue(null) returns the entry
                 // itself, not its value.
-                var entryV = tfCfg != null ? AccessTools.Field(tfCfg, "AlwaysDisplayHiddenMoons")?.GetValue(null) : null;
+                var entryV = tfCfg != null ? AccessTools.Property(tfCfg, "AlwaysDisplayHiddenMoons")?.GetValue(null) : null;
                 // The entry's generic type is not known here, so its Value property is fetched by
                 // name.
                 var valProp = entryV?.GetType().GetProperty("Value");
@@ -729,7 +729,7 @@ internal static class StarMapCatalog
                 // Config groups apply only in Tier and Custom grouping, and never to the company
                 // moon.
                 if (!isCompany && !string.IsNullOrWhiteSpace(cfg.Group)
-                    && (grouping == StarMapGrouping.Tier || grouping == StarMapGrouping.Custom))
+                    && (grouping == StarMapGrouping.Auto || grouping == StarMapGrouping.Custom))
                 {
                     hasCustomGroup = true;
                     clusterLabel = cfg.Group.ToUpperInvariant();
@@ -831,7 +831,7 @@ internal static class StarMapCatalog
                 // Fills the body only when neither lore nor config gave one.
                 if (!m.HasCustomOrbit && string.IsNullOrEmpty(m.OrbitBody)) m.OrbitBody = m.ModDisplayName;
             }
-            else if (!m.HasCustomGroup && (attribution == StarMapGrouping.Mod || (attribution == StarMapGrouping.Tier && !progression)))
+            else if (!m.HasCustomGroup && (attribution == StarMapGrouping.Mod || (attribution == StarMapGrouping.Auto && !progression)))
             {
                 // Cluster 850 sorts after every hashed mod cluster, since AssignModGroup keeps
                 // those within 10 to 809.

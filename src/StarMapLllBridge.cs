@@ -187,4 +187,14 @@ namespace ZenlaVex
         // Time spent on LLL interior lookups.
         internal static readonly System.Diagnostics.Stopwatch InteriorsClock = new();
     }
+
+    // What ReadLll read for one level; the default value (Found false) means nothing was read.
+    internal struct LllMoonFlags
+    {
+        internal bool Found;
+        internal string NumberlessName, ModName, AuthorName, UniqueId, InteriorsSummary;
+        internal bool IsCustomMod, IsCompanyTagged, IsHidden, IsLocked, IsRemoved;
+        internal int RoutePrice;
+        internal TerminalNode RouteNode, ConfirmNode;
+    }
 }

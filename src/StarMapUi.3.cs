@@ -48,7 +48,7 @@ namespace ZenlaVex
 
             // In briefing mode only the prompt bar and the briefing art move; the map, camera and
             // input handling are skipped entirely.
-            if (_briefingKind != BriefingKind.None)
+            if (_briefingKind != MoonBriefingKind.None)
             {
                 UpdatePromptBarOnly();
 
@@ -799,7 +799,7 @@ namespace ZenlaVex
             // frames at most.
             _historyGuard--;
 
-            if (!_isOpen || _briefingKind != BriefingKind.None || _terminal == null || !_terminal.terminalInUse
+            if (!_isOpen || _briefingKind != MoonBriefingKind.None || _terminal == null || !_terminal.terminalInUse
                 || _terminal.screenText == null)
             {
                 return;

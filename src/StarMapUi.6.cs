@@ -30,7 +30,7 @@ internal sealed partial class StarMapUi
 
         if (HasSystemNav)
         {
-            if (_navLevel == NavLevel.Overview)
+            if (_navLevel == NavLevel.All)
                 _hintText.text = "←/→ systems | ↓ enter | type moon + Enter | moons text";
             else if (_navLevel == NavLevel.System)
                 _hintText.text = "←/→ systems | ↓ focus planet | ↑ back | type moon";
@@ -275,8 +275,8 @@ internal sealed partial class StarMapUi
                     focusEntryIndex = entries.Count;
                 else if (inPage && listScrollFallback < 0)
                     listScrollFallback = entries.Count;
-                // `inPage` is passed in the indent position, so on the "All" page only the moons
-                // of the current sector are indented.
+                // `inPage` is passed as `indent`, which picks the bright colour, so on the "All"
+                // page only the moons of the current sector stand out.
                 entries.Add(BuildMoonEntry(mm, isFoc, inPage, prefix: "", marker: null, ref ctx));
             }
         }

@@ -913,3 +913,6 @@ internal sealed partial class StarMapUi : MonoBehaviour
         }
     }
 }
+
+/// <summary>What the overlay shows for a moon: None is the map itself, any other value the briefing.</summary>
+internal enum MoonBriefingKind { None, RouteConfirm, Confirmed, Info }

@@ -1,10 +1,10 @@
 /*
- * Builds the star map's moon briefing panel and provides the shared uGUI and TextMeshPro helpers
- * it is made from: panels, stretched text children, thin rules and corner brackets. Every element
+ * Builds the star map's overlay and briefing and provides the shared uGUI and TextMeshPro helpers
+ * they are made from: panels, stretched text children, thin rules and corner brackets. Every element
  * these helpers create has raycasts turned off, so none of them catch pointer input. The builder
  * stores references to the briefing texts and images in fields so they can be changed later. The
  * fields below also hold the map's moon lists, sector pages, widgets, focus and navigation indices
- * and camera values. BuildSideEntry turns one moon into a rich-text side-list row, choosing its
+ * and camera values. BuildMoonEntry turns one moon into a rich-text side-list row, choosing its
  * prefix, colour, price and weather icon.
  */
 namespace ZenlaVex;
@@ -21,6 +21,194 @@ using UnityEngine.InputSystem.UI;
 
 internal sealed partial class StarMapUi : MonoBehaviour
 {
+    /// <summary>
+    /// Builds the whole overlay under parent and leaves its root inactive. An accent frame shows as
+    /// a 1-unit border round a dark fill that holds the rest: the 20-unit header and the tab bar
+    /// down to 34 at the top, the 20-unit bottom bar, the side list up to SideBarWidthAnchor with
+    /// its header, row pool and Gordion dock, the map viewport beside it, the corner badge and the
+    /// briefing. RebuildMapLayout later moves the side list and viewport edges to fit the bars.
+    /// </summary>
+    private void BuildTerminalUi(Transform parent)
+    {
+        // A child placed by anchors and offsets, with no graphic of its own.
+        GameObject Box(Transform boxParent, string name, Vector2 aMin, Vector2 aMax, Vector2 oMin, Vector2 oMax)
+        {
+            GameObject go = new GameObject(name, typeof(RectTransform));
+            go.transform.SetParent(boxParent, false);
+            RectTransform rt = go.GetComponent<RectTransform>();
+            rt.anchorMin = aMin;
+            rt.anchorMax = aMax;
+            rt.offsetMin = oMin;
+            rt.offsetMax = oMax;
+            return go;
+        }
+        GameObject Stretched(Transform boxParent, string name) =>
+            Box(boxParent, name, Vector2.zero, Vector2.one, Vector2.zero, Vector2.zero);
+
+        // One line of text that shrinks to 70% of its size, then ends in an ellipsis, rather than
+        // wrapping.
+        TextMeshProUGUI Line(GameObject box, string text, float size, TextAlignmentOptions align, Color color)
+        {
+            TextMeshProUGUI t = AddTmpChild(box, text, size, align, color);
+            t.enableWordWrapping = false;
+            t.enableAutoSizing = true;
+            t.fontSizeMin = size * 0.7f;
+            t.fontSizeMax = size;
+            t.overflowMode = TextOverflowModes.Ellipsis;
+            return t;
+        }
+
+        // A square icon centred at pos from its anchor.
+        Image Icon(Transform iconParent, Vector2 anchor, Vector2 pos, float size)
+        {
+            GameObject go = new GameObject("Icon", typeof(RectTransform), typeof(Image));
+            go.transform.SetParent(iconParent, false);
+            RectTransform rt = go.GetComponent<RectTransform>();
+            rt.anchorMin = anchor;
+            rt.anchorMax = anchor;
+            rt.anchoredPosition = pos;
+            rt.sizeDelta = new Vector2(size, size);
+            Image im = go.GetComponent<Image>();
+            im.preserveAspect = true;
+            im.raycastTarget = false;
+            return im;
+        }
+
+        // A seller row of the dock: the planet on the left, its name over its note beside it.
+        void DockRow(GameObject row, out Image icon, out TextMeshProUGUI title, out TextMeshProUGUI sub)
+        {
+            icon = Icon(row.transform, new Vector2(0f, 0.5f), new Vector2(12f, 0f), 19f);
+            title = Line(Box(row.transform, "Title", new Vector2(0f, 0.5f), Vector2.one, new Vector2(23f, 0f), new Vector2(-2f, -1f)),
+                "", 7.4f, TextAlignmentOptions.MidlineLeft, Color.white);
+            title.fontStyle = FontStyles.Bold;
+            sub = Line(Box(row.transform, "Sub", Vector2.zero, new Vector2(1f, 0.5f), new Vector2(23f, 1f), new Vector2(-2f, 0f)),
+                "", 6.2f, TextAlignmentOptions.MidlineLeft, new Color(0.49f, 1f, 0.62f));
+        }
+
+        _rootObj = Stretched(parent, "ZenlaVexStarMap");
+        _rootGroup = _rootObj.AddComponent<CanvasGroup>();
+        GameObject frame = CreateRectPanel(_rootObj.transform, "Frame", Vector2.zero, Vector2.one, Vector2.zero, Vector2.zero, _accent);
+        _frameBorder = frame.GetComponent<Image>();
+        GameObject fillObj = CreateRectPanel(frame.transform, "Fill", Vector2.zero, Vector2.one, Vector2.one, -Vector2.one, _bgDark);
+        _frameFill = fillObj.GetComponent<Image>();
+        Transform fill = fillObj.transform;
+        // Added after the fill, so the brackets draw over its corners.
+        AddCornerBrackets(frame.transform);
+
+        // ── Header (title left, tier legend right) and tab bar ────────────────
+        _topBarObj = Box(fill, "TopBar", new Vector2(0f, 1f), Vector2.one, new Vector2(0f, -20f), Vector2.zero);
+        _topRule = AddThinRule(_topBarObj.transform, false, _accent);
+        _headerLeftText = Line(Box(_topBarObj.transform, "Header", Vector2.zero, new Vector2(0.66f, 1f), new Vector2(4f, 0f), Vector2.zero),
+            "STAR MAP", 9f, TextAlignmentOptions.MidlineLeft, _accent);
+        _headerLeftText.fontStyle = FontStyles.Bold;
+        _legendText = Line(Box(_topBarObj.transform, "Legend", new Vector2(0.66f, 0f), Vector2.one, Vector2.zero, new Vector2(-4f, 0f)),
+            "", 7f, TextAlignmentOptions.MidlineRight, Color.white);
+        _tabBarObj = Box(fill, "TabBar", new Vector2(0f, 1f), Vector2.one, new Vector2(0f, -34f), new Vector2(0f, -20f));
+        _tabRule = AddThinRule(_tabBarObj.transform, false, _accent);
+        _tabBarText = Line(_tabBarObj, "", 7f, TextAlignmentOptions.MidlineLeft, Color.white);
+
+        // ── Side list: a rule on its right edge, header, row pool, Gordion dock ──
+        _sideListObj = Box(fill, "SideList", Vector2.zero, new Vector2(SideBarWidthAnchor, 1f),
+            new Vector2(0f, 20f), new Vector2(0f, -34f));
+        _sideListRule = CreateRectPanel(_sideListObj.transform, "Rule", new Vector2(1f, 0f), Vector2.one,
+            new Vector2(-1.2f, 0f), Vector2.zero, _accent).GetComponent<Image>();
+        _sideListHeader = Line(Box(_sideListObj.transform, "Header", new Vector2(0f, 1f), Vector2.one,
+            new Vector2(3f, -13f), new Vector2(-3f, -1f)), "MOONS", 7.4f, TextAlignmentOptions.MidlineLeft, _accent);
+        _sideListHeader.fontStyle = FontStyles.Bold;
+        // The rows split the space under the header evenly; RefreshGordionDock raises its bottom
+        // edge above the dock.
+        _sideRowsRect = Box(_sideListObj.transform, "Rows", Vector2.zero, Vector2.one,
+            new Vector2(3f, 3f), new Vector2(-3f, -14f)).GetComponent<RectTransform>();
+        for (int i = 0; i < SideRowPoolCount; i++)
+        {
+            GameObject rowObj = CreateRectPanel(_sideRowsRect, "Row", new Vector2(0f, 1f - (i + 1f) / SideRowPoolCount),
+                new Vector2(1f, 1f - (float)i / SideRowPoolCount), Vector2.zero, Vector2.zero, Color.clear);
+            TextMeshProUGUI label = Line(rowObj, "", 8.2f, TextAlignmentOptions.MidlineLeft, Color.white);
+            // The weather icon spans 1.5 to 11.5 units in from the right, inside the 14-unit inset
+            // BindSideRow gives the label when an icon shows.
+            _sideRows.Add(new SideRowWidget
+            {
+                Root = rowObj,
+                BgImage = rowObj.GetComponent<Image>(),
+                LabelText = label,
+                LabelRect = label.rectTransform,
+                WeatherIcon = Icon(rowObj.transform, new Vector2(1f, 0.5f), new Vector2(-6.5f, 0f), 10f)
+            });
+        }
+        // The dock's bottom edge sits 1 unit up and RefreshGordionDock sets its top: 29 with one
+        // seller, 52 with two, when the second row at its bottom shows too.
+        _gordionDockObj = CreateRectPanel(_sideListObj.transform, "GordionDock", Vector2.zero, new Vector2(1f, 0f),
+            new Vector2(1f, 1f), new Vector2(-1f, 29f), new Color(0f, 0f, 0f, 0.35f));
+        _gordionDockRect = _gordionDockObj.GetComponent<RectTransform>();
+        _gordionDockRule = AddThinRule(_gordionDockObj.transform, true, _accent);
+        DockRow(Box(_gordionDockObj.transform, "Seller", new Vector2(0f, 1f), Vector2.one, new Vector2(0f, -27f), Vector2.zero),
+            out _gordionDockIcon, out _gordionDockTitle, out _gordionDockSub);
+        _sell2RowObj = Box(_gordionDockObj.transform, "Seller2", Vector2.zero, new Vector2(1f, 0f), new Vector2(0f, 1f), new Vector2(0f, 24f));
+        DockRow(_sell2RowObj, out _sell2Icon, out _sell2Title, out _sell2Sub);
+
+        // ── Map viewport, clipped because the camera scales and moves the world inside ──
+        _mapViewportObj = Box(fill, "MapViewport", new Vector2(SideBarWidthAnchor, 0f), Vector2.one,
+            new Vector2(0f, 20f), new Vector2(0f, -34f));
+        _mapViewportObj.AddComponent<RectMask2D>();
+        _viewportRect = _mapViewportObj.GetComponent<RectTransform>();
+        _starfieldImg = Stretched(_viewportRect, "Starfield").AddComponent<RawImage>();
+        _starfieldImg.texture = StarMapArt.GetStarfieldTexture();
+        _starfieldImg.color = new Color(1f, 1f, 1f, 0.5f);
+        _starfieldImg.raycastTarget = false;
+        // The world is centred in the viewport, as layout positions are, and RebuildMapLayout sizes
+        // it. Its layers fill it, back to front: lines, bodies, sector tags, moons.
+        _mapWorldRect = Box(_viewportRect, "MapWorld", new Vector2(0.5f, 0.5f), new Vector2(0.5f, 0.5f),
+            Vector2.zero, Vector2.zero).GetComponent<RectTransform>();
+        _vectorLayer = Stretched(_mapWorldRect, "Lines").AddComponent<StarMapVectorLayer>();
+        _vectorLayer.raycastTarget = false;
+        _bodiesParent = Stretched(_mapWorldRect, "Bodies").GetComponent<RectTransform>();
+        _auxLabelsParent = Stretched(_mapWorldRect, "Labels").GetComponent<RectTransform>();
+        _nodesParent = Stretched(_mapWorldRect, "Moons").GetComponent<RectTransform>();
+        // The closeup box takes the right of the viewport, where the camera leaves room beside the
+        // focused moon.
+        _closeupBox = CreateRectPanel(_viewportRect, "Closeup", new Vector2(0.6f, 0f), Vector2.one,
+            new Vector2(0f, 6f), new Vector2(-6f, -6f), _accent);
+        _closeupBorder = _closeupBox.GetComponent<Image>();
+        GameObject closeupFill = CreateRectPanel(_closeupBox.transform, "Fill", Vector2.zero, Vector2.one, Vector2.one, -Vector2.one,
+            new Color(0.008f, 0.015f, 0.011f, 0.94f));
+        _closeupTitle = Line(Box(closeupFill.transform, "Title", new Vector2(0f, 1f), Vector2.one,
+            new Vector2(4f, -15f), new Vector2(-4f, -2f)), "", 8f, TextAlignmentOptions.MidlineLeft, Color.white);
+        _closeupTitle.fontStyle = FontStyles.Bold;
+        _closeupBody = AddTmpChild(Box(closeupFill.transform, "Body", Vector2.zero, Vector2.one, new Vector2(4f, 4f), new Vector2(-4f, -17f)),
+            "", 6.8f, TextAlignmentOptions.TopLeft, new Color(0.88f, 0.96f, 0.9f));
+        _closeupBody.enableAutoSizing = true;
+        _closeupBody.fontSizeMin = 5f;
+        _closeupBody.fontSizeMax = 6.8f;
+        _closeupBox.SetActive(false);
+        // The 4-texel scanline tile repeats 64 times down the viewport, over everything in it.
+        _scanlineImg = Stretched(_viewportRect, "Scanlines").AddComponent<RawImage>();
+        _scanlineImg.texture = StarMapArt.GetScanlineTexture();
+        _scanlineImg.uvRect = new Rect(0f, 0f, 1f, 64f);
+        _scanlineImg.raycastTarget = false;
+
+        // ── Corner badge over the map's lower left, shown while the side list is hidden ──
+        _gordionCornerObj = CreateRectPanel(fill, "GordionCorner", Vector2.zero, Vector2.zero,
+            new Vector2(4f, 23f), new Vector2(124f, 49f), _accent);
+        _gordionCornerBorder = _gordionCornerObj.GetComponent<Image>();
+        GameObject cornerFill = CreateRectPanel(_gordionCornerObj.transform, "Fill", Vector2.zero, Vector2.one, Vector2.one, -Vector2.one,
+            new Color(0.008f, 0.015f, 0.011f, 0.94f));
+        _gordionCornerIcon = Icon(cornerFill.transform, new Vector2(0f, 0.5f), new Vector2(12f, 0f), 18f);
+        _gordionCornerText = Line(Box(cornerFill.transform, "Text", Vector2.zero, Vector2.one, new Vector2(22f, 1f), new Vector2(-2f, -1f)),
+            "", 6.4f, TextAlignmentOptions.MidlineLeft, Color.white);
+        _gordionCornerObj.SetActive(false);
+
+        // ── Bottom bar (prompt left, key hint right) and the briefing between the bars ──
+        _botBarObj = Box(fill, "BottomBar", Vector2.zero, new Vector2(1f, 0f), Vector2.zero, new Vector2(0f, 20f));
+        _botRule = AddThinRule(_botBarObj.transform, true, _accent);
+        _promptText = Line(Box(_botBarObj.transform, "Prompt", Vector2.zero, new Vector2(0.4f, 1f), new Vector2(4f, 0f), Vector2.zero),
+            "> STANDBY", 8.5f, TextAlignmentOptions.MidlineLeft, _accent);
+        _promptText.fontStyle = FontStyles.Bold;
+        _hintText = Line(Box(_botBarObj.transform, "Hint", new Vector2(0.4f, 0f), Vector2.one, Vector2.zero, new Vector2(-4f, 0f)),
+            "", 6.6f, TextAlignmentOptions.MidlineRight, new Color(0.6f, 0.78f, 0.66f, 0.95f));
+        BuildBriefingPanel(fill);
+        _rootObj.SetActive(false);
+    }
+
     /// <summary>
     /// Lays out the whole briefing under fillParent. An information pane on the left covers 0–58%
     /// of the width and a showcase on the right covers 58–100%. Every child is placed with anchors
@@ -295,7 +483,7 @@ internal sealed partial class StarMapUi : MonoBehaviour
         t.fontSize = size;
         t.alignment = align;
         t.color = color;
-        // Rich text must stay on, because strings such as those from BuildSideEntry use color and
+        // Rich text must stay on, because strings such as those from BuildMoonEntry use color and
         // bold tags.
         t.richText = true;
         t.raycastTarget = false;
@@ -427,28 +615,28 @@ internal sealed partial class StarMapUi : MonoBehaviour
     private float _camZoom = 1f;
     private Vector2 _camCenter = Vector2.zero;
     /// <summary>
-    /// Builds one side-list row for moon m. The prefix is customPrefix if given, otherwise » when
+    /// Builds one side-list row for moon m. The marker is the given one, otherwise » when
     /// focused, ► for the current moon, or a space. The colour is checked in a fixed order:
-    /// focused, then locked, then inActive, then the dim default. A focused locked moon therefore
-    /// still gets the bold accent colour but shows no price.
+    /// focused, then locked, then indent (bright), then the dim default. A focused locked moon
+    /// therefore still gets the bold accent colour but shows no price.
     /// </summary>
-    private static SideEntry BuildSideEntry(StarMapMoon m, bool isFocused, bool inActive, string indent, SideEntryStyle style, string? customPrefix = null)
+    private static SideEntry BuildMoonEntry(StarMapMoon m, bool isFocused, bool indent, string prefix, string? marker, ref MoonRowContext ctx)
     {
-        // With style.hideLocked set, a locked moon's name is replaced by a placeholder mask.
-        string nm = m.IsLocked && style.hideLocked ? "??. ?????" : m.ShortName;
-        string pre = customPrefix ?? (isFocused ? "»" : m.IsCurrent ? "►" : " ");
+        // With ctx.hideLocked set, a locked moon's name is replaced by a placeholder mask.
+        string nm = m.IsLocked && ctx.hideLocked ? "??. ?????" : m.ShortName;
+        string pre = marker ?? (isFocused ? "»" : m.IsCurrent ? "►" : " ");
         string sell = (!m.IsLocked && m.IsSellingMoon) ? " <color=#7DFF9E>SELL</color>" : "";
         // Price 0 or less shows only the SELL tag, if the moon has one. Price 300 shows " $300" in
         // yellow followed by that tag. A locked moon shows neither.
         string price = m.IsLocked ? "" : (m.Price <= 0 ? sell : $" <color=#FFD859>${m.Price}</color>{sell}");
         string t;
-        if (isFocused) t = $"<color=#{style.accentHex}><b>{indent}{pre}{nm}</b></color>{price}";
-        else if (m.IsLocked) t = $"<color=#646B70>{indent}{pre}{nm}</color>";
-        else if (inActive) t = $"<color=#E6FAE8>{indent}{pre}{nm}</color>{price}";
-        else t = $"<color=#708A78>{indent}{pre}{nm}</color>{price}";
-        // The weather icon only appears for unlocked moons when the style asks for weather.
+        if (isFocused) t = $"<color=#{ctx.accentHex}><b>{prefix}{pre}{nm}</b></color>{price}";
+        else if (m.IsLocked) t = $"<color=#646B70>{prefix}{pre}{nm}</color>";
+        else if (indent) t = $"<color=#E6FAE8>{prefix}{pre}{nm}</color>{price}";
+        else t = $"<color=#708A78>{prefix}{pre}{nm}</color>{price}";
+        // The weather icon only appears for unlocked moons when ctx asks for weather.
         // WeatherColor is copied either way.
-        Sprite sp = (style.showWeather && !m.IsLocked) ? StarMapArt.GetWeatherIcon(m) : null;
+        Sprite sp = (ctx.showWeather && !m.IsLocked) ? StarMapArt.GetWeatherIcon(m) : null;
         return new SideEntry { IsFocused = isFocused, Text = t, WeatherSprite = sp, WeatherColor = m.WeatherColor };
     }
 
@@ -549,10 +737,5 @@ internal sealed partial class StarMapUi : MonoBehaviour
     /// <summary>
     /// accentHex is inserted straight after # in a color tag, so it must be a bare hex colour.
     /// </summary>
-    private struct SideEntryStyle { public bool hideLocked; public string accentHex; public bool showWeather; }
-
-    /// <summary>
-    /// The navigation depth levels have explicit values from 0 (All) to 3 (Moon).
-    /// </summary>
-    private enum NavLevel { All = 0, System = 1, Body = 2, Moon = 3 }
+    private struct MoonRowContext { public bool hideLocked; public string accentHex; public bool showWeather; }
 }

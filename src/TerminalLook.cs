@@ -35,6 +35,10 @@ namespace ZenlaVex
                         Info = "#6BD9FF", Time = "#C9A6FF", Danger = "#FF6B6B";
     }
 
+    // The Theme and Style settings; SettingsRows writes a dropdown's index back as the value.
+    internal enum TerminalTheme { Original, Amber, Ice, Company, Vapor, Mono }
+    internal enum TerminalStyle { Modern, Compact, Retro, Classic }
+
     // Themes and text styles for the terminal screen.
     internal static class TerminalLook
     {

@@ -13,6 +13,9 @@ using UnityEngine;
 
 namespace ZenlaVex
 {
+    // The Quality setting; SettingsRows writes a dropdown's index back as the value.
+    internal enum TerminalQualityLevel { Normal, High, Max }
+
     // The game renders the terminal into a texture at its own resolution, then the CRT
     // shader scales it up to the screen, so anything you make the terminal show is drawn
     // at that small size and stretched, and the vector map with it. Resizing the texture
