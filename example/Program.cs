@@ -46,6 +46,8 @@ void Show()
     Console.WriteLine(ship.Screen.Trim('\n'));
     foreach (var text in ship.PluginTexts()) Console.WriteLine("---- plug-in ----\n" + text);
     if (menu != null) foreach (var row in Ship.SettingsRows(menu)) Console.WriteLine("[row] " + row);
+    if (ship.Round.screenLevelDescription.text.Length > 0) Console.WriteLine("---- monitor ----\n" + ship.Round.screenLevelDescription.text);
     var tex = ship.Terminal.playerScreenTexHighRes;
-    Console.WriteLine($"---- texture {tex.width}x{tex.height}, HUD alpha {ship.Hud.Clock.canvasGroup.alpha:0.00}, credits {ship.Terminal.groupCredits}, orbiting {ship.Round.currentLevel.PlanetName} ----");
+    var look = ship.Terminal.screenText.textComponent;
+    Console.WriteLine($"---- texture {tex.width}x{tex.height}, text #{UnityEngine.ColorUtility.ToHtmlStringRGB(look.color)} {look.fontStyle} {look.fontSize:0.#}, HUD alpha {ship.Hud.Clock.canvasGroup.alpha:0.00}, credits {ship.Terminal.groupCredits}, orbiting {ship.Round.currentLevel.PlanetName} ----");
 }

@@ -33,6 +33,7 @@ public sealed class Ship
     public HUDManager Hud { get; private set; }
     public SelectableLevel[] Levels => Round.levels;
     private readonly HashSet<GameObject> _hostObjects = new();
+    private GameObject _menu;
 
     // As the loader: the folder holds config/ and plugins/; the mods named in without are left
     // out, and a BaconFixer entry of the given version is added when one is asked for.
@@ -90,6 +91,14 @@ public sealed class Ship
             }
             return l;
         }).ToArray();
+
+        // Interiors with their rarity on each moon but the Company, as LethalLevelLoader holds them.
+        foreach (var (dungeon, rarity, step) in new[] { ("Facility", 300, 0), ("Mansion", 20, 40), ("Mineshaft", 0, 25) })
+        {
+            var flow = new LethalLevelLoader.ExtendedDungeonFlow(dungeon);
+            for (int i = 1; i < Moons.Length; i++) flow.LevelRarities[Moons[i].Planet.Split(' ')[1]] = rarity + step * i;
+            LethalLevelLoader.PatchedContent.ExtendedDungeonFlows.Add(flow);
+        }
 
         var manager = Host(new GameObject("Systems"));
         Round = manager.AddComponent<StartOfRound>();
@@ -233,7 +242,9 @@ public sealed class Ship
     // a camera shake row below it; then the menu starts, as the game's does.
     public GameObject OpenSettings(bool pauseMenu)
     {
-        var menu = Host(new GameObject(pauseMenu ? "QuickMenu" : "MenuContainer", typeof(RectTransform)));
+        // The game shows one menu at a time, so the one open before goes.
+        UnityEngine.Object.DestroyImmediate(_menu);
+        var menu = _menu = Host(new GameObject(pauseMenu ? "QuickMenu" : "MenuContainer", typeof(RectTransform)));
         var list = Rect(menu.transform, "SettingsPanel");
         foreach (var (type, caption, y) in new[] { (SettingsOptionType.MotionBlur, "Motion blur:", -100f), (SettingsOptionType.CameraShake, "Camera shake:", -160f) })
         {

@@ -248,7 +248,7 @@ public class Terminal : MonoBehaviour
             .Replace("[totalCost]", "$" + totalCostOfItems)
             .Replace("[companyBuyingPercent]", Mathf.RoundToInt(StartOfRound.Instance.companyBuyingRate * 100) + "%")
             .Replace("[playerCredits]", "$" + groupCredits)
-            .Replace("[currentPlanetTime]", StartOfRound.Instance.currentLevel.planetHasTime ? "day" : "no time")
+            .Replace("[currentPlanetTime]", (node.displayPlanetInfo >= 0 ? StartOfRound.Instance.levels[node.displayPlanetInfo] : StartOfRound.Instance.currentLevel).planetHasTime ? "day" : "no time")
             .ToString();
     }
 }
