@@ -91,6 +91,8 @@ public sealed class Ship
             return l;
         }).ToArray();
 
+        // BaconCards puts the paid moons in its first tier.
+        BaconCards.Moons.Tiers["Rend"] = BaconCards.Moons.Tiers["Titan"] = 1;
         var manager = Host(new GameObject("Systems"));
         Round = manager.AddComponent<StartOfRound>();
         manager.AddComponent<TimeOfDay>();
@@ -180,7 +182,9 @@ public sealed class Ship
             var noun = Word(moon.ToLowerInvariant());
             noun.defaultVerb = route;
             routeNouns.Add(new CompatibleNoun { noun = noun, result = ask });
-            infoNouns.Add(new CompatibleNoun { noun = noun, result = Node(moon + "Info", $"{level.PlanetName}\n----------------------\n\n{level.LevelDescription}\n\n") });
+            var about = Node(moon + "Info", $"{level.PlanetName}\n----------------------\n\n{level.LevelDescription}\n\n");
+            about.displayPlanetInfo = level.levelID;
+            infoNouns.Add(new CompatibleNoun { noun = noun, result = about });
         }
         route.compatibleNouns = routeNouns.ToArray();
         info.compatibleNouns = infoNouns.ToArray();
