@@ -291,7 +291,7 @@ namespace ZenlaVex
                 TerminalNode vanilla = FindMoonsCatalogueNode(__instance);
                 if (vanilla != null)
                 {
-                    _suppressNextMoonsOpen = true;
+                    _suppressNextMoonsOpen = StarMap.AutoOpen; // with auto-open off the list shows anyway
                     StarMapUi.Hide();
                     __result = vanilla;
                     return false;

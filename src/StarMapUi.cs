@@ -159,9 +159,9 @@ internal sealed partial class StarMapUi : MonoBehaviour
     internal static void ShowOnTerminal(Terminal terminal)
     {
         if (_instance == null || terminal == null) return;
-        // preservePage false makes each fresh open start at the All overview with every nav index
-        // reset.
-        _instance.ShowMapInternal(terminal, preservePage: false);
+        // A fresh open starts at the All overview with every nav index reset; a redraw of the open
+        // map (a sector command) keeps its page and nav position.
+        _instance.ShowMapInternal(terminal, preservePage: IsFullView);
     }
 
     /// <summary>Builds the map hidden, one frame later, so that the first real open is quick.</summary>
@@ -310,6 +310,8 @@ internal sealed partial class StarMapUi : MonoBehaviour
         {
             if (key == "all")
             {
+                // Back to the ALL page too, which a page-only match such as "t1" may have left.
+                _instance._activePageIdx = 0;
                 _instance.ResetNavToAll();
                 return;
             }
@@ -528,9 +530,11 @@ internal sealed partial class StarMapUi : MonoBehaviour
             else
             {
                 // When the layout is reused, _moons points at the first page's moons, or at all
-                // moons when there are no pages.
+                // moons when there are no pages. The tab bar a briefing hid comes back as
+                // RebuildMapLayout would show it.
                 _moons = _pages.Count > 0 ? _pages[0].Moons : _allMoons;
                 RefreshPageSets();
+                if (_tabBarObj != null) _tabBarObj.SetActive(_pages.Count > 1 || _allMoons.Count > 0);
             }
             // Clamping comes before SyncNavSelection so preserved indices are valid for the
             // current layout. The UI refresh is skipped there because RefreshHeaderAndTabs runs
