@@ -100,6 +100,9 @@ public sealed class Ship
             LethalLevelLoader.PatchedContent.ExtendedDungeonFlows.Add(flow);
         }
 
+        // BaconCards puts the paid moons in its first tier.
+        BaconCards.Moons.Tiers["Rend"] = BaconCards.Moons.Tiers["Titan"] = 1;
+
         var manager = Host(new GameObject("Systems"));
         Round = manager.AddComponent<StartOfRound>();
         manager.AddComponent<TimeOfDay>();
@@ -184,12 +187,13 @@ public sealed class Ship
             ask.buyRerouteToMoon = -2;
             ask.displayPlanetInfo = level.levelID;
             ask.itemCost = price;
-            ask.overrideOptions = true;
             ask.terminalOptions = new[] { new CompatibleNoun { noun = confirm, result = go }, new CompatibleNoun { noun = deny, result = cancelled } };
             var noun = Word(moon.ToLowerInvariant());
             noun.defaultVerb = route;
             routeNouns.Add(new CompatibleNoun { noun = noun, result = ask });
-            infoNouns.Add(new CompatibleNoun { noun = noun, result = Node(moon + "Info", $"{level.PlanetName}\n----------------------\n\n{level.LevelDescription}\n\n") });
+            var about = Node(moon + "Info", $"{level.PlanetName}\n----------------------\n\n{level.LevelDescription}\n\n");
+            about.displayPlanetInfo = level.levelID;
+            infoNouns.Add(new CompatibleNoun { noun = noun, result = about });
         }
         route.compatibleNouns = routeNouns.ToArray();
         info.compatibleNouns = infoNouns.ToArray();
