@@ -4,8 +4,8 @@
  * marking the value as set, plus the value itself. Each StarMapApi method rejects a blank name and
  * fetches the spec StarMapCustom returns for that moon, body or group name. It then trims strings,
  * clamps numbers into fixed ranges and writes only the fields it was given. Methods that change
- * art clear StarMapArt's planet cache, and most setters finish by calling
- * StarMapUi.MarkLayoutChanged; calls must come after the star map has loaded.
+ * art clear StarMapArt's planet cache, and every setter finishes with Redraw, which marks the
+ * layout changed and redraws a shown map; calls must come after the star map has loaded.
  */
 using System;
 using System.Linq;
@@ -172,6 +172,13 @@ public sealed class CustomConnectionSpec {
 /// <summary>Static API for other mods; must be called after the star map finishes loading, i.e. the mod that calls
 /// this needs a hard dependency so the order is guaranteed.</summary>
 public static class StarMapApi {
+    // Redraws a shown map in place, as a settings change does; while Mode is Off that would close
+    // a map opened by 'starmap', so the change then shows when the map next opens.
+    private static void Redraw() {
+        if (StarMap.AutoOpen) StarMapUi.OnSettingsChanged();
+        else StarMapUi.MarkLayoutChanged();
+    }
+
     public static void SetMoonPosition(string moonName, float normalizedX, float normalizedY) {
         if (string.IsNullOrWhiteSpace(moonName)) return;
 
@@ -180,6 +187,7 @@ public static class StarMapApi {
         // Example: (1.7, -0.2) is stored as (1, -0.2).
         spec.X = Mathf.Clamp(normalizedX, -1f, 1f);
         spec.Y = Mathf.Clamp(normalizedY, -1f, 1f);
+        Redraw();
     }
 
     /// <summary>
@@ -198,6 +206,7 @@ public static class StarMapApi {
             group.HasColor = true;
             group.Color = groupColor.Value;
         }
+        Redraw();
     }
 
     /// <summary>
@@ -240,10 +249,10 @@ public static class StarMapApi {
             spec.HasSize = true;
             spec.Size = Mathf.Clamp(size.Value, 0.35f, 3f);
         }
-        // The planet cache is cleared and the layout marked changed after every call, even one
-        // that changed nothing.
+        // The planet cache is cleared and the map redrawn after every call, even one that
+        // changed nothing.
         StarMapArt.ClearPlanetCache();
-        StarMapUi.MarkLayoutChanged();
+        Redraw();
     }
 
     public static void SetMoonSize(string moonName, float sizeScale) {
@@ -252,6 +261,7 @@ public static class StarMapApi {
         // Same 0.35 to 3 clamp as SetMoonLook; a scale of 0.1 is stored as 0.35.
         spec.HasSize = true;
         spec.Size = Mathf.Clamp(sizeScale, 0.35f, 3f);
+        Redraw();
     }
 
     public static void SetMoonOrbit(string moonName, string celestialBodyName) {
@@ -260,6 +270,7 @@ public static class StarMapApi {
         // A blank or whitespace body name clears the orbit body to null instead of storing
         // whitespace.
         spec.OrbitBody = string.IsNullOrWhiteSpace(celestialBodyName) ? null : celestialBodyName.Trim();
+        Redraw();
     }
 
     /// <summary>
@@ -308,7 +319,7 @@ public static class StarMapApi {
 
         if (customIcon != null) spec.DirectSprite = customIcon;
         StarMapArt.ClearPlanetCache();
-        StarMapUi.MarkLayoutChanged();
+        Redraw();
     }
 
     public static void SetMoonSpeed(string moonName, float speedMultiplier) {
@@ -317,7 +328,7 @@ public static class StarMapApi {
         spec.HasSpeed = true;
         // Negative multipliers pass through the clamp; 25 becomes 10 and -25 becomes -10.
         spec.Speed = Mathf.Clamp(speedMultiplier, -10f, 10f);
-        StarMapUi.MarkLayoutChanged();
+        Redraw();
     }
 
     /// <summary>Shape friends: give a moon its own lane/phase/orbit look. All optional — omit anything
@@ -350,7 +361,7 @@ public static class StarMapApi {
             spec.HasOrbitColor = true;
             spec.OrbitColor = orbitColor.Value;
         }
-        StarMapUi.MarkLayoutChanged();
+        Redraw();
     }
 
     /// <summary>Put a second moon on the SAME planet as another moon (instead of treating it as a separate
@@ -361,7 +372,7 @@ public static class StarMapApi {
         CustomMoonSpec spec = StarMapCustom.GetOrCreateApiMoon(moonName);
         // A host name made only of whitespace clears the link as well.
         spec.SameBodyAs = string.IsNullOrWhiteSpace(hostMoonName) ? null : hostMoonName.Trim();
-        StarMapUi.MarkLayoutChanged();
+        Redraw();
     }
 
     /// <summary>Only show <paramref name="moonName"/> on the map while its line is in BaconRoute.
@@ -373,7 +384,7 @@ public static class StarMapApi {
         // than left unset.
         spec.HasHiddenUntilRouted = true;
         spec.HiddenUntilRouted = hiddenUntilRouted;
-        StarMapUi.MarkLayoutChanged();
+        Redraw();
     }
 
     /// <summary>Shape friends: give a non-moon celestial body (a gas giant, asteroid field, etc.) the same
@@ -407,7 +418,7 @@ public static class StarMapApi {
         // A null subtitle keeps the old one, but any other string, even a blank one, replaces it
         // after trimming.
         if (subtitle != null) spec.Subtitle = subtitle.Trim();
-        StarMapUi.MarkLayoutChanged();
+        Redraw();
     }
 
     /// <summary>Style an orbital system (shape friends). <paramref name="groupName"/> is the name of the
@@ -430,7 +441,7 @@ public static class StarMapApi {
         // Example: belts 9 becomes 4, extraPlanets 12 becomes 8, and -1 stays -1.
         if (belts.HasValue) spec.Belts = Mathf.Clamp(belts.Value, -1, 4);
         if (extraPlanets.HasValue) spec.ExtraPlanets = Mathf.Clamp(extraPlanets.Value, -1, 8);
-        StarMapUi.MarkLayoutChanged();
+        Redraw();
     }
 
     public static void AddFakeMoon(string name, string group, string orbit = null, float size = 0.8f,
@@ -465,7 +476,7 @@ public static class StarMapApi {
         spec.Speed = Mathf.Clamp(speed, 0f, 10f);
         if (customIcon != null) spec.DirectSprite = customIcon;
         StarMapArt.ClearPlanetCache();
-        StarMapUi.MarkLayoutChanged();
+        Redraw();
     }
 
     public static void AddConnection(string moonA, string moonB, Color? color = null) {
@@ -479,5 +490,6 @@ public static class StarMapApi {
             HasColor = color.HasValue,
             Color = color ?? Color.white
         });
+        Redraw();
     }
 }

@@ -379,6 +379,8 @@ internal static class StarMapCatalog
     /// <summary>Read the full route list off the host's Terminal keywords plus the loaded level catalog. Each entry keeps its live SelectableLevel.</summary>
     internal static List<StarMapMoon> BuildCatalog(Terminal terminal)
     {
+        // Code-registered specs changed since the last merge are merged in first.
+        StarMapCustom.MergeApiChanges();
         // An empty list, never null, is returned when no round or level array exists yet.
         var list = new List<StarMapMoon>();
         StartOfRound sor = StartOfRound.Instance;

@@ -163,10 +163,11 @@ namespace ZenlaVex
 
             // Also published to the merged table so it is visible before the next Reload, but only
             // when no entry exists yet, so a file's override is not replaced. After a Reload the
-            // merged entry is a clone, so later edits to the returned spec reach the map only on
-            // the following Reload.
+            // merged entry is a clone, so later edits to the returned spec are merged again by
+            // MergeApiChanges before the next catalogue build.
             if (!MergedMoons.ContainsKey(key))
                 MergedMoons[key] = spec;
+            else if (MergedMoons[key] != spec) _apiChanged = true;
 
             return spec;
         }
@@ -186,6 +187,7 @@ namespace ZenlaVex
             // merged yet.
             if (!MergedGroups.ContainsKey(key))
                 MergedGroups[key] = spec;
+            else if (MergedGroups[key] != spec) _apiChanged = true;
 
             return spec;
         }
@@ -202,8 +204,24 @@ namespace ZenlaVex
             // Same publishing rule as for moons and groups.
             if (!MergedBodies.ContainsKey(key))
                 MergedBodies[key] = spec;
+            else if (MergedBodies[key] != spec) _apiChanged = true;
 
             return spec;
+        }
+
+        /// <summary>
+        /// Set when a registered spec is handed out while the merged table holds another entry
+        /// for it (a Reload's clone or a file's entry), so the merge runs again.
+        /// </summary>
+        static bool _apiChanged;
+
+        // Merges again after such a change, so the edit reaches the map and files still win
+        // field by field.
+        internal static void MergeApiChanges()
+        {
+            if (!_apiChanged) return;
+            _apiChanged = false;
+            Reload();
         }
 
         internal static void AddApiConnection(CustomConnectionSpec conn)
