@@ -458,9 +458,9 @@ namespace ZenlaVex
             {
                 var text = File.ReadAllText(path);
                 // The root must be a JSON object. Anything else, including an empty file for which
-                // ReadValue returns null, is skipped without counting toward LoadedFileCount.
+                // ReadValue returns null, is reported below and not counted toward LoadedFileCount.
                 var dict = MiniJson.Parse(text) as Dictionary<string, object>;
-                if (dict == null) return;
+                if (dict == null) throw new FormatException("no JSON object at its root");
                 // Relative icon paths resolve against the folder of the file that names them, so a
                 // mod can ship icons next to its own starmap file.
                 string? sourceDir = Path.GetDirectoryName(path);
