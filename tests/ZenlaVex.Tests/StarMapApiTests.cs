@@ -21,6 +21,7 @@ public class StarMapApiTests
     {
         var map = new MapView(_f);
         GameNetworkManager.Instance.currentSaveFileName = "api-" + Guid.NewGuid();
+        _f.Ship.Round.ChangeLevel(1); // orbiting Experimentation, as at the start
         _f.Ship.Type("starmap group auto");
         map.Open();
 
