@@ -38,7 +38,7 @@ public class SpawnableEnemyWithRarity
 
 public class SelectableLevel : ScriptableObject
 {
-    public string PlanetName = "", sceneName = "", LevelDescription = "", riskLevel = "";
+    public string PlanetName = "", LevelDescription = "", riskLevel = "";
     public int levelID;
     public bool planetHasTime = true, spawnEnemiesAndScrap = true;
     public float DaySpeedMultiplier = 1f;
@@ -46,7 +46,7 @@ public class SelectableLevel : ScriptableObject
     public LevelWeatherType currentWeather = LevelWeatherType.None;
     public int minScrap, maxScrap;
     public List<SpawnableItemWithRarity> spawnableScrap = new();
-    public List<SpawnableEnemyWithRarity> Enemies = new(), OutsideEnemies = new(), DaytimeEnemies = new();
+    public List<SpawnableEnemyWithRarity> Enemies = new(), OutsideEnemies = new();
 }
 
 public class TerminalNode : ScriptableObject
@@ -59,7 +59,6 @@ public class TerminalNode : ScriptableObject
     public int itemCost;
     public int buyItemIndex = -1;
     public int shipUnlockableID = -1;
-    public bool isConfirmationNode;
     public bool overrideOptions;
     public CompatibleNoun[] terminalOptions = new CompatibleNoun[0];
     public bool persistentImage;
@@ -258,7 +257,6 @@ public class StartOfRound : MonoBehaviour
     public static StartOfRound Instance { get; set; }
     public SelectableLevel[] levels = new SelectableLevel[0];
     public SelectableLevel currentLevel;
-    public int currentLevelID;
     public float companyBuyingRate = 1f;
     public bool inShipPhase = true;
     public TextMeshProUGUI screenLevelDescription;
@@ -268,7 +266,6 @@ public class StartOfRound : MonoBehaviour
 
     public void ChangeLevel(int levelID)
     {
-        currentLevelID = levelID;
         currentLevel = levels[levelID];
         SetMapScreenInfoToCurrentLevel();
     }
@@ -326,7 +323,7 @@ public class GameNetworkManager : MonoBehaviour
     private void Awake() => Instance = this;
 }
 
-public enum SettingsOptionType { MasterVolume, MotionBlur, CameraShake }
+public enum SettingsOptionType { MotionBlur, CameraShake }
 
 public class SettingsOption : MonoBehaviour
 {

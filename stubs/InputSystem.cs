@@ -7,18 +7,17 @@ namespace UnityEngine.InputSystem
     public sealed class KeyControl
     {
         internal static readonly List<KeyControl> Pressed = new();
-        public bool isPressed { get; private set; }
         public bool wasPressedThisFrame { get; private set; }
 
         // Held down for the next frame, then let go when that frame ends.
         public void Press()
         {
-            isPressed = wasPressedThisFrame = true;
+            wasPressedThisFrame = true;
             Pressed.Add(this);
         }
         internal static void ReleaseAll()
         {
-            foreach (var k in Pressed) k.isPressed = k.wasPressedThisFrame = false;
+            foreach (var k in Pressed) k.wasPressedThisFrame = false;
             Pressed.Clear();
         }
     }

@@ -22,8 +22,6 @@ namespace UnityEngine.Events
     {
         private readonly List<UnityAction> _listeners = new();
         public void AddListener(UnityAction call) => _listeners.Add(call);
-        public void RemoveListener(UnityAction call) => _listeners.Remove(call);
-        public void RemoveAllListeners() => _listeners.Clear();
         public void Invoke() { foreach (var l in _listeners.ToArray()) l(); }
     }
 
@@ -31,8 +29,6 @@ namespace UnityEngine.Events
     {
         private readonly List<UnityAction<T0>> _listeners = new();
         public void AddListener(UnityAction<T0> call) => _listeners.Add(call);
-        public void RemoveListener(UnityAction<T0> call) => _listeners.Remove(call);
-        public void RemoveAllListeners() => _listeners.Clear();
         public void Invoke(T0 arg0) { foreach (var l in _listeners.ToArray()) l(arg0); }
     }
 }
@@ -54,7 +50,6 @@ namespace UnityEngine.UI
         public readonly List<UIVertex> Vertices = new();
         public readonly List<int> Indices = new();
         public int currentVertCount => Vertices.Count;
-        public int currentIndexCount => Indices.Count;
         public void Clear() { Vertices.Clear(); Indices.Clear(); }
         public void AddVert(UIVertex v) => Vertices.Add(v);
         public void AddVert(Vector3 position, Color32 color, Vector4 uv0) => Vertices.Add(new UIVertex { position = position, color = color, uv0 = uv0 });
@@ -73,7 +68,6 @@ namespace UnityEngine.UI
         public VertexHelper mesh { get; private set; }
 
         public virtual void SetVerticesDirty() => Dirty.Add(this);
-        public virtual void SetAllDirty() => SetVerticesDirty();
 
         protected virtual void OnPopulateMesh(VertexHelper vh)
         {
@@ -104,17 +98,12 @@ namespace UnityEngine.UI
 
     public abstract class MaskableGraphic : Graphic
     {
-        public bool maskable { get; set; } = true;
     }
 
     public class Image : MaskableGraphic
     {
-        public enum Type { Simple, Sliced, Tiled, Filled }
         public Sprite sprite { get; set; }
-        public Type type { get; set; }
         public bool preserveAspect { get; set; }
-        public bool fillCenter { get; set; } = true;
-        public float pixelsPerUnitMultiplier { get; set; } = 1f;
     }
 
     public class RawImage : MaskableGraphic
@@ -128,7 +117,6 @@ namespace UnityEngine.UI
     [RequireComponent(typeof(RectTransform))]
     public class Selectable : EventSystems.UIBehaviour
     {
-        public bool interactable { get; set; } = true;
         public virtual void Select() { }
     }
 

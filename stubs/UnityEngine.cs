@@ -12,11 +12,10 @@ using System.Reflection;
 namespace UnityEngine
 {
     [Flags]
-    public enum HideFlags { None = 0, HideInHierarchy = 1, HideInInspector = 2, DontSaveInEditor = 4, NotEditable = 8, DontSaveInBuild = 16, DontUnloadUnusedAsset = 32, DontSave = 52, HideAndDontSave = 61 }
-    public enum FilterMode { Point, Bilinear, Trilinear }
-    public enum TextureWrapMode { Repeat, Clamp, Mirror, MirrorOnce }
-    public enum TextureFormat { Alpha8 = 1, RGB24 = 3, RGBA32 = 4, ARGB32 = 5 }
-    public enum SpriteMeshType { FullRect, Tight }
+    public enum HideFlags { None = 0, DontUnloadUnusedAsset = 32, HideAndDontSave = 61 }
+    public enum FilterMode { Point, Bilinear }
+    public enum TextureWrapMode { Repeat, Clamp }
+    public enum TextureFormat { RGBA32 = 4 }
 
     [AttributeUsage(AttributeTargets.Class, AllowMultiple = true, Inherited = true)]
     public sealed class RequireComponent : Attribute
@@ -228,16 +227,9 @@ namespace UnityEngine
         public bool isActiveAndEnabled => _enabled && gameObject != null && gameObject.activeInHierarchy;
     }
 
-    public class WaitForSeconds
-    {
-        internal readonly float Seconds;
-        public WaitForSeconds(float seconds) => Seconds = seconds;
-    }
-    public sealed class WaitForEndOfFrame { }
     public class Coroutine
     {
         internal readonly Stack<IEnumerator> Stack = new();
-        internal float Wait;
     }
 
     public class MonoBehaviour : Behaviour
@@ -290,8 +282,6 @@ namespace UnityEngine
             if (c.Stack.Count == 0) Routines.Remove(c);
             return c;
         }
-        public void StopCoroutine(Coroutine routine) => Routines.Remove(routine);
-        public void StopAllCoroutines() => Routines.Clear();
     }
 
     // The engine's frame: the host calls RunFrame once per frame.
@@ -306,13 +296,11 @@ namespace UnityEngine
             Time.deltaTime = Time.unscaledDeltaTime = deltaTime;
             Time.time += deltaTime;
             Time.unscaledTime += deltaTime;
-            Time.frameCount++;
             foreach (var mb in Live().Where(b => !b.started).ToArray()) { mb.started = true; mb.Send("Start"); }
             foreach (var mb in Live()) mb.Send("Update");
             foreach (var mb in Live())
                 foreach (var c in mb.Routines.ToArray())
                 {
-                    if ((c.Wait -= deltaTime) > 0) continue;
                     Advance(c);
                     if (c.Stack.Count == 0) mb.Routines.Remove(c);
                 }
@@ -327,7 +315,6 @@ namespace UnityEngine
 
         internal static void Advance(Coroutine c)
         {
-            c.Wait = 0;
             while (c.Stack.Count > 0)
             {
                 var top = c.Stack.Peek();
@@ -335,7 +322,6 @@ namespace UnityEngine
                 switch (top.Current)
                 {
                     case IEnumerator inner: c.Stack.Push(inner); continue;
-                    case WaitForSeconds w: c.Wait = w.Seconds; return;
                     default: return;
                 }
             }
@@ -350,9 +336,7 @@ namespace UnityEngine
         public Quaternion localRotation { get; set; } = Quaternion.identity;
         public Vector3 localScale { get; set; } = Vector3.one;
         public Vector3 position { get => _parent == null ? localPosition : _parent.position + localPosition; set => localPosition = _parent == null ? value : value - _parent.position; }
-        public Vector3 localEulerAngles { get; set; }
 
-        internal override void Attach(GameObject go) => base.Attach(go);
         public Transform parent { get => _parent; set => SetParent(value); }
         public Transform root => _parent == null ? this : _parent.root;
         public int childCount => Children.Count;
@@ -387,7 +371,6 @@ namespace UnityEngine
             _parent.Children.Insert(Math.Clamp(index, 0, _parent.Children.Count), this);
         }
         public void SetAsLastSibling() => SetSiblingIndex(int.MaxValue);
-        public void SetAsFirstSibling() => SetSiblingIndex(0);
 
         // A path of child names separated by '/', as in Unity.
         public Transform Find(string path)
@@ -466,15 +449,6 @@ namespace UnityEngine
             }
         }
 
-        public void SetSizeWithCurrentAnchors(int axis, float size)
-        {
-            var parentSize = parent is RectTransform p ? p.rect.size : Vector2.zero;
-            var d = sizeDelta;
-            if (axis == 0) d.x = size - parentSize.x * (anchorMax.x - anchorMin.x);
-            else d.y = size - parentSize.y * (anchorMax.y - anchorMin.y);
-            sizeDelta = d;
-        }
-
         internal override void CopyValuesTo(Transform other)
         {
             base.CopyValuesTo(other);
@@ -489,10 +463,6 @@ namespace UnityEngine
         public Vector2(float x, float y) { this.x = x; this.y = y; }
         public static Vector2 zero => new(0, 0);
         public static Vector2 one => new(1, 1);
-        public static Vector2 up => new(0, 1);
-        public static Vector2 down => new(0, -1);
-        public static Vector2 left => new(-1, 0);
-        public static Vector2 right => new(1, 0);
         public float magnitude => MathF.Sqrt(x * x + y * y);
         public float sqrMagnitude => x * x + y * y;
         public Vector2 normalized { get { float m = magnitude; return m > 1e-5f ? this / m : zero; } }
@@ -510,8 +480,6 @@ namespace UnityEngine
         public static implicit operator Vector3(Vector2 v) => new(v.x, v.y, 0);
         public static Vector2 Scale(Vector2 a, Vector2 b) => new(a.x * b.x, a.y * b.y);
         public static Vector2 Lerp(Vector2 a, Vector2 b, float t) { t = Mathf.Clamp01(t); return a + (b - a) * t; }
-        public static float Distance(Vector2 a, Vector2 b) => (a - b).magnitude;
-        public static float Dot(Vector2 a, Vector2 b) => a.x * b.x + a.y * b.y;
         public override string ToString() => string.Format(CultureInfo.InvariantCulture, "({0:F2}, {1:F2})", x, y);
     }
 
@@ -562,14 +530,11 @@ namespace UnityEngine
         public Vector2 size => new(width, height);
         public Vector2 position => new(x, y);
         public Vector2 center => new(x + width / 2, y + height / 2);
-        public Vector2 min => new(xMin, yMin);
-        public Vector2 max => new(xMax, yMax);
         public float xMin { get => x; set { width += x - value; x = value; } }
         public float yMin { get => y; set { height += y - value; y = value; } }
         public float xMax { get => x + width; set => width = value - x; }
         public float yMax { get => y + height; set => height = value - y; }
         public bool Contains(Vector2 p) => p.x >= xMin && p.x < xMax && p.y >= yMin && p.y < yMax;
-        public bool Overlaps(Rect o) => o.xMax > xMin && o.xMin < xMax && o.yMax > yMin && o.yMin < yMax;
         public override string ToString() => string.Format(CultureInfo.InvariantCulture, "(x:{0:F2}, y:{1:F2}, width:{2:F2}, height:{3:F2})", x, y, width, height);
     }
 
@@ -580,12 +545,6 @@ namespace UnityEngine
         public static Color white => new(1, 1, 1);
         public static Color black => new(0, 0, 0);
         public static Color clear => new(0, 0, 0, 0);
-        public static Color red => new(1, 0, 0);
-        public static Color green => new(0, 1, 0);
-        public static Color blue => new(0, 0, 1);
-        public static Color yellow => new(1, 0.92156863f, 0.015686275f);
-        public static Color gray => new(0.5f, 0.5f, 0.5f);
-        public static Color grey => gray;
         public static Color operator *(Color c, float d) => new(c.r * d, c.g * d, c.b * d, c.a * d);
         public static Color operator *(float d, Color c) => c * d;
         public static Color operator *(Color a, Color b) => new(a.r * b.r, a.g * b.g, a.b * b.b, a.a * b.a);
@@ -597,7 +556,6 @@ namespace UnityEngine
         public override bool Equals(object o) => o is Color c && this == c;
         public override int GetHashCode() => HashCode.Combine(r, g, b, a);
         public static Color Lerp(Color a, Color b, float t) { t = Mathf.Clamp01(t); return new(a.r + (b.r - a.r) * t, a.g + (b.g - a.g) * t, a.b + (b.b - a.b) * t, a.a + (b.a - a.a) * t); }
-        public float grayscale => 0.299f * r + 0.587f * g + 0.114f * b;
 
         public static Color HSVToRGB(float H, float S, float V)
         {
@@ -615,15 +573,6 @@ namespace UnityEngine
                 _ => new(V, p, q),
             };
         }
-        public static void RGBToHSV(Color c, out float H, out float S, out float V)
-        {
-            float max = MathF.Max(c.r, MathF.Max(c.g, c.b)), min = MathF.Min(c.r, MathF.Min(c.g, c.b)), d = max - min;
-            V = max;
-            S = max <= 0 ? 0 : d / max;
-            if (d <= 0) { H = 0; return; }
-            float h = max == c.r ? (c.g - c.b) / d : max == c.g ? 2 + (c.b - c.r) / d : 4 + (c.r - c.g) / d;
-            H = (h / 6f + 1f) % 1f;
-        }
         public override string ToString() => string.Format(CultureInfo.InvariantCulture, "RGBA({0:F3}, {1:F3}, {2:F3}, {3:F3})", r, g, b, a);
     }
 
@@ -634,13 +583,11 @@ namespace UnityEngine
         public static implicit operator Color32(Color c) => new(To(c.r), To(c.g), To(c.b), To(c.a));
         public static implicit operator Color(Color32 c) => new(c.r / 255f, c.g / 255f, c.b / 255f, c.a / 255f);
         private static byte To(float v) => (byte)Math.Round(Mathf.Clamp01(v) * 255f);
-        public static Color32 Lerp(Color32 a, Color32 b, float t) => Color.Lerp(a, b, t);
     }
 
     public static class ColorUtility
     {
         public static string ToHtmlStringRGB(Color c) { Color32 k = c; return $"{k.r:X2}{k.g:X2}{k.b:X2}"; }
-        public static string ToHtmlStringRGBA(Color c) { Color32 k = c; return $"{k.r:X2}{k.g:X2}{k.b:X2}{k.a:X2}"; }
         public static bool TryParseHtmlString(string s, out Color color)
         {
             color = Color.black;
@@ -661,7 +608,6 @@ namespace UnityEngine
         public const float Deg2Rad = MathF.PI / 180f;
         public const float Rad2Deg = 180f / MathF.PI;
         public const float Epsilon = float.Epsilon;
-        public const float Infinity = float.PositiveInfinity;
         public static float Abs(float f) => Math.Abs(f);
         public static int Abs(int v) => Math.Abs(v);
         public static float Sin(float f) => MathF.Sin(f);
@@ -680,7 +626,6 @@ namespace UnityEngine
         public static int CeilToInt(float f) => (int)MathF.Ceiling(f);
         // As Unity's: a half rounds to the even number.
         public static int RoundToInt(float f) => (int)Math.Round(f);
-        public static float Sign(float f) => f >= 0f ? 1f : -1f;
         public static float Min(float a, float b) => a < b ? a : b;
         public static float Max(float a, float b) => a > b ? a : b;
         public static int Min(int a, int b) => a < b ? a : b;
@@ -691,10 +636,6 @@ namespace UnityEngine
         public static int Clamp(int v, int min, int max) => v < min ? min : v > max ? max : v;
         public static float Clamp01(float v) => Clamp(v, 0f, 1f);
         public static float Lerp(float a, float b, float t) => a + (b - a) * Clamp01(t);
-        public static float LerpUnclamped(float a, float b, float t) => a + (b - a) * t;
-        public static float InverseLerp(float a, float b, float v) => a != b ? Clamp01((v - a) / (b - a)) : 0f;
-        public static float Repeat(float t, float length) => Clamp(t - MathF.Floor(t / length) * length, 0f, length);
-        public static float PingPong(float t, float length) { t = Repeat(t, length * 2f); return length - Math.Abs(t - length); }
         public static float MoveTowards(float current, float target, float maxDelta) =>
             Math.Abs(target - current) <= maxDelta ? target : current + Math.Sign(target - current) * maxDelta;
         // As Unity defines it: the Hermite curve 3t² - 2t³ between from and to.
@@ -713,8 +654,6 @@ namespace UnityEngine
         public static float unscaledDeltaTime { get; internal set; }
         public static float time { get; internal set; }
         public static float unscaledTime { get; internal set; }
-        public static float realtimeSinceStartup => unscaledTime;
-        public static int frameCount { get; internal set; }
     }
 
     // The host sets the screen's size.
@@ -722,11 +661,6 @@ namespace UnityEngine
     {
         public static int width { get; set; } = 1920;
         public static int height { get; set; } = 1080;
-    }
-
-    public static class Application
-    {
-        public static bool isPlaying => true;
     }
 
     public class Texture : Object
@@ -748,7 +682,6 @@ namespace UnityEngine
             _pixels = new Color32[width * height];
         }
         public void SetPixels32(Color32[] colors) => _pixels = (Color32[])colors.Clone();
-        public Color32[] GetPixels32() => (Color32[])_pixels.Clone();
         public void SetPixel(int x, int y, Color color) => _pixels[y * width + x] = color;
         public Color GetPixel(int x, int y) => _pixels[y * width + x];
         public void Apply() { }
@@ -786,7 +719,6 @@ namespace UnityEngine
     public sealed class RenderTexture : Texture
     {
         public RenderTexture(int width, int height, int depth) { this.width = width; this.height = height; }
-        public bool IsCreated() => true;
         public void Release() { }
     }
 
@@ -795,33 +727,23 @@ namespace UnityEngine
         public Texture2D texture { get; private set; }
         public Rect rect { get; private set; }
         public Vector2 pivot { get; private set; }
-        public Vector4 border { get; private set; }
-        public static Sprite Create(Texture2D texture, Rect rect, Vector2 pivot) => Create(texture, rect, pivot, 100f);
-        public static Sprite Create(Texture2D texture, Rect rect, Vector2 pivot, float pixelsPerUnit, uint extrude = 0, SpriteMeshType meshType = SpriteMeshType.Tight) =>
+        public static Sprite Create(Texture2D texture, Rect rect, Vector2 pivot, float pixelsPerUnit) =>
             new() { texture = texture, rect = rect, pivot = pivot };
-        public static Sprite Create(Texture2D texture, Rect rect, Vector2 pivot, float pixelsPerUnit, uint extrude, SpriteMeshType meshType, Vector4 border) =>
-            new() { texture = texture, rect = rect, pivot = pivot, border = border };
     }
 
     public sealed class Light : Behaviour
     {
         public Color color { get; set; } = Color.white;
-        public float intensity { get; set; } = 1f;
     }
 
     public sealed class CanvasGroup : Behaviour
     {
         public float alpha { get; set; } = 1f;
-        public bool interactable { get; set; } = true;
-        public bool blocksRaycasts { get; set; } = true;
-        public bool ignoreParentGroups { get; set; }
     }
 
     [RequireComponent(typeof(RectTransform))]
     public sealed class Canvas : Behaviour
     {
-        public int sortingOrder { get; set; }
-        public bool overrideSorting { get; set; }
         // Rebuilds the mesh of every graphic whose vertices were marked dirty.
         public static void ForceUpdateCanvases() => UI.Graphic.RebuildDirty();
     }
