@@ -1,6 +1,6 @@
 // The example host: loads the plug-in as the mod loader would and lets a player type into the ship's
 // terminal. Arguments: [folder] [--without GUID,GUID] [--baconfixer VERSION]. Each line read is typed
-// and submitted; <up> <down> <left> <right> <pgup> <pgdn> <backspace> <enter> press a key for one
+// and submitted; <type TEXT> types TEXT without submitting it; <up> <down> <left> <right> <pgup> <pgdn> <backspace> <enter> press a key for one
 // frame; <quit> and <use> leave and use the terminal again; <settings> and <pause> open a settings
 // menu, and <pick Caption=Option> picks an option in its row.
 using System;
@@ -31,6 +31,7 @@ while ((line = Console.ReadLine()) != null)
         var parts = word.Substring(5).Split('=');
         Console.WriteLine(menu != null && Ship.Pick(menu, parts[0].Trim(), parts[1].Trim()) ? "picked" : "no such row or option");
     }
+    else if (line.StartsWith("<type ")) ship.Type(word.Substring(5), submit: false);
     else if (line is "<settings>" or "<pause>") menu = ship.OpenSettings(line == "<pause>");
     else if (line == "<quit>") ship.Terminal.QuitTerminal();
     else if (line == "<use>") ship.Terminal.BeginUsingTerminal();

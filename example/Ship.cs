@@ -200,6 +200,9 @@ public sealed class Ship
         Word("moons", result: Node("MoonsCatalogue", "Welcome to the exomoons catalogue.\nTo route the autopilot to a moon, use the word ROUTE.\nTo learn about any moon, use INFO.\n____________________________\n\n* The Company building   //   Buying at [companyBuyingPercent].\n\n"
             + string.Concat(levels.Skip(1).Select(l => $"* {l.PlanetName.Split(' ')[1]} [planetTime]\n")) + "\n"));
         Word("store", result: Node("BuyList", "Welcome to the Company store.\nUse words BUY and INFO on any item.\nOrder items in bulk by typing a number.\n____________________________\n[buyableItemsList]\n\n"));
+        var monitor = Node("ViewInsideShipCam1", "\n\n");
+        monitor.displayTexture = new Texture2D(32, 32);
+        Word("view", true).compatibleNouns = new[] { new CompatibleNoun { noun = Word("monitor"), result = monitor } };
         Word("other", result: Node("OtherCommands", "Other commands:\n\n>VIEW MONITOR\nTo toggle on AND off the main monitor's map cam\n\n>SWITCH [Player name]\nTo switch view to a player on the main monitor\n\n>PING [Radar booster name]\nTo make a radar booster play a noise.\n\n"));
         var list = ScriptableObject.CreateInstance<TerminalNodesList>();
         list.allKeywords = keywords.ToArray();
@@ -287,12 +290,12 @@ public sealed class Ship
         return false;
     }
 
-    // A line typed into the terminal (one frame for the typing), then submitted.
-    public void Type(string line)
+    // A line typed into the terminal (one frame for the typing), then submitted unless told not to.
+    public void Type(string line, bool submit = true)
     {
         Terminal.screenText.text += line;
         Frames(1);
-        Terminal.OnSubmit();
+        if (submit) Terminal.OnSubmit();
         Frames(10);
     }
 
