@@ -179,20 +179,18 @@ public class StarMapShipTests
         Assert.DoesNotContain("»Vow", _ship.Seen);
     }
 
-    // Job 13: a node with an image or a video closes the map.
+    // Job 13: a node with an image (the game's VIEW MONITOR) or a video closes the map.
     [Fact]
     public void ANodeWithAnImageOrVideoClosesTheMap()
     {
-        var image = ScriptableObject.CreateInstance<TerminalNode>();
-        image.displayTexture = new Texture2D(4, 4);
+        OpenMap();
+        _ship.Ship.Type("view monitor");
+        Assert.DoesNotContain("STAR MAP", _ship.Seen);
         var video = ScriptableObject.CreateInstance<TerminalNode>();
         video.displayVideo = new VideoClip();
-        foreach (var node in new[] { image, video })
-        {
-            OpenMap();
-            _ship.Ship.Terminal.LoadNewNode(node);
-            _ship.Ship.Frames(1);
-            Assert.DoesNotContain("STAR MAP", _ship.Seen);
-        }
+        OpenMap();
+        _ship.Ship.Terminal.LoadNewNode(video);
+        _ship.Ship.Frames(1);
+        Assert.DoesNotContain("STAR MAP", _ship.Seen);
     }
 }
