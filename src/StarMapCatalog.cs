@@ -1410,6 +1410,38 @@ internal static class StarMapCatalog
 
     private static readonly Dictionary<string, PropertyInfo> GameRulesProps = new();
 
+    /// <summary>The level's top three enemies, inside and outside, highest spawn rarity first; null when it has none.</summary>
+    internal static string Threats(SelectableLevel lvl)
+    {
+        // The enemy name is case-insensitive and keeps the highest rarity seen across the
+        // inside and outside tables.
+        var threats = new Dictionary<string, int>(StringComparer.OrdinalIgnoreCase);
+        void Collect(List<SpawnableEnemyWithRarity> src)
+        {
+            if (src == null) return;
+            foreach (var sr in src)
+            {
+                if (sr?.enemyType == null || sr.rarity <= 0) continue;
+                string n = sr.enemyType.enemyName;
+                if (string.IsNullOrWhiteSpace(n)) continue;
+                // An enemy listed in both tables is counted once, at its larger rarity.
+                threats[n] = threats.TryGetValue(n, out int er) ? Math.Max(er, sr.rarity) : sr.rarity;
+            }
+        }
+        Collect(lvl.Enemies);
+        Collect(lvl.OutsideEnemies);
+        if (threats.Count == 0)
+            return null;
+        var ordered = new List<KeyValuePair<string, int>>(threats);
+        // Sorted by rarity, highest first. List.Sort is not stable, so ties may come out
+        // in any order.
+        ordered.Sort((a, b) => b.Value.CompareTo(a.Value));
+        var names = new List<string>();
+        // At most three names are kept.
+        for (int i = 0; i < Math.Min(3, ordered.Count); i++) names.Add(ordered[i].Key);
+        return string.Join(", ", names);
+    }
+
     /// <summary>Panel-only facts for a moon: expected loot, day length, interiors, top threats, description and weather danger.</summary>
     private static void PopulateTelemetry(StarMapMoon entry, LllMoonFlags lll)
     {
@@ -1465,36 +1497,7 @@ internal static class StarMapCatalog
 
         // Threats: the level's own enemy tables, inside and outside, highest spawn rarity first
         if (!entry.IsCompany)
-        {
-            // The enemy name is case-insensitive and keeps the highest rarity seen across the
-            // inside and outside tables.
-            var threats = new Dictionary<string, int>(StringComparer.OrdinalIgnoreCase);
-            void Collect(List<SpawnableEnemyWithRarity> src)
-            {
-                if (src == null) return;
-                foreach (var sr in src)
-                {
-                    if (sr?.enemyType == null || sr.rarity <= 0) continue;
-                    string n = sr.enemyType.enemyName;
-                    if (string.IsNullOrWhiteSpace(n)) continue;
-                    // An enemy listed in both tables is counted once, at its larger rarity.
-                    threats[n] = threats.TryGetValue(n, out int er) ? Math.Max(er, sr.rarity) : sr.rarity;
-                }
-            }
-            Collect(lvl.Enemies);
-            Collect(lvl.OutsideEnemies);
-            if (threats.Count > 0)
-            {
-                var ordered = new List<KeyValuePair<string, int>>(threats);
-                // Sorted by rarity, highest first. List.Sort is not stable, so ties may come out
-                // in any order.
-                ordered.Sort((a, b) => b.Value.CompareTo(a.Value));
-                var names = new List<string>();
-                // At most three names are kept.
-                for (int i = 0; i < Math.Min(3, ordered.Count); i++) names.Add(ordered[i].Key);
-                entry.ThreatsSummary = string.Join(", ", names);
-            }
-        }
+            entry.ThreatsSummary = Threats(lvl);
 
         // Description: the first two non-empty lines of the level description, skipping the POPULATION line.
         if (!string.IsNullOrWhiteSpace(lvl.LevelDescription))

@@ -17,8 +17,6 @@ internal static class WeatherMultiplierDisplay
     private const int RoutePage = -2;
     // The facts go in above the stock page's closing question.
     private const string Question = "Please CONFIRM or DENY";
-    // As many enemies as the star map's threats row names.
-    private const int MaxEnemies = 3;
     // The plates are ModernPages' plates: one space and 44 strong marks.
     private const int RuleWidth = 44;
     private const char Strong = '═';
@@ -163,28 +161,11 @@ internal static class WeatherMultiplierDisplay
     // level holds neither.
     private static string Dangers(SelectableLevel level)
     {
-        // An enemy in both tables counts once, at its larger rarity.
-        var rarities = new Dictionary<string, int>(StringComparer.OrdinalIgnoreCase);
-        Collect(rarities, level.Enemies);
-        Collect(rarities, level.OutsideEnemies);
         var parts = new List<string>(2);
         if (!string.IsNullOrWhiteSpace(level.riskLevel)) parts.Add("risk " + level.riskLevel.Trim());
-        if (rarities.Count > 0)
-            parts.Add(string.Join(", ", rarities.OrderByDescending(enemy => enemy.Value).Take(MaxEnemies).Select(enemy => enemy.Key)));
+        string threats = StarMapCatalog.Threats(level);
+        if (threats != null) parts.Add(threats);
         return parts.Count == 0 ? null : "DANGERS: " + string.Join("; ", parts);
-    }
-
-    private static void Collect(Dictionary<string, int> rarities, List<SpawnableEnemyWithRarity> enemies)
-    {
-        if (enemies == null) return;
-        foreach (var enemy in enemies)
-        {
-            // Enemies that never spawn, or have no name, aren't dangers.
-            if (enemy?.enemyType == null || enemy.rarity <= 0) continue;
-            string name = enemy.enemyType.enemyName;
-            if (string.IsNullOrWhiteSpace(name)) continue;
-            rarities[name] = rarities.TryGetValue(name, out int seen) ? Math.Max(seen, enemy.rarity) : enemy.rarity;
-        }
     }
 
     // ModernPages' rules, colors and dimming, which it keeps private.
