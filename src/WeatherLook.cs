@@ -87,7 +87,7 @@ namespace ZenlaVex
         /// <summary>
         /// Halves round away from zero, so 1.125 gives 13 and 0.875 gives -13.
         /// </summary>
-        static int Percent(float multiplier) =>
+        internal static int Percent(float multiplier) =>
             (int)Math.Round((multiplier - 1f) * 100f, MidpointRounding.AwayFromZero);
     }
 }

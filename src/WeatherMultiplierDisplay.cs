@@ -42,18 +42,12 @@ internal static class WeatherMultiplierDisplay
     internal static string BonusText(float value, float amount)
     {
         var parts = new List<string>(2);
-        int valueBonus = Percent(value);
-        int amountBonus = Percent(amount);
+        int valueBonus = WeatherLook.Percent(value);
+        int amountBonus = WeatherLook.Percent(amount);
         if (valueBonus != 0) parts.Add(valueBonus.ToString("+0;-0", CultureInfo.InvariantCulture) + "% VALUE");
         if (amountBonus != 0) parts.Add(amountBonus.ToString("+0;-0", CultureInfo.InvariantCulture) + "% AMOUNT");
         return string.Join(" · ", parts);
     }
-
-    /// <summary>
-    /// Halves round away from zero, as in WeatherLook, so 1.125 gives 13 and 0.875 gives -13.
-    /// </summary>
-    private static int Percent(float multiplier) =>
-        (int)Math.Round((multiplier - 1f) * 100f, MidpointRounding.AwayFromZero);
 
     // Runs on every node's text. Only the returned text changes, never the node, so a page shown
     // again gets its facts once.
