@@ -45,7 +45,8 @@ internal static class LevelLoaderDetails
             remaining -= percent;
         }
 
-        if (remaining > 0)
+        // Only flows left out above make up "others"; a rounding remainder alone doesn't.
+        if (remaining > 0 && entries.Count < flows.Count)
         {
             entries.Add($"others {remaining}%");
         }

@@ -59,7 +59,7 @@ namespace ZenlaVex
             if (moons != null)
             {
                 // Harmony runs postfixes even when a prefix skipped the original. HideClassic
-                // returns at once while Modern pages are on, so it only changes
+                // returns at once when a Modern page was drawn, so it only changes
                 // TerminalFormatter's own page. Priority.First runs it before other postfixes on
                 // the same method.
                 h.Patch(moons,
@@ -117,9 +117,9 @@ namespace ZenlaVex
 
         static void HideClassic(ref string __result)
         {
-            // With the Modern page off, each hidden moon's row on TerminalFormatter's own page
+            // When no Modern page was drawn, each hidden moon's row on TerminalFormatter's own page
             // is greyed out and its other columns read "???".
-            if (TerminalLook.ModernPages || string.IsNullOrEmpty(__result))
+            if (TerminalLook.DrewModernPage || string.IsNullOrEmpty(__result))
             {
                 return;
             }

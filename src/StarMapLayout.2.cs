@@ -107,7 +107,7 @@ namespace ZenlaVex
                 BuildFallbackSystems(res, moons, vw, vh);
             }
             else
-                ComputeSolarSystems(res, moons, activeBodies, vw, vh, planetSize, companySize, labelH_eff, labelW);
+                ComputeSolarSystems(res, moons, activeBodies, vw, vh, planetSize, companySize, labelH_eff, labelW_eff);
 
             // Host values are mirrored onto siblings only after every placement step has finished.
             SyncSharedSitePositions(res);
@@ -155,6 +155,14 @@ namespace ZenlaVex
                 if (res.SiteSiblings[host] == null)
                     res.SiteSiblings[host] = new List<int> { host };
                 res.SiteSiblings[host].Add(i);
+                // Sites that named this one earlier move with it onto the root.
+                if (res.SiteSiblings[i] == null) continue;
+                for (int s = 1; s < res.SiteSiblings[i].Count; s++)
+                {
+                    res.SameBodyHost[res.SiteSiblings[i][s]] = host;
+                    res.SiteSiblings[host].Add(res.SiteSiblings[i][s]);
+                }
+                res.SiteSiblings[i] = null;
             }
         }
 

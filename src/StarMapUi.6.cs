@@ -285,11 +285,11 @@ internal sealed partial class StarMapUi
         int totalEntries = entries.Count;
         int firstShown = 0;
         // The window start centres the focus entry, or the fallback entry, or zero, and is clamped
-        // so it never runs past the end. Example: 30 entries, 10 rows, focus at 20 gives 20 − 5 =
-        // 15, which lies within [0, 20].
+        // so it never runs past the end, where the top marker still takes a row. Example: 30
+        // entries, 10 rows, focus at 20 gives 20 − 5 = 15, which lies within [0, 21].
         if (totalEntries > visible)
             firstShown = Mathf.Clamp((focusEntryIndex >= 0 ? focusEntryIndex : listScrollFallback >= 0 ? listScrollFallback : 0) - visible / 2,
-                0, totalEntries - visible);
+                0, totalEntries - visible + 1);
 
         bool showsAbove = firstShown > 0;
         // Overflow markers take up content slots. Continuing the example: firstShown is 15, so a
@@ -432,7 +432,7 @@ internal sealed partial class StarMapUi
                     if (_sell2Title != null)
                         _sell2Title.text = current + mm.FullName.ToUpperInvariant() + moreNote;
                     if (_sell2Sub != null)
-                        _sell2Sub.text = mm.SellingNote ?? "SELLS SCRAP";
+                        _sell2Sub.text = mm.SellingNote ?? "BUYS SCRAP";
                 }
             }
         }

@@ -62,6 +62,12 @@ public class StarMapApiTests
         Assert.NotNull(map.Node("Moon_Experimentation").Find("SitePin_1"));
         StarMapApi.SetSameBodyAs("Assurance", null);
         Assert.Equal(1f, map.Node("Moon_Assurance").GetComponent<CanvasGroup>().alpha);
+        // A chain, its first site named before its host names the root: all three on the root.
+        StarMapApi.SetSameBodyAs("Assurance", "Vow");
+        StarMapApi.SetSameBodyAs("Vow", "Offense");
+        Assert.NotNull(map.Node("Moon_Offense").Find("SitePin_2"));
+        StarMapApi.SetSameBodyAs("Assurance", null);
+        StarMapApi.SetSameBodyAs("Vow", null);
         StarMapApi.SetHiddenUntilRouted("Assurance");
         Assert.Null(map.Node("Moon_Assurance"));
         StarMapApi.SetHiddenUntilRouted("Assurance", false);

@@ -1,3 +1,4 @@
+using System.Linq;
 using System.Text.RegularExpressions;
 using UnityEngine;
 using UnityEngine.Video;
@@ -177,6 +178,29 @@ public class StarMapShipTests
         _ship.Ship.Frames(1);
         Assert.Contains("no moon matches \"xyzzy\"", _ship.Seen);
         Assert.DoesNotContain("»Vow", _ship.Seen);
+
+        // More moons than the list has rows: the last one in the list, typed, shows in it.
+        var round = _ship.Ship.Round;
+        var (levels, catalogue) = (round.levels, terminal.moonsCatalogueList);
+        try
+        {
+            var extra = Enumerable.Range(0, 10).Select(k =>
+            {
+                var level = ScriptableObject.CreateInstance<SelectableLevel>();
+                (level.name, level.PlanetName, level.levelID, level.planetHasTime) = ("Extra" + k, $"{90 + k} Extra{k}", levels.Length + k, true);
+                return level;
+            }).ToArray();
+            (round.levels, terminal.moonsCatalogueList) = (levels.Concat(extra).ToArray(), catalogue.Concat(extra).ToArray());
+            OpenMap();
+            terminal.screenText.text += "titan";
+            _ship.Ship.Frames(1);
+            Assert.Contains("»Titan", _ship.Seen);
+        }
+        finally
+        {
+            (round.levels, terminal.moonsCatalogueList) = (levels, catalogue);
+            OpenMap();
+        }
     }
 
     // Job 13: a node with an image (the game's VIEW MONITOR) or a video closes the map.
