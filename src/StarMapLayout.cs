@@ -80,8 +80,8 @@ namespace ZenlaVex
 
             // When labels are hidden, the layout reserves a token 2 units of height and about one
             // planet of width instead of the label box.
-            float labelH_eff = hideMoonLabels ? 2f : labelH;
-            float labelW_eff = hideMoonLabels ? planetSize * 1.1f : labelW;
+            float reservedLabelH = hideMoonLabels ? 2f : labelH;
+            float reservedLabelW = hideMoonLabels ? planetSize * 1.1f : labelW;
 
             // A single custom-positioned site or active body is enough to switch the whole chart
             // to the hand-placed path.
@@ -100,14 +100,14 @@ namespace ZenlaVex
                 // Order matters here. Sites and body nodes get positions first, BuildOrbitRings
                 // then measures orbits from those positions, and BuildFallbackSystems reads the
                 // OrbitBodyIdx values that BuildOrbitRings wrote.
-                ComputeCustomOrHybridLayout(res, moons, activeBodies, vw, vh, planetSize, labelW_eff, labelH_eff);
+                ComputeCustomOrHybridLayout(res, moons, activeBodies, vw, vh, planetSize, reservedLabelW, reservedLabelH);
                 // A site farther than 40% of the smaller chart side from its host is left without
                 // an orbit.
                 BuildOrbitRings(res, moons, Mathf.Min(vw, vh) * 0.4f);
                 BuildFallbackSystems(res, moons, vw, vh);
             }
             else
-                ComputeSolarSystems(res, moons, activeBodies, vw, vh, planetSize, companySize, labelH_eff, labelW_eff);
+                ComputeSolarSystems(res, moons, activeBodies, vw, vh, planetSize, companySize, reservedLabelH, reservedLabelW);
 
             // Host values are mirrored onto siblings only after every placement step has finished.
             SyncSharedSitePositions(res);
