@@ -24,7 +24,7 @@ namespace ZenlaVex
         /// Used as a base start angle in degrees for the items on star lane 0. Each further lane
         /// adds 137.5 degrees to it.
         /// </summary>
-        const float OuterLanePeriod = 150f;
+        const float FirstLaneStartAngle = 150f;
 
         /// <summary>
         /// vw and vh are the chart's width and height with the origin at its centre, as all the
@@ -1338,7 +1338,7 @@ namespace ZenlaVex
                 int count = list.Count;
                 // Items on a lane are spaced evenly from a start angle that shifts 137.5 degrees
                 // per lane, so neighbouring lanes don't line up.
-                float phase0 = (OuterLanePeriod + lane * 137.5f) * Mathf.Deg2Rad;
+                float phase0 = (FirstLaneStartAngle + lane * 137.5f) * Mathf.Deg2Rad;
                 // Outer lanes turn slowest. Speed scales with the square root of the outermost
                 // radius over this radius, so a lane at a quarter of the outermost radius turns
                 // twice as fast.
