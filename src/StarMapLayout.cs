@@ -893,8 +893,8 @@ namespace ZenlaVex
             // 60 / 0.6.
             float flat = Mathf.Clamp(halfH / Mathf.Max(1f, halfW), 0.4f, 1f);
             float outer = Mathf.Max(planetSize, Mathf.Min(halfW, halfH / flat));
-            // boost seeds the generated giants, decorations and belts from the shown name.
-            int boost = Mathf.Abs(StarMapArt.StableHash(shownName));
+            // systemSeed seeds the generated giants, decorations and belts from the shown name.
+            int systemSeed = Mathf.Abs(StarMapArt.StableHash(shownName));
 
             // Whose star do the sites orbit? A star-style body they name wins; otherwise a
             // mod system body named by more than three of them, else a generated star.
@@ -1022,7 +1022,7 @@ namespace ZenlaVex
                 starSiteIdx.RemoveAll(i => giantSet.Contains(i));
                 for (int g = 0; g < giantCount; g++)
                 {
-                    var giant = MakeGiant($"GIANT::{shownName}::{g}", boost + g * 7919);
+                    var giant = MakeGiant($"GIANT::{shownName}::{g}", systemSeed + g * 7919);
                     var giantItem = new OrbitItem { Body = giant, BodySize = planetSize * (giant.HasRing ? 2.5f : 1.8f) };
                     // Moved sites are dealt round-robin, so giant 0 gets entries 0, 2 and 4 and
                     // giant 1 gets 1, 3 and 5.
@@ -1156,17 +1156,17 @@ namespace ZenlaVex
             }
             int decoCount = 0;
             // A group's ExtraPlanets wins. Otherwise the setting None gives 0, Many gives 3 and
-            // anything else 1, plus one more when boost is odd.
+            // anything else 1, plus one more when systemSeed is odd.
             if (showBodies && look.ExtraPlanets >= 0) decoCount = look.ExtraPlanets;
             else if (showBodies)
             {
                 bool none = StarMap.ExtraPlanets != null && StarMap.ExtraPlanets.Value == StarMapExtraPlanets.None;
                 bool many = StarMap.ExtraPlanets != null && StarMap.ExtraPlanets.Value == StarMapExtraPlanets.Many;
-                if (!none) decoCount = (many ? 3 : 1) + (boost & 1);
+                if (!none) decoCount = (many ? 3 : 1) + (systemSeed & 1);
             }
             for (int d = 0; d < decoCount; d++)
             {
-                int h = boost * 31 + d * 104729;
+                int h = systemSeed * 31 + d * 104729;
                 var deco = MakeDeco($"DECO::{shownName}::{d}", h);
                 // Decorations are 0.45 to 0.75 planets wide, 40% more with a ring.
                 float size = planetSize * (0.45f + 0.3f * ((h >> 3) & 255) / 255f) * (deco.HasRing ? 1.4f : 1f);
@@ -1476,7 +1476,7 @@ namespace ZenlaVex
                 // The belt sits midway between lane k-1's outer edge and lane k's inner edge.
                 if (k > 0 && beltAfter.Add(k)) bradius = (laneFinal[k - 1] + laneFp[k - 1] + laneFinal[k] - laneFp[k]) * 0.5f;
                 else { lastLaneFp += 5f; bradius = lastLaneFp; }
-                res.Belts.Add(new StarMapBelt { Star = starIdx, Radius = bradius, Flat = flat, Color = beltTint, Seed = boost + i * 7907 });
+                res.Belts.Add(new StarMapBelt { Star = starIdx, Radius = bradius, Flat = flat, Color = beltTint, Seed = systemSeed + i * 7907 });
             }
             return starIdx;
         }
