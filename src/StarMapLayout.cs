@@ -1472,11 +1472,11 @@ namespace ZenlaVex
                 // round 1.5 to even and give k = 2. A gap already taken, or fewer than two lanes,
                 // sends the belt 5 units past the last outer edge, moving out again each time.
                 int k = outerLanes >= 2 ? Mathf.Clamp(Mathf.RoundToInt((float)((i + 1) * outerLanes) / (beltCount + 1)), 1, outerLanes - 1) : -1;
-                float bradius;
+                float beltRadius;
                 // The belt sits midway between lane k-1's outer edge and lane k's inner edge.
-                if (k > 0 && beltAfter.Add(k)) bradius = (laneFinal[k - 1] + laneFp[k - 1] + laneFinal[k] - laneFp[k]) * 0.5f;
-                else { lastLaneFp += 5f; bradius = lastLaneFp; }
-                res.Belts.Add(new StarMapBelt { Star = starIdx, Radius = bradius, Flat = flat, Color = beltTint, Seed = systemSeed + i * 7907 });
+                if (k > 0 && beltAfter.Add(k)) beltRadius = (laneFinal[k - 1] + laneFp[k - 1] + laneFinal[k] - laneFp[k]) * 0.5f;
+                else { lastLaneFp += 5f; beltRadius = lastLaneFp; }
+                res.Belts.Add(new StarMapBelt { Star = starIdx, Radius = beltRadius, Flat = flat, Color = beltTint, Seed = systemSeed + i * 7907 });
             }
             return starIdx;
         }
