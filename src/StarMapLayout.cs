@@ -1380,9 +1380,9 @@ namespace ZenlaVex
                     }
                     else
                     {
-                        // wi is the index the planet node is about to take. Its sites and skin
+                        // planetIdx is the index the planet node is about to take. Its sites and skin
                         // anchors use it as their parent and orbit body.
-                        int wi = res.Bodies.Count;
+                        int planetIdx = res.Bodies.Count;
                         res.Bodies.Add(new StarMapBodyNode
                         {
                             Body = it.Body, Position = p, Size = it.BodySize, ShowTitle = it.ShowTitle, SystemId = sysId,
@@ -1416,9 +1416,9 @@ namespace ZenlaVex
                                 // per lane, scaled by the system speed and the site's own
                                 // multiplier.
                                 res.OrbitSpeed[m] = (2f * Mathf.PI / (45f + 15f * sk)) * look.Speed * moons[m].OrbitSpeedMult;
-                                res.OrbitFlat[m] = flat; res.OrbitBodyIdx[m] = wi;
+                                res.OrbitFlat[m] = flat; res.OrbitBodyIdx[m] = planetIdx;
                                 var siteColor = moons[m].HasOrbitColor ? moons[m].OrbitColor : Color.Lerp(it.Body.OrbitColor, innerTint, 0.4f);
-                                res.OrbitRing[m] = AddRing(res, p, sr, flat, siteColor, -1, wi, moons[m].HideOrbit);
+                                res.OrbitRing[m] = AddRing(res, p, sr, flat, siteColor, -1, planetIdx, moons[m].HideOrbit);
                             }
                         }
                         if (it.Moons.Count > 0)
@@ -1428,7 +1428,7 @@ namespace ZenlaVex
                             string giantLabel = !string.IsNullOrWhiteSpace(it.Body.Label) ? ShortSystemLabel(it.Body.Label)
                                 : !string.IsNullOrWhiteSpace(it.Body.Name) && !it.Body.Name.StartsWith("GIANT::", StringComparison.Ordinal) ? it.Body.Name.ToUpperInvariant()
                                 : $"GAS GIANT {info.Bodies.Count + 1}";
-                            var node2 = new StarMapNavBody { Label = giantLabel, Color = it.Body.OrbitColor, BodyIdx = wi };
+                            var node2 = new StarMapNavBody { Label = giantLabel, Color = it.Body.OrbitColor, BodyIdx = planetIdx };
                             foreach (int m in it.Moons)
                             {
                                 node2.ChildMoons.Add(m);
@@ -1447,11 +1447,11 @@ namespace ZenlaVex
                             {
                                 Body = f, Position = p + OnEllipse(fa, fr, flat), Size = it.FakeSizes[fi],
                                 ShowTitle = !string.IsNullOrEmpty(f.Label), SystemId = sysId,
-                                Footprint = it.FakeSizes[fi] * 0.5f, Parent = wi, OrbitRadius = fr, OrbitAngle0 = fa,
+                                Footprint = it.FakeSizes[fi] * 0.5f, Parent = planetIdx, OrbitRadius = fr, OrbitAngle0 = fa,
                                 OrbitSpeed = 0.08975979f * look.Speed * f.Speed,
                                 OrbitFlat = flat
                             });
-                            AddRing(res, p, fr, flat, Color.Lerp(it.Body.OrbitColor, innerTint, 0.4f), -1, wi, f.HideOrbit);
+                            AddRing(res, p, fr, flat, Color.Lerp(it.Body.OrbitColor, innerTint, 0.4f), -1, planetIdx, f.HideOrbit);
                         }
                     }
                 }
