@@ -1365,7 +1365,7 @@ namespace ZenlaVex
                         res.Positions[m] = p; res.OrbitCenter[m] = center; res.OrbitRadius[m] = r;
                         res.OrbitAngle0[m] = a; res.OrbitSpeed[m] = angularSpeed * it.Speed; res.OrbitFlat[m] = flat;
                         res.OrbitBodyIdx[m] = starIdx; res.OrbitRing[m] = g;
-                        var store = new StarMapNavBody
+                        var nav = new StarMapNavBody
                         {
                             Label = moons[m].ShortName.ToUpperInvariant(),
                             Color = moons[m].TierColor,
@@ -1373,10 +1373,10 @@ namespace ZenlaVex
                         };
                         if (res.SiteSiblings[m] != null && res.SiteSiblings[m].Count > 1)
                         {
-                            store.IsMultiSite = true;
-                            store.ChildMoons.AddRange(res.SiteSiblings[m]);
+                            nav.IsMultiSite = true;
+                            nav.ChildMoons.AddRange(res.SiteSiblings[m]);
                         }
-                        info.Bodies.Add(store);
+                        info.Bodies.Add(nav);
                     }
                     else
                     {
@@ -1428,13 +1428,13 @@ namespace ZenlaVex
                             string giantLabel = !string.IsNullOrWhiteSpace(it.Body.Label) ? ShortSystemLabel(it.Body.Label)
                                 : !string.IsNullOrWhiteSpace(it.Body.Name) && !it.Body.Name.StartsWith("GIANT::", StringComparison.Ordinal) ? it.Body.Name.ToUpperInvariant()
                                 : $"GAS GIANT {info.Bodies.Count + 1}";
-                            var node2 = new StarMapNavBody { Label = giantLabel, Color = it.Body.OrbitColor, BodyIdx = planetIdx };
+                            var planetNav = new StarMapNavBody { Label = giantLabel, Color = it.Body.OrbitColor, BodyIdx = planetIdx };
                             foreach (int m in it.Moons)
                             {
-                                node2.ChildMoons.Add(m);
-                                if (res.SiteSiblings[m] != null) for (int s = 1; s < res.SiteSiblings[m].Count; s++) node2.ChildMoons.Add(res.SiteSiblings[m][s]);
+                                planetNav.ChildMoons.Add(m);
+                                if (res.SiteSiblings[m] != null) for (int s = 1; s < res.SiteSiblings[m].Count; s++) planetNav.ChildMoons.Add(res.SiteSiblings[m][s]);
                             }
-                            info.Bodies.Add(node2);
+                            info.Bodies.Add(planetNav);
                         }
                         // Skin anchors circle their host planet on a ring of their own.
                         for (int fi = 0; fi < it.Fakes.Count; fi++)
