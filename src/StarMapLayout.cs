@@ -653,10 +653,10 @@ namespace ZenlaVex
                 // Plan risk is the mean RiskOf over all its sites; for example, scores of 0, 0.35
                 // and 1 give 0.45. All is filled here, and both ArrangeSystems and
                 // LayoutSolarSystem depend on it.
-                float g = 0f;
+                float riskSum = 0f;
                 foreach (var part in sys.Parts) sys.All.AddRange(part.Indices);
-                foreach (int m in sys.All) g += RiskOf(moons[m]);
-                sys.Risk = sys.All.Count > 0 ? g / sys.All.Count : 0f;
+                foreach (int m in sys.All) riskSum += RiskOf(moons[m]);
+                sys.Risk = sys.All.Count > 0 ? riskSum / sys.All.Count : 0f;
             }
 
             // -- Arrangement: where each system sits --------------------------------------
@@ -1356,7 +1356,7 @@ namespace ZenlaVex
                     var color = it.HasOrbitColor ? it.OrbitColor : innerTint;
                     // Every item gets a ring around the star, and items at the same radius share
                     // one through AddRing.
-                    int g = AddRing(res, center, r, flat, color, -1, starIdx, it.HideOrbit);
+                    int ringIdx = AddRing(res, center, r, flat, color, -1, starIdx, it.HideOrbit);
                     if (it.Moon >= 0)
                     {
                         int m = it.Moon;
@@ -1364,7 +1364,7 @@ namespace ZenlaVex
                         // star node (or -1) as its body.
                         res.Positions[m] = p; res.OrbitCenter[m] = center; res.OrbitRadius[m] = r;
                         res.OrbitAngle0[m] = a; res.OrbitSpeed[m] = angularSpeed * it.Speed; res.OrbitFlat[m] = flat;
-                        res.OrbitBodyIdx[m] = starIdx; res.OrbitRing[m] = g;
+                        res.OrbitBodyIdx[m] = starIdx; res.OrbitRing[m] = ringIdx;
                         var nav = new StarMapNavBody
                         {
                             Label = moons[m].ShortName.ToUpperInvariant(),
