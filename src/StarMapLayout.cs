@@ -1390,32 +1390,32 @@ namespace ZenlaVex
                             OrbitSpeed = angularSpeed * it.Speed, OrbitFlat = flat
                         });
                         // Park this body's sites around it, lane by lane.
-                        var sat = new Dictionary<int, List<int>>();
+                        var slotsByLane = new Dictionary<int, List<int>>();
                         // Groups the planet's sites by the lane key from the sizing step.
                         for (int k = 0; k < it.Moons.Count; k++)
                         {
                             int key = it.MoonLaneKey[k];
-                            if (!sat.TryGetValue(key, out var one)) { one = new List<int>(); sat[key] = one; }
-                            one.Add(k);
+                            if (!slotsByLane.TryGetValue(key, out var laneSlots)) { laneSlots = new List<int>(); slotsByLane[key] = laneSlots; }
+                            laneSlots.Add(k);
                         }
-                        foreach (var laneEntry in sat)
+                        foreach (var laneEntry in slotsByLane)
                         {
-                            int sk = laneEntry.Key; List<int> sm = laneEntry.Value;
-                            for (int t = 0; t < sm.Count; t++)
+                            int siteLane = laneEntry.Key; List<int> slots = laneEntry.Value;
+                            for (int t = 0; t < slots.Count; t++)
                             {
-                                int m = it.Moons[sm[t]];
+                                int m = it.Moons[slots[t]];
                                 // Without a Phase, sites start at 90 degrees plus 45 per lane and
                                 // are spread evenly within their lane. For example, lane 1 with
                                 // two sites uses 135 and 315 degrees.
                                 float sa = moons[m].HasPhase ? moons[m].Phase * Mathf.Deg2Rad
-                                    : (90f + sk * 45f + t * 360f / Math.Max(1, sm.Count)) * Mathf.Deg2Rad;
-                                float sr = it.MoonRings[sm[t]];
+                                    : (90f + siteLane * 45f + t * 360f / Math.Max(1, slots.Count)) * Mathf.Deg2Rad;
+                                float sr = it.MoonRings[slots[t]];
                                 res.Positions[m] = p + OnEllipse(sa, sr, flat);
                                 res.OrbitCenter[m] = p; res.OrbitRadius[m] = sr; res.OrbitAngle0[m] = sa;
                                 // A site's turn takes 45 seconds on lane 0 and 15 seconds longer
                                 // per lane, scaled by the system speed and the site's own
                                 // multiplier.
-                                res.OrbitSpeed[m] = (2f * Mathf.PI / (45f + 15f * sk)) * look.Speed * moons[m].OrbitSpeedMult;
+                                res.OrbitSpeed[m] = (2f * Mathf.PI / (45f + 15f * siteLane)) * look.Speed * moons[m].OrbitSpeedMult;
                                 res.OrbitFlat[m] = flat; res.OrbitBodyIdx[m] = planetIdx;
                                 var siteColor = moons[m].HasOrbitColor ? moons[m].OrbitColor : Color.Lerp(it.Body.OrbitColor, innerTint, 0.4f);
                                 res.OrbitRing[m] = AddRing(res, p, sr, flat, siteColor, -1, planetIdx, moons[m].HideOrbit);
