@@ -131,14 +131,14 @@ namespace ZenlaVex
             {
                 // SameBodyAs may name the host by short or full name, compared without case. The
                 // company is never folded onto another site.
-                string refShort = moons[i].SameBodyAs;
-                if (string.IsNullOrWhiteSpace(refShort) || moons[i].IsCompany) continue;
+                string hostName = moons[i].SameBodyAs;
+                if (string.IsNullOrWhiteSpace(hostName) || moons[i].IsCompany) continue;
                 int host = -1;
                 for (int k = 0; k < n; k++)
                 {
                     if (k == i) continue;
-                    if (string.Equals(moons[k].ShortName, refShort, StringComparison.OrdinalIgnoreCase)
-                        || string.Equals(moons[k].FullName, refShort, StringComparison.OrdinalIgnoreCase)) { host = k; break; }
+                    if (string.Equals(moons[k].ShortName, hostName, StringComparison.OrdinalIgnoreCase)
+                        || string.Equals(moons[k].FullName, hostName, StringComparison.OrdinalIgnoreCase)) { host = k; break; }
                 }
                 // A name that matches no other site leaves this site standalone.
                 if (host < 0) continue;
