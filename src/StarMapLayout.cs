@@ -309,13 +309,13 @@ namespace ZenlaVex
             float vw, float vh, float planetSize, float labelW, float labelH)
         {
             int n = moons.Count;
-            // xDivider keeps half a label or planet clear of the side edges. boundX and boundY are
+            // xMargin keeps half a label or planet clear of the side edges. boundX and boundY are
             // the half-extents that custom coordinates scale against, floored at 60 and 45.
-            float xDivider = Mathf.Max(planetSize * 0.65f + 8f, labelW * 0.5f + 4f);
+            float xMargin = Mathf.Max(planetSize * 0.65f + 8f, labelW * 0.5f + 4f);
             // yPad reserves room above a marker and yBelowSpace reserves room below it for the
             // label. The usable height is what remains between them.
             float yPad = (planetSize * 0.65f) + 12f, yBelowSpace = (planetSize * 0.55f) + labelH + 6f;
-            float boundX = Mathf.Max(60f, vw * 0.5f - xDivider), boundY = Mathf.Max(45f, (vh - yPad - yBelowSpace) * 0.5f);
+            float boundX = Mathf.Max(60f, vw * 0.5f - xMargin), boundY = Mathf.Max(45f, (vh - yPad - yBelowSpace) * 0.5f);
             // The centre shifts to balance the extra room below. For example, planetSize 20 and
             // labelH 24 give yPad 25 and yBelowSpace 41, so the offset is 8.
             float offsetY = (yBelowSpace - yPad) * 0.5f;
