@@ -807,15 +807,15 @@ namespace ZenlaVex
             float total = 0f; foreach (var x in w) total += x;
             var bands = new List<List<int>>();
             for (int r = 0; r < rows; r++) bands.Add(new List<int>());
-            float c0 = 0f;
+            float runningWeight = 0f;
             for (int i = 0; i < n; i++)
             {
                 // Each cell goes to the band that holds the midpoint of its weight along the
                 // running total. For example, weights 4.2, 4.2 and 2.5 in two bands have midpoints
                 // at 0.39, 1.16 and 1.77 of 2, so they land in bands 0, 1 and 1.
-                int b = Mathf.Min(rows - 1, Mathf.FloorToInt((c0 + w[i] * 0.5f) / total * rows));
+                int b = Mathf.Min(rows - 1, Mathf.FloorToInt((runningWeight + w[i] * 0.5f) / total * rows));
                 bands[b].Add(i);
-                c0 += w[i];
+                runningWeight += w[i];
             }
             // Empty bands are dropped, so the remaining bands share the full height.
             bands.RemoveAll(r => r.Count == 0);
@@ -827,7 +827,7 @@ namespace ZenlaVex
                 var members = bands[r];
                 float sum = 0f; foreach (int i in members) sum += w[i];
                 // Band 0 starts at the highest y, and later bands step down with 6-unit gaps.
-                float y1 = area.yMax - r * (bandH + 6f);
+                float bandTop = area.yMax - r * (bandH + 6f);
                 float usable = area.width - 6f * (members.Count - 1);
                 // Under ByRisk, odd bands pack from the right edge, so the order snakes back and
                 // forth.
@@ -837,9 +837,9 @@ namespace ZenlaVex
                 {
                     // Each cell gets a share of the band's usable width in proportion to its
                     // weight.
-                    float ww = usable * w[i] / sum;
-                    if (rtl) { x -= ww; rect[i] = new Rect(x, y1 - bandH, ww, bandH); x -= 6f; }
-                    else { rect[i] = new Rect(x, y1 - bandH, ww, bandH); x += ww + 6f; }
+                    float cellW = usable * w[i] / sum;
+                    if (rtl) { x -= cellW; rect[i] = new Rect(x, bandTop - bandH, cellW, bandH); x -= 6f; }
+                    else { rect[i] = new Rect(x, bandTop - bandH, cellW, bandH); x += cellW + 6f; }
                 }
             }
             // The company rect is pulled out, and cells keeps the remaining rects in plan order.
