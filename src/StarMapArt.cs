@@ -167,7 +167,7 @@ namespace ZenlaVex
             {
                 BaseA = body.Color, BaseB = body.ColorDark, Accent = body.Accent,
                 Rim = Color.Lerp(body.Color, Color.white, 0.35f),
-                StyleKind = ParseStyleKind(body.Style, default_style: 5), // bodies default to gas-like procedural shading
+                StyleKind = ParseStyleKind(body.Style, defaultStyle: 5), // bodies default to gas-like procedural shading
                 HasRing = body.HasRing,
                 RingColor = new Color(body.RingColor.r, body.RingColor.g, body.RingColor.b, body.RingColor.a > 0.05f ? body.RingColor.a : 0.62f),
                 RingTilt = body.RingTilt
@@ -177,13 +177,13 @@ namespace ZenlaVex
             return sprite;
         }
 
-        private static int ParseStyleKind(string style, int default_style)
+        private static int ParseStyleKind(string style, int defaultStyle)
         {
             // Names are trimmed and compared case-insensitively. Unknown names, like empty ones,
             // return the given default, so an unrecognised style in ApplyCustomStyle keeps the
             // current kind and a body keeps gas shading. Kind 7 has no name and cannot be chosen
             // from data.
-            if (string.IsNullOrEmpty(style)) return default_style;
+            if (string.IsNullOrEmpty(style)) return defaultStyle;
             switch (style.Trim().ToLowerInvariant())
             {
                 case "banded": return 0;
@@ -210,7 +210,7 @@ namespace ZenlaVex
                 case "blackhole":
                 case "singularity": return 13;
                 case "pulsar": return 14;
-                default: return default_style;
+                default: return defaultStyle;
             }
         }
 
