@@ -370,7 +370,7 @@ namespace ZenlaVex
                 for (int iy = 0; iy < H; iy++)
                 {
                     float dy = iy + 0.5f - cx;
-                    float ssm = (iy % 4 == 0) ? 0.93f : 1f;
+                    float scanShade = (iy % 4 == 0) ? 0.93f : 1f;
                     for (int ix = 0; ix < W; ix++)
                     {
                         float dx = ix + 0.5f - cx;
@@ -404,7 +404,7 @@ namespace ZenlaVex
                             float prox = 1f - Mathf.Clamp01((umag - hole_r * 1.12f) / (disk_out - hole_r * 1.12f));
                             float pulse = Mathf.Sin((umag / hole_r) * 16f) * 0.25f + 0.75f;
                             Color tint = Color.Lerp(hot, glow, prox * pulse);
-                            c = AlphaOver(new Color(tint.r * ssm, tint.g * ssm, tint.b * ssm, prox * 0.82f), c);
+                            c = AlphaOver(new Color(tint.r * scanShade, tint.g * scanShade, tint.b * scanShade, prox * 0.82f), c);
                         }
                         float pab = Mathf.Abs(rr - hole_r * 1.08f);
                         if (pab < 3.6f)
@@ -426,7 +426,7 @@ namespace ZenlaVex
                             Color tint = Color.Lerp(hot, glow, prox * pulse);
                             // The near half of the disk is brighter and more opaque than the far
                             // half, with alpha capped at 1.
-                            c = AlphaOver(new Color(tint.r * ssm, tint.g * ssm, tint.b * ssm, Mathf.Min(1f, prox * 1.05f)), c);
+                            c = AlphaOver(new Color(tint.r * scanShade, tint.g * scanShade, tint.b * scanShade, Mathf.Min(1f, prox * 1.05f)), c);
                         }
                         pixels[iy * W + ix] = c;
                     }
@@ -447,7 +447,7 @@ namespace ZenlaVex
                 for (int iy = 0; iy < H; iy++)
                 {
                     float dy = iy + 0.5f - cx;
-                    float ssm = (iy % 4 == 0) ? 0.93f : 1f;
+                    float scanShade = (iy % 4 == 0) ? 0.93f : 1f;
                     for (int ix = 0; ix < W; ix++)
                     {
                         float dx = ix + 0.5f - cx;
@@ -477,7 +477,7 @@ namespace ZenlaVex
                             // centre, and its alpha reaches 1 about 0.7 px inside the edge.
                             float t = Mathf.Clamp01(1f - rr / core_r);
                             Color tone = Color.Lerp(style.BaseA, Color.white, Mathf.Pow(t, 0.7f));
-                            Color pix = new Color(tone.r * ssm, tone.g * ssm, tone.b * ssm, Mathf.Clamp01((core_r - rr) * 1.4f));
+                            Color pix = new Color(tone.r * scanShade, tone.g * scanShade, tone.b * scanShade, Mathf.Clamp01((core_r - rr) * 1.4f));
                             c = AlphaOver(pix, c);
                         }
                         pixels[iy * W + ix] = c;
@@ -497,7 +497,7 @@ namespace ZenlaVex
                 for (int iy = 0; iy < H; iy++)
                 {
                     float dy = iy + 0.5f - cx;
-                    float ssm = (iy % 4 == 0) ? 0.93f : 1f;
+                    float scanShade = (iy % 4 == 0) ? 0.93f : 1f;
                     for (int ix = 0; ix < W; ix++)
                     {
                         float dx = ix + 0.5f - cx;
@@ -527,7 +527,7 @@ namespace ZenlaVex
                             // clamped.
                             Color tone = Color.Lerp(style.BaseB, style.BaseA, Mathf.Pow(t, 0.45f));
                             tone = Color.Lerp(tone, Color.white, Mathf.Pow(t, 1.4f) * 0.85f);
-                            tone.r = Mathf.Clamp01(tone.r * ssm); tone.g = Mathf.Clamp01(tone.g * ssm); tone.b = Mathf.Clamp01(tone.b * ssm);
+                            tone.r = Mathf.Clamp01(tone.r * scanShade); tone.g = Mathf.Clamp01(tone.g * scanShade); tone.b = Mathf.Clamp01(tone.b * scanShade);
                             tone.a = Mathf.Clamp01((star_r - rr) * 1.4f);
                             c = AlphaOver(tone, c);
                         }
@@ -555,7 +555,7 @@ namespace ZenlaVex
             for (int iy = 0; iy < H; iy++)
             {
                 float dy = iy + 0.5f - cx;
-                float ssm = (iy % 4 == 0) ? 0.92f : 1f;
+                float scanShade = (iy % 4 == 0) ? 0.92f : 1f;
                 for (int ix = 0; ix < W; ix++)
                 {
                     float dx = ix + 0.5f - cx;
@@ -751,9 +751,9 @@ namespace ZenlaVex
                         // clamped per channel.
                         float spec = Mathf.Pow(Mathf.Max(0f, ndotl), 14f) * ((style.StyleKind == 6) ? 0.35f : 0.16f);
                         float rim = Mathf.Pow(1f - normal.z, 2.6f) * Mathf.Clamp01(ndotl + 0.45f) * ((style.StyleKind == 7) ? 0.18f : 0.48f);
-                        Color col = new Color(Mathf.Clamp01((surf.r * lit + style.Rim.r * rim + spec) * ssm),
-                                              Mathf.Clamp01((surf.g * lit + style.Rim.g * rim + spec) * ssm),
-                                              Mathf.Clamp01((surf.b * lit + style.Rim.b * rim + spec) * ssm),
+                        Color col = new Color(Mathf.Clamp01((surf.r * lit + style.Rim.r * rim + spec) * scanShade),
+                                              Mathf.Clamp01((surf.g * lit + style.Rim.g * rim + spec) * scanShade),
+                                              Mathf.Clamp01((surf.b * lit + style.Rim.b * rim + spec) * scanShade),
                                               Mathf.Clamp01((r - rr) * 1.4f));   // anti-aliased disc edge
                         // The disc's alpha (r − rr) × 1.4 reaches 1 about 0.7 px inside the edge.
                         // The disc covers the halo and the far half of the ring drawn before it.
