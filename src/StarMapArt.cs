@@ -358,7 +358,7 @@ namespace ZenlaVex
                 // Black hole. The radii are fractions of the 64-pixel half-width: the hole is
                 // 26.88, the disk runs from 30.1 (hole × 1.12) to 60.16, and the glow reaches
                 // 61.44. With no authored tilt the disk leans 0.26 rad.
-                const float hole_r = 26.88f, disk_out = 60.16f, photon_in = 61.44f;
+                const float holeR = 26.88f, diskOuterR = 60.16f, haloR = 61.44f;
                 float tilt = Mathf.Abs(style.RingTilt) > 0.01f ? style.RingTilt : 0.26f;
                 float st = Mathf.Sin(tilt), ct = Mathf.Cos(tilt);
                 // Near-black base or accent colours (channel sum at or below 0.2) are swapped for
@@ -384,45 +384,45 @@ namespace ZenlaVex
                         float udx = dx * ct - dy * st;
                         float udy = (dx * st + dy * ct) * 3.4f;
                         float umag = Mathf.Sqrt(udx * udx + udy * udy);
-                        bool in_band = umag > hole_r * 1.12f && umag < disk_out;
+                        bool inDisk = umag > holeR * 1.12f && umag < diskOuterR;
                         bool front = dx * st + dy * ct < 0f;
 
                         // Draw order is the soft halo, then the far half of the disk, then the
                         // bright photon ring at 1.08 × hole radius (±3.6 px), then the dark hole,
                         // then the near half of the disk. The near half goes last so it crosses in
                         // front of the shadow.
-                        if (rr < photon_in)
+                        if (rr < haloR)
                         {
-                            float h = Mathf.Pow(Mathf.Clamp01(1f - rr / photon_in), 2.5f) * 0.35f;
+                            float h = Mathf.Pow(Mathf.Clamp01(1f - rr / haloR), 2.5f) * 0.35f;
                             c = new Color(hot.r, hot.g, hot.b, h);
                         }
-                        if (in_band && !front)
+                        if (inDisk && !front)
                         {
                             // prox is 1 at the inner disk edge and 0 at the outer edge, and the
                             // sine adds concentric brightness ripples. At umag 45, prox = 1 − (45
                             // − 30.1) / (60.16 − 30.1) ≈ 0.50.
-                            float prox = 1f - Mathf.Clamp01((umag - hole_r * 1.12f) / (disk_out - hole_r * 1.12f));
-                            float pulse = Mathf.Sin((umag / hole_r) * 16f) * 0.25f + 0.75f;
+                            float prox = 1f - Mathf.Clamp01((umag - holeR * 1.12f) / (diskOuterR - holeR * 1.12f));
+                            float pulse = Mathf.Sin((umag / holeR) * 16f) * 0.25f + 0.75f;
                             Color tint = Color.Lerp(hot, glow, prox * pulse);
                             c = AlphaOver(new Color(tint.r * scanShade, tint.g * scanShade, tint.b * scanShade, prox * 0.82f), c);
                         }
-                        float pab = Mathf.Abs(rr - hole_r * 1.08f);
-                        if (pab < 3.6f)
+                        float photonDist = Mathf.Abs(rr - holeR * 1.08f);
+                        if (photonDist < 3.6f)
                         {
-                            float pw = Mathf.Pow(1f - pab / 3.6f, 1.8f);
-                            c = AlphaOver(new Color(glow.r, glow.g, glow.b, pw * 0.95f), c);
+                            float photonAlpha = Mathf.Pow(1f - photonDist / 3.6f, 1.8f);
+                            c = AlphaOver(new Color(glow.r, glow.g, glow.b, photonAlpha * 0.95f), c);
                         }
-                        if (rr <= hole_r)
+                        if (rr <= holeR)
                         {
                             // Opacity ramps from 0 at the hole's edge to 1 about 0.7 px inside it,
                             // which softens the edge against the photon ring.
-                            float dUsk = Mathf.Clamp01((hole_r - rr) * 1.4f);
-                            c = AlphaOver(new Color(0.01f, 0.01f, 0.02f, dUsk), c);
+                            float holeAlpha = Mathf.Clamp01((holeR - rr) * 1.4f);
+                            c = AlphaOver(new Color(0.01f, 0.01f, 0.02f, holeAlpha), c);
                         }
-                        if (in_band && front)
+                        if (inDisk && front)
                         {
-                            float prox = 1f - Mathf.Clamp01((umag - hole_r * 1.12f) / (disk_out - hole_r * 1.12f));
-                            float pulse = Mathf.Sin((umag / hole_r) * 16f) * 0.22f + 0.78f;
+                            float prox = 1f - Mathf.Clamp01((umag - holeR * 1.12f) / (diskOuterR - holeR * 1.12f));
+                            float pulse = Mathf.Sin((umag / holeR) * 16f) * 0.22f + 0.78f;
                             Color tint = Color.Lerp(hot, glow, prox * pulse);
                             // The near half of the disk is brighter and more opaque than the far
                             // half, with alpha capped at 1.
