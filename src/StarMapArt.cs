@@ -441,7 +441,7 @@ namespace ZenlaVex
                 // Pulsar: a 17.92 px core, a faint halo out to 53.76 px in the shadow colour, and
                 // two accent beams along the tilt axis. The tilt defaults to 0.42 rad when none is
                 // set.
-                const float core_r = 0.28f * 64f;
+                const float coreR = 0.28f * 64f;
                 float tilt = Mathf.Abs(style.RingTilt) > 0.01f ? style.RingTilt : 0.42f;
                 float st = Mathf.Sin(tilt), ct = Mathf.Cos(tilt);
                 for (int iy = 0; iy < H; iy++)
@@ -468,16 +468,16 @@ namespace ZenlaVex
                         }
                         if (rr < 0.84f * 64f)
                         {
-                            float hF = Mathf.Pow(1f - rr / (0.84f * 64f), 2.6f) * 0.55f;
-                            c = AlphaOver(new Color(style.BaseB.r, style.BaseB.g, style.BaseB.b, hF), c);
+                            float haloAlpha = Mathf.Pow(1f - rr / (0.84f * 64f), 2.6f) * 0.55f;
+                            c = AlphaOver(new Color(style.BaseB.r, style.BaseB.g, style.BaseB.b, haloAlpha), c);
                         }
-                        if (rr <= core_r)
+                        if (rr <= coreR)
                         {
                             // The core shades from the base colour at its edge to white at its
                             // centre, and its alpha reaches 1 about 0.7 px inside the edge.
-                            float t = Mathf.Clamp01(1f - rr / core_r);
+                            float t = Mathf.Clamp01(1f - rr / coreR);
                             Color tone = Color.Lerp(style.BaseA, Color.white, Mathf.Pow(t, 0.7f));
-                            Color pix = new Color(tone.r * scanShade, tone.g * scanShade, tone.b * scanShade, Mathf.Clamp01((core_r - rr) * 1.4f));
+                            Color pix = new Color(tone.r * scanShade, tone.g * scanShade, tone.b * scanShade, Mathf.Clamp01((coreR - rr) * 1.4f));
                             c = AlphaOver(pix, c);
                         }
                         pixels[iy * W + ix] = c;
@@ -493,7 +493,7 @@ namespace ZenlaVex
                 // Star: a 24.32 px disc, a glow in the shadow colour out to 61.44 px, and a
                 // four-pointed cross of accent spikes. The spikes are 2.2 px thick along the
                 // canvas axes and each fades over 56.32 px.
-                float star_r = 24.32f;
+                float starR = 24.32f;
                 for (int iy = 0; iy < H; iy++)
                 {
                     float dy = iy + 0.5f - cx;
@@ -508,27 +508,27 @@ namespace ZenlaVex
                             float h = Mathf.Pow(1f - rr / 61.44f, 2.8f) * 0.52f;
                             c = new Color(style.BaseB.r, style.BaseB.g, style.BaseB.b, h);
                         }
-                        float d_x = Mathf.Abs(dx), d_y = Mathf.Abs(dy);
-                        if (d_x < 2.2f && d_y < 64f * 0.88f)
+                        float adx = Mathf.Abs(dx), ady = Mathf.Abs(dy);
+                        if (adx < 2.2f && ady < 64f * 0.88f)
                         {
-                            float hz = (1f - d_x / 2.2f) * Mathf.Pow(1f - d_y / (64f * 0.88f), 1.6f) * 0.55f;
+                            float hz = (1f - adx / 2.2f) * Mathf.Pow(1f - ady / (64f * 0.88f), 1.6f) * 0.55f;
                             c = AlphaOver(new Color(style.Accent.r, style.Accent.g, style.Accent.b, hz), c);
                         }
-                        if (d_y < 2.2f && d_x < 64f * 0.88f)
+                        if (ady < 2.2f && adx < 64f * 0.88f)
                         {
-                            float hv = (1f - d_y / 2.2f) * Mathf.Pow(1f - d_x / (64f * 0.88f), 1.6f) * 0.55f;
+                            float hv = (1f - ady / 2.2f) * Mathf.Pow(1f - adx / (64f * 0.88f), 1.6f) * 0.55f;
                             c = AlphaOver(new Color(style.Accent.r, style.Accent.g, style.Accent.b, hv), c);
                         }
-                        if (rr <= star_r)
+                        if (rr <= starR)
                         {
-                            float t = Mathf.Clamp01(1f - rr / star_r);
+                            float t = Mathf.Clamp01(1f - rr / starR);
                             // Shading runs from shadow at the limb through base to near white at
                             // the centre. The scanline factor is then applied and each channel
                             // clamped.
                             Color tone = Color.Lerp(style.BaseB, style.BaseA, Mathf.Pow(t, 0.45f));
                             tone = Color.Lerp(tone, Color.white, Mathf.Pow(t, 1.4f) * 0.85f);
                             tone.r = Mathf.Clamp01(tone.r * scanShade); tone.g = Mathf.Clamp01(tone.g * scanShade); tone.b = Mathf.Clamp01(tone.b * scanShade);
-                            tone.a = Mathf.Clamp01((star_r - rr) * 1.4f);
+                            tone.a = Mathf.Clamp01((starR - rr) * 1.4f);
                             c = AlphaOver(tone, c);
                         }
                         pixels[iy * W + ix] = c;
