@@ -672,11 +672,11 @@ namespace ZenlaVex
                                 surf = Color.Lerp(style.BaseB, style.BaseA, bands * 0.72f + fine * 0.28f);
                                 if (bands > 0.72f) surf = Color.Lerp(surf, style.Accent, (bands - 0.72f) * 2.2f);
                                 // long-lived cloud vortex
-                                float vcx = (nx - 0.18f) * 2.6f, vly = (ny + 0.22f) * 4.4f;
+                                float vx = (nx - 0.18f) * 2.6f, vy = (ny + 0.22f) * 4.4f;
                                 // The vortex is an ellipse centred at (0.18, −0.22) in disc units,
                                 // with half-widths of about 0.38 across and 0.23 down. It blends
                                 // toward accent where vort exceeds 0.25.
-                                float vort = 1f - Mathf.Clamp01(Mathf.Sqrt(vcx * vcx + vly * vly));
+                                float vort = 1f - Mathf.Clamp01(Mathf.Sqrt(vx * vx + vy * vy));
                                 if (vort > 0.25f) surf = Color.Lerp(surf, style.Accent, (vort - 0.25f) * 0.65f);
                                 break;
                             }
