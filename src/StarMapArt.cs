@@ -722,8 +722,8 @@ namespace ZenlaVex
                                 // darkened to 72% and carries accent lights where n2 > 0.68.
                                 float gridA = Mathf.Abs(Mathf.Sin(lon * 7.5f)), gridB = Mathf.Abs(Mathf.Sin(lat * 6.5f));
                                 float seam = (gridA < 0.09f || gridB < 0.09f) ? 0.62f : 1f;
-                                float pole = Mathf.Abs(ny) < 0.11f ? 0.72f : 1f;
-                                surf = Color.Lerp(style.BaseB, style.BaseA, 0.45f + n1 * 0.35f) * seam * pole;
+                                float strip = Mathf.Abs(ny) < 0.11f ? 0.72f : 1f;
+                                surf = Color.Lerp(style.BaseB, style.BaseA, 0.45f + n1 * 0.35f) * seam * strip;
                                 if (Mathf.Abs(ny) < 0.09f && n2 > 0.68f) surf = Color.Lerp(surf, style.Accent, 0.95f);
                                 break;
                             }
