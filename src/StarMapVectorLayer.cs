@@ -53,8 +53,8 @@ namespace ZenlaVex
             // previous one.
             vh.Clear();
             if (Layout == null || Layout.Positions == null) return;
-            // P serves every moon index below: supply-link starts, ring hosts and edge ends.
-            Vector2[] P = Layout.Live ?? Layout.Positions;
+            // moonPos serves every moon index below: supply-link starts, ring hosts and edge ends.
+            Vector2[] moonPos = Layout.Live ?? Layout.Positions;
 
             // 1. Region frames.
             if (ShowFrames && Layout.ZoneBoxes != null)
@@ -83,7 +83,7 @@ namespace ZenlaVex
                     // A valid MoonA makes the link start at that moon's current position, else at
                     // the fixed point A. The B end is always the fixed sl.B. ClipA and ClipB trim
                     // each end, each capped at 35% of the length.
-                    Vector2 a = sl.MoonA >= 0 && sl.MoonA < P.Length ? P[sl.MoonA] : sl.A;
+                    Vector2 a = sl.MoonA >= 0 && sl.MoonA < moonPos.Length ? moonPos[sl.MoonA] : sl.A;
                     // Links take the region's color, faded down.
                     Color c = new Color(sl.Color.r, sl.Color.g, sl.Color.b, SystemLinkAlpha);
                     AddDashedLine(vh, a, sl.B, 0.65f * LineScale, 3.5f * LineScale, 7f * LineScale,
@@ -118,7 +118,7 @@ namespace ZenlaVex
                     Vector2 c;
                     // The centre follows a moving host when it can: the host moon's position, else
                     // the host body's Live position, else the ring's fixed Center.
-                    if (ring.HostIndex >= 0 && ring.HostIndex < P.Length) c = P[ring.HostIndex];
+                    if (ring.HostIndex >= 0 && ring.HostIndex < moonPos.Length) c = moonPos[ring.HostIndex];
                     else if (ring.HostBody >= 0 && ring.HostBody < Layout.Bodies.Count) c = Layout.Bodies[ring.HostBody].Live;
                     else c = ring.Center;
                     // A lit ring gets width 0.85 instead of 0.5 and is never drawn dashed.
@@ -166,15 +166,15 @@ namespace ZenlaVex
             for (int i = 0; i < Layout.Edges.Count; i++)
             {
                 var e = Layout.Edges[i];
-                // An edge with either end outside P is dropped.
-                if (e.IndexA < 0 || e.IndexB < 0 || e.IndexA >= P.Length || e.IndexB >= P.Length) continue;
+                // An edge with either end outside moonPos is dropped.
+                if (e.IndexA < 0 || e.IndexB < 0 || e.IndexA >= moonPos.Length || e.IndexB >= moonPos.Length) continue;
                 var c = new Color(e.Color.r, e.Color.g, e.Color.b, LinkAlpha);
                 // Each end is clipped by that moon's radius, or PlanetRadius when MoonRadii has no
                 // entry for it, times NodeScale, plus a 4-unit margin. A radius of 10 at both
                 // scales 1 clips 14 units.
                 float rA = (Layout.MoonRadii != null && e.IndexA < Layout.MoonRadii.Length ? Layout.MoonRadii[e.IndexA] : PlanetRadius) * NodeScale + 4f * LineScale;
                 float rB = (Layout.MoonRadii != null && e.IndexB < Layout.MoonRadii.Length ? Layout.MoonRadii[e.IndexB] : PlanetRadius) * NodeScale + 4f * LineScale;
-                AddDashedLine(vh, P[e.IndexA], P[e.IndexB], 0.7f * LineScale, 3.5f * LineScale, 7f * LineScale,
+                AddDashedLine(vh, moonPos[e.IndexA], moonPos[e.IndexB], 0.7f * LineScale, 3.5f * LineScale, 7f * LineScale,
                               rA, rB, c);
             }
         }
