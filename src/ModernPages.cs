@@ -406,11 +406,11 @@ namespace ZenlaVex
         {
             bonus = null;
             string name;
-            float multiplier = 1f;
-            float timesAdd = 1f;
+            float value = 1f;
+            float amount = 1f;
             if (_weatherRegistry)
             {
-                if (!RegistryWeather.TryGet(level, out name, out string named, out multiplier, out timesAdd))
+                if (!RegistryWeather.TryGet(level, out name, out string shortName, out value, out amount))
                 {
                     // When WeatherRegistry has no entry for the level, TerminalUtils' weather name
                     // is shown dimmed, with no bonus icons.
@@ -418,9 +418,9 @@ namespace ZenlaVex
                 }
                 // The short name is used only when the full one is longer than MaxWeather and a
                 // short name exists.
-                if (name.Length > MaxWeather && !string.IsNullOrEmpty(named))
+                if (name.Length > MaxWeather && !string.IsNullOrEmpty(shortName))
                 {
-                    name = named;
+                    name = shortName;
                 }
             }
             else
@@ -432,7 +432,7 @@ namespace ZenlaVex
             {
                 return Dim("Clear");
             }
-            bonus = WeatherLook.BonusIcons(multiplier, timesAdd);
+            bonus = WeatherLook.BonusIcons(value, amount);
             return WeatherLook.Colored(level, Fit(name, MaxWeather));
         }
 
