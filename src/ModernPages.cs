@@ -258,13 +258,13 @@ namespace ZenlaVex
             List<PreviewInfoType<SelectableLevel>> columns = TerminalManager.CurrentPreviewInfoType ?? new List<PreviewInfoType<SelectableLevel>>();
             // row.Price reads the "Price" entry, so the column is shown only when that entry
             // exists as well as being chosen.
-            bool price = columns.Any(info => info.Name == "Price") && TerminalManager.PreviewInfoTypes.ContainsKey("Price");
-            bool weather = columns.Any(info => info.Name == "Weather");
+            bool showPrice = columns.Any(info => info.Name == "Price") && TerminalManager.PreviewInfoTypes.ContainsKey("Price");
+            bool showWeather = columns.Any(info => info.Name == "Weather");
             List<PreviewInfoType<SelectableLevel>> extra =
                 columns.Where(info => !info.Name.Contains("Name") && info.Name != "Price"
                     && info.Name != "Weather").ToList();
             bool numbered = FormatterSetting("ShowNumberedPlanetNames");
-            bool detailed = FormatterSetting("AlwaysDisplayHiddenMoons");
+            bool showHidden = FormatterSetting("AlwaysDisplayHiddenMoons");
 
             List<MoonRow> rows = new List<MoonRow>();
             foreach (SelectableLevel level in TerminalManager.GetCurrentLevels())
@@ -275,7 +275,7 @@ namespace ZenlaVex
                 }
                 // LevelHelper's hidden moons leave the list unless AlwaysDisplayHiddenMoons is on.
                 // MoonListApi.Hides keeps the row and only greys its details.
-                if (LevelHelper.IsHidden(level) && !detailed)
+                if (LevelHelper.IsHidden(level) && !showHidden)
                 {
                     continue;
                 }
@@ -292,11 +292,11 @@ namespace ZenlaVex
                     Cost = LevelManager.TryGetExtendedLevel(level, out ExtendedLevel extended, ContentType.Any)
                         && extended != null ? extended.RoutePrice : 0
                 };
-                if (price)
+                if (showPrice)
                 {
                     row.Price = row.Hidden ? Unknown : TerminalManager.PreviewInfoTypes["Price"].Value(level);
                 }
-                if (weather)
+                if (showWeather)
                 {
                     row.Weather = row.Hidden ? Gray(Unknown) : WeatherCell(level, out row.Bonus);
                 }
@@ -316,8 +316,8 @@ namespace ZenlaVex
             }
             // At least as wide as the "MOON" and "PRICE" headings. DefaultIfEmpty keeps Max from
             // throwing when no moon is listed.
-            int name = Math.Max(4, rows.Select(row => Visible(row.Name)).DefaultIfEmpty(0).Max());
-            int money = Math.Max(5, rows.Select(row => Visible(row.Price ?? "")).DefaultIfEmpty(0).Max());
+            int nameWidth = Math.Max(4, rows.Select(row => Visible(row.Name)).DefaultIfEmpty(0).Max());
+            int priceWidth = Math.Max(5, rows.Select(row => Visible(row.Price ?? "")).DefaultIfEmpty(0).Max());
 
             StringBuilder text = new StringBuilder();
             Banner(text, palette, "MOONS",
@@ -332,12 +332,12 @@ namespace ZenlaVex
             }
             text.Append('\n');
 
-            StringBuilder header = new StringBuilder("  ").Append(PadRight("MOON", name));
-            if (price)
+            StringBuilder header = new StringBuilder("  ").Append(PadRight("MOON", nameWidth));
+            if (showPrice)
             {
-                header.Append("  ").Append(PadLeft("PRICE", money));
+                header.Append("  ").Append(PadLeft("PRICE", priceWidth));
             }
-            if (weather)
+            if (showWeather)
             {
                 header.Append("   ").Append("WEATHER");
             }
@@ -357,12 +357,12 @@ namespace ZenlaVex
                         GroupRule(text, MoonListApi.TitleOf(row.Group), divider: at > 0);
                     }
                 }
-                StringBuilder line = new StringBuilder("  ").Append(PadRight(row.Hidden ? Gray(row.Name) : row.Name, name));
-                if (price)
+                StringBuilder line = new StringBuilder("  ").Append(PadRight(row.Hidden ? Gray(row.Name) : row.Name, nameWidth));
+                if (showPrice)
                 {
-                    line.Append("  ").Append(PadLeft(row.Hidden ? Gray(row.Price) : Colored(palette.Money, row.Price), money));
+                    line.Append("  ").Append(PadLeft(row.Hidden ? Gray(row.Price) : Colored(palette.Money, row.Price), priceWidth));
                 }
-                if (weather)
+                if (showWeather)
                 {
                     line.Append("   ").Append(row.Weather);
                     if (!string.IsNullOrEmpty(row.Bonus))
@@ -509,8 +509,8 @@ namespace ZenlaVex
             List<StoreRow> items = rows.Where(row => row.Kind == StoreRowKind.Item).ToList();
             // Max cannot throw here because at least one item exists. The minimums fit the "PRICE"
             // heading and leave room for section titles.
-            int name = Math.Max(12, items.Max(row => Visible(row.Name)));
-            int price = Math.Max(5, items.Max(row => row.Price.Length));
+            int nameWidth = Math.Max(12, items.Max(row => Visible(row.Name)));
+            int priceWidth = Math.Max(5, items.Max(row => row.Price.Length));
             bool showSale = items.Any(row => row.Sale != null);
             bool showOwned = items.Any(row => row.Owned != null);
 
@@ -528,7 +528,7 @@ namespace ZenlaVex
                 StringBuilder line = new StringBuilder("  ");
                 if (row.Kind == StoreRowKind.Section)
                 {
-                    line.Append(Colored(palette.Heading, PadRight(row.Name, name)));
+                    line.Append(Colored(palette.Heading, PadRight(row.Name, nameWidth)));
                     if (showSale)
                     {
                         // A blank space as wide as the sale column (one space plus five) keeps
@@ -536,7 +536,7 @@ namespace ZenlaVex
                         // one leading space.
                         line.Append(' ').Append(new string(' ', 5));
                     }
-                    line.Append("  ").Append(Dim(PadLeft("PRICE", price)));
+                    line.Append("  ").Append(Dim(PadLeft("PRICE", priceWidth)));
                     if (showOwned)
                     {
                         line.Append("  ").Append(Dim("OWNED"));
@@ -544,12 +544,12 @@ namespace ZenlaVex
                 }
                 else
                 {
-                    line.Append(PadRight(row.Name, name));
+                    line.Append(PadRight(row.Name, nameWidth));
                     if (showSale)
                     {
                         line.Append(' ').Append(PadLeft(row.Sale == null ? "" : Colored(palette.Good, row.Sale), 5));
                     }
-                    line.Append("  ").Append(PadLeft(Colored(palette.Money, row.Price), price));
+                    line.Append("  ").Append(PadLeft(Colored(palette.Money, row.Price), priceWidth));
                     if (row.Owned != null)
                     {
                         // Padded to five so counts line up under "OWNED".
