@@ -196,32 +196,32 @@ namespace ZenlaVex
                     _terminal.terminalLight.color = off ? _light : palette.Light;
 
                 // Every style starts from the game's own text settings.
-                float size = 1f;
+                float scale = 1f;
                 // Modern and Classic keep the game's values. Compact with a recorded size of 20
                 // and line spacing of 0 gives size 17 and line spacing -8.
-                float spacing = _lineSpacing;
-                float extraLetters = _letterSpacing;
+                float lineSpacing = _lineSpacing;
+                float letterSpacing = _letterSpacing;
                 var style = _fontStyle;
                 switch (_style.Value)
                 {
                     case TerminalStyle.Compact:
-                        size = CompactSize;
-                        spacing += CompactSpacing;
+                        scale = CompactSize;
+                        lineSpacing += CompactSpacing;
                         break;
                     case TerminalStyle.Retro:
                         // Retro adds the UpperCase flag to the game's own style bits and widens
                         // the letter spacing by 2.
                         style |= FontStyles.UpperCase;
-                        extraLetters += RetroLetters;
+                        letterSpacing += RetroLetters;
                         break;
                 }
                 var text = input.textComponent;
-                text.fontSize = _fontSize * size;
-                text.lineSpacing = spacing;
-                text.characterSpacing = extraLetters;
+                text.fontSize = _fontSize * scale;
+                text.lineSpacing = lineSpacing;
+                text.characterSpacing = letterSpacing;
                 text.fontStyle = style;
                 // The placeholder is scaled by the same factor from its own recorded size.
-                if (input.placeholder is TMP_Text placeholder) placeholder.fontSize = _placeholderSize * size;
+                if (input.placeholder is TMP_Text placeholder) placeholder.fontSize = _placeholderSize * scale;
                 // StarMapUi is called after every successful restyle, whichever setting changed.
                 StarMapUi.OnThemeChanged();
             }
