@@ -62,8 +62,8 @@ namespace ZenlaVex
             var tex = terminal.playerScreenTexHighRes;
             if (_normalHeight == 0) { _normalWidth = tex.width; _normalHeight = tex.height; }
             // Screen resolution, or the chosen level if that is higher.
-            float need = Mathf.Max(1f, (float)Screen.height / _normalHeight);
-            SetSize(tex, Mathf.Max(ChosenScale(), need));
+            float screenScale = Mathf.Max(1f, (float)Screen.height / _normalHeight);
+            SetSize(tex, Mathf.Max(ChosenScale(), screenScale));
         }
 
         // Applies a changed Quality setting right away.
@@ -102,11 +102,11 @@ namespace ZenlaVex
         {
             // The ratio is never below 1. With a recorded height of 600: on a 1080 screen, High
             // gives 1.5 and Max 1.8. On a 720 screen, both give 1.2.
-            float hardware = Mathf.Max(1f, (float)Screen.height / _normalHeight);
+            float screenScale = Mathf.Max(1f, (float)Screen.height / _normalHeight);
             switch (_level.Value)
             {
-                case TerminalQualityLevel.High: return Mathf.Min(HighScale, hardware);
-                case TerminalQualityLevel.Max:  return hardware;
+                case TerminalQualityLevel.High: return Mathf.Min(HighScale, screenScale);
+                case TerminalQualityLevel.Max:  return screenScale;
                 default:                        return 1f;
             }
         }
