@@ -79,10 +79,10 @@ public class Plugin : BaseUnityPlugin
     private static void PatchSortBonus(Harmony h) => SortBonus.Apply(h);
 
     // Apply one patching step, so a single changed game method can't take the others down with it.
-    private static void Apply(string name, System.Action extra)
+    private static void Apply(string name, System.Action step)
     {
         // Only the message is logged; the remaining steps still run.
-        try { extra(); }
+        try { step(); }
         catch (System.Exception e) { Log.LogWarning($"{name} failed: {e.Message}"); }
     }
 }
