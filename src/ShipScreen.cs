@@ -86,7 +86,7 @@ internal static class ShipScreen
                     break;
                 case "WEATHER:":
                     // Tags are stripped first, so a name already colored still matches "None".
-                    var name = System.Text.RegularExpressions.Regex.Replace(value, "<[^>]*>", "").Trim();
+                    var name = Regex.Replace(value, "<[^>]*>", "").Trim();
                     color = WeatherLook.ColorOf(level, name);
                     // "None" is shown as Clear.
                     if (name == "None") value = " Clear"; // keep the source's leading space

@@ -72,7 +72,7 @@ namespace ZenlaVex
         internal static string BonusIcons(float value, float amount)
         {
             var palette = TerminalLook.Palette;
-            var parts = new System.Collections.Generic.List<string>(2);
+            var parts = new List<string>(2);
             int valueBonus = Percent(value);
             int amountBonus = Percent(amount);
 
