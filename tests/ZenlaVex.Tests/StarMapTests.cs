@@ -19,7 +19,7 @@ public class StarMapTests
         Assert.DoesNotContain("Exception", output);
     }
 
-    // Job 13: `moons` opens the map, `starmap` or `map` closes and opens it, `moons text` shows the
+    // `moons` opens the map, `starmap` or `map` closes and opens it, `moons text` shows the
     // list once, and leaving the terminal closes it.
     [Fact]
     public void MoonsOpensTheMapAndStarmapTogglesIt()
@@ -50,7 +50,7 @@ public class StarMapTests
         Assert.Contains("STAR MAP  ·", s[4]);
     }
 
-    // Job 14: presets, grouping, links, info and hide answer; a pick in the settings menu redraws
+    // Presets, grouping, links, info and hide answer; a pick in the settings menu redraws
     // the open map, and Off closes it.
     [Fact]
     public void PresetAndSettingCommandsAnswerAndRedraw()
@@ -81,7 +81,7 @@ public class StarMapTests
         NothingThrown(output);
     }
 
-    // Job 15: arrows move through systems, planets and moons and back; the sector words change
+    // Arrows move through systems, planets and moons and back; the sector words change
     // sector and keep it, `all` goes back to the whole map; Enter on a moon opens its briefing.
     [Fact]
     public void KeysAndSectorWordsNavigateTheMap()
@@ -107,7 +107,7 @@ public class StarMapTests
         NothingThrown(output);
     }
 
-    // Job 16: a route from the map shows the briefing with cost and status, DENY goes back to the
+    // A route from the map shows the briefing with cost and status, DENY goes back to the
     // whole map, INFO shows the dossier, CONFIRM engages the autopilot and charts the moon.
     [Fact]
     public void BriefingsRouteDenyInfoAndConfirm()
@@ -127,7 +127,7 @@ public class StarMapTests
         NothingThrown(output);
     }
 
-    // Job 21: while the map shows the HUD fades out and the texture is at screen height; a theme
+    // While the map shows the HUD fades out and the texture is at screen height; a theme
     // picked in the settings recolours it; after leaving both come back.
     [Fact]
     public void MapFadesTheHudSharpensTheScreenAndTakesTheTheme()
@@ -163,7 +163,7 @@ public class StarMapShipTests
         Assert.Contains("←/→ SYSTEM:", _ship.Seen);
     }
 
-    // Job 15: a moon's name typed (one frame, nothing submitted) focuses that moon; a word of three
+    // A moon's name typed (one frame, nothing submitted) focuses that moon; a word of three
     // letters or more that names no moon says so.
     [Fact]
     public void TypingFocusesAMoonLiveAndAnUnknownWordSaysSo()
@@ -203,7 +203,7 @@ public class StarMapShipTests
         }
     }
 
-    // Job 13: a node with an image (the game's VIEW MONITOR) or a video closes the map.
+    // A node with an image (the game's VIEW MONITOR) or a video closes the map.
     [Fact]
     public void ANodeWithAnImageOrVideoClosesTheMap()
     {
