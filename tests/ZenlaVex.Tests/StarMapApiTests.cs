@@ -13,16 +13,16 @@ namespace ZenlaVex.Tests;
 [Collection("ship")]
 public class StarMapApiTests
 {
-    private readonly ShipFixture _f;
-    public StarMapApiTests(ShipFixture f) => _f = f;
+    private readonly ShipFixture _fixture;
+    public StarMapApiTests(ShipFixture fixture) => _fixture = fixture;
 
     [Fact]
     public void EachCallChangesTheShownMap()
     {
-        var map = new MapView(_f);
+        var map = new MapView(_fixture);
         GameNetworkManager.Instance.currentSaveFileName = "api-" + Guid.NewGuid();
-        _f.Ship.Round.ChangeLevel(1); // orbiting Experimentation, as at the start
-        _f.Ship.Type("starmap group auto");
+        _fixture.Ship.Round.ChangeLevel(1); // orbiting Experimentation, as at the start
+        _fixture.Ship.Type("starmap group auto");
         map.Open();
 
         // Look and size.
@@ -48,11 +48,11 @@ public class StarMapApiTests
         // The moon on it stops with speed 0 and moves to the side its phase says.
         StarMapApi.SetMoonSpeed("Experimentation", 0f);
         var still = map.Rect("Moon_Experimentation").anchoredPosition;
-        _f.Ship.Frames(20);
+        _fixture.Ship.Frames(20);
         Assert.Equal(still, map.Rect("Moon_Experimentation").anchoredPosition);
         StarMapApi.SetMoonOrbitOptions("Experimentation", phaseDegrees: 0f);
         Assert.True(map.X("Moon_Experimentation") > map.X("Body_Api Giant"));
-        _f.Ship.Type("starmap reload"); // a call after a reload still shows
+        _fixture.Ship.Type("starmap reload"); // a call after a reload still shows
         StarMapApi.SetMoonOrbitOptions("Experimentation", phaseDegrees: 180f);
         Assert.True(map.X("Moon_Experimentation") < map.X("Body_Api Giant"));
 
@@ -75,11 +75,11 @@ public class StarMapApiTests
 
         // A group of its own (shown with custom grouping), its system's look, a fake moon in it,
         // and a link.
-        _f.Ship.Type("starmap group custom");
+        _fixture.Ship.Type("starmap group custom");
         StarMapApi.SetMoonGroup("Assurance", "Api Sector", new Color(1f, 0.5f, 0f), 0);
-        Assert.Contains("<color=#FF8000><b>API SECTOR", _f.Seen);
+        Assert.Contains("<color=#FF8000><b>API SECTOR", _fixture.Seen);
         StarMapApi.SetSystemLook("Api Sector", starLabel: "Api Star");
-        Assert.Contains("API STAR", _f.Seen);
+        Assert.Contains("API STAR", _fixture.Seen);
         StarMapApi.AddFakeMoon("Api Rock", "Api Sector");
         Assert.NotNull(map.Node("Body_Api Rock"));
         StarMapApi.AddConnection("Vow", "Assurance", new Color(0f, 1f, 1f));
@@ -90,20 +90,20 @@ public class StarMapApiTests
         Assert.True(map.X("Moon_Vow") > 0f && map.Rect("Moon_Vow").anchoredPosition.y > 0f);
         StarMapApi.SetMoonPosition("Vow", -0.5f, -0.5f);
         Assert.True(map.X("Moon_Vow") < 0f && map.Rect("Moon_Vow").anchoredPosition.y < 0f);
-        _f.Ship.Type("starmap group auto");
+        _fixture.Ship.Type("starmap group auto");
     }
 }
 
 // The map's own objects under the terminal's MainContainer, found by name (a prefix for the star).
 public sealed class MapView
 {
-    private readonly ShipFixture _f;
-    public MapView(ShipFixture f) => _f = f;
+    private readonly ShipFixture _fixture;
+    public MapView(ShipFixture fixture) => _fixture = fixture;
 
     // Opens the full map, closing a briefing or opening a closed map as the player would.
     public void Open()
     {
-        for (int i = 0; i < 2 && !_f.Seen.Contains("MOONS ("); i++) _f.Ship.Type("starmap");
+        for (int i = 0; i < 2 && !_fixture.Seen.Contains("MOONS ("); i++) _fixture.Ship.Type("starmap");
     }
 
     private IEnumerable<Transform> All(Transform t) => new[] { t }.Concat(t.Cast<Transform>().SelectMany(All));
@@ -111,8 +111,8 @@ public sealed class MapView
     // Read once the frame has ended, as a redraw destroys the objects it replaces then.
     public Transform Node(string name)
     {
-        _f.Ship.Frames(1);
-        return All(_f.Ship.Terminal.terminalUIScreen.transform.Find("MainContainer"))
+        _fixture.Ship.Frames(1);
+        return All(_fixture.Ship.Terminal.terminalUIScreen.transform.Find("MainContainer"))
             .FirstOrDefault(t => t.gameObject.activeInHierarchy && (t.name == name || name == "Body_STAR" && t.name.StartsWith("Body_STAR::")));
     }
 

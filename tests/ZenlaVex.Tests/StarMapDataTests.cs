@@ -11,20 +11,20 @@ namespace ZenlaVex.Tests;
 [Collection("ship")]
 public class StarMapDataTests
 {
-    private readonly ShipFixture _f;
-    public StarMapDataTests(ShipFixture f) => _f = f;
+    private readonly ShipFixture _fixture;
+    public StarMapDataTests(ShipFixture fixture) => _fixture = fixture;
 
     [Fact]
     public void CustomMapsReloadReportABrokenFileAndExport()
     {
-        var ship = _f.Ship;
-        var map = new MapView(_f);
-        string custom = Path.Combine(_f.Folder, "config", "ZenlaVex", "starmap_custom.json");
-        string pack = Path.Combine(_f.Folder, "plugins", "pack", "pack.starmap.json");
+        var ship = _fixture.Ship;
+        var map = new MapView(_fixture);
+        string custom = Path.Combine(_fixture.Folder, "config", "ZenlaVex", "starmap_custom.json");
+        string pack = Path.Combine(_fixture.Folder, "plugins", "pack", "pack.starmap.json");
         Directory.CreateDirectory(Path.GetDirectoryName(pack));
         try
         {
-            Assert.True(File.Exists(Path.Combine(_f.Folder, "config", "ZenlaVex", "starmap_example.json")));
+            Assert.True(File.Exists(Path.Combine(_fixture.Folder, "config", "ZenlaVex", "starmap_example.json")));
             ship.Type("starmap group auto");
             map.Open();
             Assert.Null(map.Node("Body_Lumen"));
@@ -43,18 +43,18 @@ public class StarMapDataTests
             Assert.NotNull(map.Node("Body_Lumen"));
             Assert.Contains(new UnityEngine.Color32(255, 0, 255, 36), map.LineColours());
             ship.Type("route rend");
-            Assert.Contains("SECTOR:</color> DEEP FIELD", _f.Seen);
-            Assert.Contains("<color=#FF00AA>", _f.Seen);
+            Assert.Contains("SECTOR:</color> DEEP FIELD", _fixture.Seen);
+            Assert.Contains("<color=#FF00AA>", _fixture.Seen);
             ship.Type("deny");
 
             File.WriteAllText(custom, "moons: Rend");
             ship.Type("starmap reload");
-            Assert.Contains("StarMapCustom: failed to parse 'starmap_custom.json'", _f.Log.ToString());
-            Assert.Contains("MOONS (", _f.Seen);
+            Assert.Contains("StarMapCustom: failed to parse 'starmap_custom.json'", _fixture.Log.ToString());
+            Assert.Contains("MOONS (", _fixture.Seen);
             Assert.Null(map.Node("Body_Lumen"));
 
             ship.Type("starmap export");
-            string export = File.ReadAllText(Path.Combine(_f.Folder, "config", "ZenlaVex", "starmap_export.json"));
+            string export = File.ReadAllText(Path.Combine(_fixture.Folder, "config", "ZenlaVex", "starmap_export.json"));
             foreach (var level in ship.Levels)
                 Assert.Contains($"\"{level.PlanetName.Split(' ')[1]}\": {{", export);
         }
@@ -69,8 +69,8 @@ public class StarMapDataTests
     [Fact]
     public void MapReadsTheOtherMods()
     {
-        var ship = _f.Ship;
-        var map = new MapView(_f);
+        var ship = _fixture.Ship;
+        var map = new MapView(_fixture);
         LevelManager.TryGetExtendedLevel(ship.Levels[4], out var offense);
         try
         {
@@ -82,12 +82,12 @@ public class StarMapDataTests
             ship.Type("other");
             map.Open();
             // All six moons, the two locked ones (BaconCards', LethalLevelLoader's) masked.
-            Assert.Contains("MOONS (6)", _f.Seen);
-            Assert.DoesNotContain("Titan", _f.Seen);
-            Assert.DoesNotContain("Offense", _f.Seen);
+            Assert.Contains("MOONS (6)", _fixture.Seen);
+            Assert.DoesNotContain("Titan", _fixture.Seen);
+            Assert.DoesNotContain("Offense", _fixture.Seen);
             ship.Type("route rend");
-            Assert.Contains("TIER 1", _f.Seen);
-            Assert.Contains("$825", _f.Seen); // $550 with a 50% curse
+            Assert.Contains("TIER 1", _fixture.Seen);
+            Assert.Contains("$825", _fixture.Seen); // $550 with a 50% curse
 
             ship.Type("deny");
             ship.Type("route vow");
@@ -101,7 +101,7 @@ public class StarMapDataTests
             // where it was, so after leaving and using the terminal again it recalls 'starmap'.
             ship.Type("other");
             ship.Type("starmap");
-            Assert.Contains("MOONS (", _f.Seen);
+            Assert.Contains("MOONS (", _fixture.Seen);
             ship.Press("up");
             ship.Press("up");
             ship.Terminal.QuitTerminal();
@@ -121,7 +121,7 @@ public class StarMapDataTests
     }
 
     // The star map briefing's estimated loot in credits.
-    private int Loot() => int.Parse(Regex.Match(_f.Seen, @"EST\. LOOT</color>\s+<color=#\w+>~\$([\d,]+)").Groups[1].Value.Replace(",", ""));
+    private int Loot() => int.Parse(Regex.Match(_fixture.Seen, @"EST\. LOOT</color>\s+<color=#\w+>~\$([\d,]+)").Groups[1].Value.Replace(",", ""));
 }
 
 public class StarMapChartingTests

@@ -150,17 +150,17 @@ public class StarMapTests
 [Collection("ship")]
 public class StarMapShipTests
 {
-    private readonly ShipFixture _ship;
+    private readonly ShipFixture _fixture;
 
-    public StarMapShipTests(ShipFixture ship) => _ship = ship;
+    public StarMapShipTests(ShipFixture fixture) => _fixture = fixture;
 
     // From a fresh start of the terminal, whatever an earlier test left.
     private void OpenMap()
     {
-        _ship.Ship.Terminal.BeginUsingTerminal();
-        _ship.Ship.Type("starmap hide");
-        _ship.Ship.Type("starmap");
-        Assert.Contains("←/→ SYSTEM:", _ship.Seen);
+        _fixture.Ship.Terminal.BeginUsingTerminal();
+        _fixture.Ship.Type("starmap hide");
+        _fixture.Ship.Type("starmap");
+        Assert.Contains("←/→ SYSTEM:", _fixture.Seen);
     }
 
     // A moon's name typed (one frame, nothing submitted) focuses that moon; a word of three
@@ -169,18 +169,18 @@ public class StarMapShipTests
     public void TypingFocusesAMoonLiveAndAnUnknownWordSaysSo()
     {
         OpenMap();
-        var terminal = _ship.Ship.Terminal;
+        var terminal = _fixture.Ship.Terminal;
         terminal.screenText.text += "vow";
-        _ship.Ship.Frames(1);
-        Assert.Contains("»Vow", _ship.Seen);
-        Assert.Contains("56 VOW  <color=#73F09E>[OPEN]</color>", _ship.Seen);
+        _fixture.Ship.Frames(1);
+        Assert.Contains("»Vow", _fixture.Seen);
+        Assert.Contains("56 VOW  <color=#73F09E>[OPEN]</color>", _fixture.Seen);
         terminal.screenText.text = terminal.screenText.text[..^3] + "xyzzy";
-        _ship.Ship.Frames(1);
-        Assert.Contains("no moon matches \"xyzzy\"", _ship.Seen);
-        Assert.DoesNotContain("»Vow", _ship.Seen);
+        _fixture.Ship.Frames(1);
+        Assert.Contains("no moon matches \"xyzzy\"", _fixture.Seen);
+        Assert.DoesNotContain("»Vow", _fixture.Seen);
 
         // More moons than the list has rows: the last one in the list, typed, shows in it.
-        var round = _ship.Ship.Round;
+        var round = _fixture.Ship.Round;
         var (levels, catalogue) = (round.levels, terminal.moonsCatalogueList);
         try
         {
@@ -193,8 +193,8 @@ public class StarMapShipTests
             (round.levels, terminal.moonsCatalogueList) = (levels.Concat(extra).ToArray(), catalogue.Concat(extra).ToArray());
             OpenMap();
             terminal.screenText.text += "titan";
-            _ship.Ship.Frames(1);
-            Assert.Contains("»Titan", _ship.Seen);
+            _fixture.Ship.Frames(1);
+            Assert.Contains("»Titan", _fixture.Seen);
         }
         finally
         {
@@ -208,13 +208,13 @@ public class StarMapShipTests
     public void ANodeWithAnImageOrVideoClosesTheMap()
     {
         OpenMap();
-        _ship.Ship.Type("view monitor");
-        Assert.DoesNotContain("STAR MAP", _ship.Seen);
+        _fixture.Ship.Type("view monitor");
+        Assert.DoesNotContain("STAR MAP", _fixture.Seen);
         var video = ScriptableObject.CreateInstance<TerminalNode>();
         video.displayVideo = new VideoClip();
         OpenMap();
-        _ship.Ship.Terminal.LoadNewNode(video);
-        _ship.Ship.Frames(1);
-        Assert.DoesNotContain("STAR MAP", _ship.Seen);
+        _fixture.Ship.Terminal.LoadNewNode(video);
+        _fixture.Ship.Frames(1);
+        Assert.DoesNotContain("STAR MAP", _fixture.Seen);
     }
 }
