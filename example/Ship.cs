@@ -180,14 +180,14 @@ public sealed class Ship
         {
             string moon = level.PlanetName.Split(' ')[1];
             int price = Moons[level.levelID].Price;
-            var go = Node(moon + "Route", $"Routing autopilot to {level.PlanetName}.\nYour new balance is [playerCredits].\n\nPlease enjoy your flight.\n\n");
-            go.buyRerouteToMoon = level.levelID;
-            go.itemCost = price;
+            var confirmed = Node(moon + "Route", $"Routing autopilot to {level.PlanetName}.\nYour new balance is [playerCredits].\n\nPlease enjoy your flight.\n\n");
+            confirmed.buyRerouteToMoon = level.levelID;
+            confirmed.itemCost = price;
             var ask = Node(moon + "RouteConfirm", $"The cost to route to {level.PlanetName} is [totalCost]. It is currently [currentPlanetTime] on this moon.\n\nPlease CONFIRM or DENY.\n\n");
             ask.buyRerouteToMoon = -2;
             ask.displayPlanetInfo = level.levelID;
             ask.itemCost = price;
-            ask.terminalOptions = new[] { new CompatibleNoun { noun = confirm, result = go }, new CompatibleNoun { noun = deny, result = cancelled } };
+            ask.terminalOptions = new[] { new CompatibleNoun { noun = confirm, result = confirmed }, new CompatibleNoun { noun = deny, result = cancelled } };
             var noun = Word(moon.ToLowerInvariant());
             noun.defaultVerb = route;
             routeNouns.Add(new CompatibleNoun { noun = noun, result = ask });
@@ -270,9 +270,9 @@ public sealed class Ship
     public static IEnumerable<string> SettingsRows(GameObject menu) =>
         menu.transform.Find("SettingsPanel").Cast<Transform>().Select(row =>
         {
-            var d = row.GetComponent<TMP_Dropdown>();
+            var dropdown = row.GetComponent<TMP_Dropdown>();
             var label = row.Find("Label2")?.GetComponent<TMP_Text>()?.text;
-            return $"{label} [{string.Join(", ", d.options.Select(o => o.text))}] = {d.options[d.value].text}  (y {((RectTransform)row).anchoredPosition.y})";
+            return $"{label} [{string.Join(", ", dropdown.options.Select(o => o.text))}] = {dropdown.options[dropdown.value].text}  (y {((RectTransform)row).anchoredPosition.y})";
         });
 
     // A player's pick in the row whose caption starts with the given words.
@@ -281,10 +281,10 @@ public sealed class Ship
         foreach (Transform row in menu.transform.Find("SettingsPanel"))
         {
             if (row.Find("Label2")?.GetComponent<TMP_Text>()?.text.StartsWith(caption, StringComparison.OrdinalIgnoreCase) != true) continue;
-            var d = row.GetComponent<TMP_Dropdown>();
-            int i = d.options.FindIndex(o => string.Equals(o.text, option, StringComparison.OrdinalIgnoreCase));
+            var dropdown = row.GetComponent<TMP_Dropdown>();
+            int i = dropdown.options.FindIndex(o => string.Equals(o.text, option, StringComparison.OrdinalIgnoreCase));
             if (i < 0) return false;
-            d.value = i;
+            dropdown.value = i;
             return true;
         }
         return false;
