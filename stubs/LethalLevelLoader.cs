@@ -154,11 +154,11 @@ namespace LethalLevelLoader
             foreach (var noun in route.compatibleNouns)
             {
                 var ask = noun?.result;
-                var go = ask?.terminalOptions.Select(o => o?.result).FirstOrDefault(r => r != null && r.buyRerouteToMoon == level.levelID);
-                if (go == null) continue;
+                var confirmed = ask?.terminalOptions.Select(o => o?.result).FirstOrDefault(r => r != null && r.buyRerouteToMoon == level.levelID);
+                if (confirmed == null) continue;
                 int price = ext.RoutePrice;
                 ext.RouteNode = ask;
-                ext.RouteConfirmNode = go;
+                ext.RouteConfirmNode = confirmed;
                 if (ext.PriceSet) ext.RoutePrice = price;
                 return;
             }

@@ -126,9 +126,9 @@ namespace TerminalFormatter.Nodes
                 return (Name: item.itemName, Sale: sale < 100 ? $"(-{100 - sale}%)" : "", Price: "$" + item.creditsWorth * sale / 100,
                     Owned: "×" + (Owned.TryGetValue(item.itemName, out int n) ? n : 0));
             }).ToList();
-            int name = Math.Max(4, rows.Select(r => r.Name.Length).DefaultIfEmpty(0).Max());
-            int sales = rows.Select(r => r.Sale.Length).DefaultIfEmpty(0).Max();
-            int price = Math.Max(5, rows.Select(r => r.Price.Length).DefaultIfEmpty(0).Max());
+            int nameWidth = Math.Max(4, rows.Select(r => r.Name.Length).DefaultIfEmpty(0).Max());
+            int saleWidth = rows.Select(r => r.Sale.Length).DefaultIfEmpty(0).Max();
+            int priceWidth = Math.Max(5, rows.Select(r => r.Price.Length).DefaultIfEmpty(0).Max());
 
             const string title = "COMPANY STORE";
             var text = new StringBuilder();
@@ -139,15 +139,15 @@ namespace TerminalFormatter.Nodes
             if (ConfigManager.ShowHelpText?.Value == true)
                 text.Append("Type BUY and an item's name to order it, or INFO to read about it.\n");
             text.Append("\n[ITEMS]\n");
-            string saleGap = sales > 0 ? new string(' ', sales) + "  " : "";
-            string header = "  " + "Name".PadRight(name) + "  " + saleGap + "Price".PadLeft(price) + "  Owned";
+            string saleGap = saleWidth > 0 ? new string(' ', saleWidth) + "  " : "";
+            string header = "  " + "Name".PadRight(nameWidth) + "  " + saleGap + "Price".PadLeft(priceWidth) + "  Owned";
             text.Append(header).Append('\n');
             text.Append("  ").Append('-', header.Length - 2).Append('\n');
             foreach (var row in rows)
             {
-                string sale = sales > 0 ? row.Sale.PadLeft(sales) + "  " : "";
-                text.Append("* ").Append(row.Name.PadRight(name)).Append("  ").Append(sale)
-                    .Append(row.Price.PadLeft(price)).Append("  ").Append(row.Owned).Append('\n');
+                string sale = saleWidth > 0 ? row.Sale.PadLeft(saleWidth) + "  " : "";
+                text.Append("* ").Append(row.Name.PadRight(nameWidth)).Append("  ").Append(sale)
+                    .Append(row.Price.PadLeft(priceWidth)).Append("  ").Append(row.Owned).Append('\n');
             }
             return text.ToString().TrimEnd();
         }
