@@ -451,14 +451,14 @@ internal static class StarMapCatalog
             // array skips the check.
             if (leftOut != null && Array.Exists(leftOut, n => string.Equals(n, shortName, StringComparison.OrdinalIgnoreCase))) continue;
 
-            // Each LLL flag counts only when the bridge found the level. A tuPrice of -1 means LLL
+            // Each LLL flag counts only when the bridge found the level. A lllPrice of -1 means LLL
             // gave no price.
-            bool tuRemoved = lll.Found && lll.IsRemoved;
-            bool tuHidden = lll.Found && lll.IsHidden;
-            bool tuLocked = lll.Found && lll.IsLocked;
-            int tuPrice = lll.Found ? lll.RoutePrice : -1;
+            bool lllRemoved = lll.Found && lll.IsRemoved;
+            bool lllHidden = lll.Found && lll.IsHidden;
+            bool lllLocked = lll.Found && lll.IsLocked;
+            int lllPrice = lll.Found ? lll.RoutePrice : -1;
             // A removed level is dropped unless it is the company moon.
-            if (tuRemoved && !isCompany) continue;
+            if (lllRemoved && !isCompany) continue;
 
             // Nodes indexed from the Terminal win; LLL's own route and confirm nodes only fill
             // gaps.
@@ -510,7 +510,7 @@ internal static class StarMapCatalog
             else if (MoonListApi.Hides(level)) isLocked = true;   // no progression installed, the hidden list still decides what is locked
             // Applied after every progression branch, so an LLL lock cannot be undone by
             // progression.
-            if (!isCompany && tuLocked) isLocked = true;          // a mod declared its own planet locked right in its terminal keyword
+            if (!isCompany && lllLocked) isLocked = true;          // a mod declared its own planet locked right in its terminal keyword
 
             // PlanetName keeps its leading number; the trimmed short name is used only when
             // PlanetName is blank.
@@ -529,7 +529,7 @@ internal static class StarMapCatalog
             // TerminalUtils check reports hidden moons.
             bool tuReported = StarMapLllBridge.IsHiddenByTerminalUtils(level) || (!StarMapLllBridge.HasLll && VanillaHiddenMoons.Contains(shortName));
 
-            bool hideUntilReveal = tuHidden || tuReported;
+            bool hideUntilReveal = lllHidden || tuReported;
             // A null setting counts as off.
             bool showAllMoons = StarMap.ShowAllMoons != null && StarMap.ShowAllMoons.Value;
             // && binds tighter than ||, so this means ShowAllMoons, or else the formatter's own
@@ -540,10 +540,10 @@ internal static class StarMapCatalog
             if (!isCompany && hiddenUntilRouted && !showAllMoons && !isCurrent && !discovered) continue;
             // A reported hidden planet clears once it is current or discovered, or once BaconCards has it unlocked in a tier.
             if (!isCompany && hideUntilReveal && !showHidden && !isCurrent && !discovered
-                && (!_hasBaconCards || tier <= 0 || isLocked || tuLocked)) continue;
+                && (!_hasBaconCards || tier <= 0 || isLocked || lllLocked)) continue;
             // Drops an LLL-locked moon only when no progression is installed. With progression,
             // the moon stays in and is marked through isLocked.
-            if (!isCompany && tuLocked && !showHidden && !isCurrent && !progression) continue;   // a modded terminal LOCK keyword
+            if (!isCompany && lllLocked && !showHidden && !isCurrent && !progression) continue;   // a modded terminal LOCK keyword
             // Locked moons are kept only when ShowAllMoons or ShowLockedMoons is on.
             if (isLocked && !showAllMoons && !StarMap.ShowLockedMoons.Value) continue;
 
@@ -552,7 +552,7 @@ internal static class StarMapCatalog
             // the fallback.
             int price = 0;
             if (isCompany) price = 0;
-            else if (tuPrice >= 0) price = tuPrice;        // the mod's own price
+            else if (lllPrice >= 0) price = lllPrice;        // the mod's own price
             else if (confirmNode != null && confirmNode.itemCost >= 0) price = confirmNode.itemCost;
             else if (askNode != null && askNode.itemCost >= 0) price = askNode.itemCost;
 
