@@ -353,22 +353,22 @@ internal static class StarMapCatalog
         // TerminalFormatter: its AlwaysDisplayHiddenMoons is its own setting. Reading it lets a planet TF chooses to show get offered too, not just ours.
         try
         {
-            if (Chainloader.PluginInfos.TryGetValue("TerminalFormatter", out var tfInfoR) && tfInfoR?.Instance != null)
+            if (Chainloader.PluginInfos.TryGetValue("TerminalFormatter", out var tfInfo) && tfInfo?.Instance != null)
             {
                 // The config type is resolved inside the plugin's own assembly, and with
                 // throwOnError false, so a missing type gives null instead of an exception.
-                var tfCfg = tfInfoR.Instance.GetType().Assembly.GetType("TerminalFormatter.ConfigManager", false);
+                var configType = tfInfo.Instance.GetType().Assembly.GetType("TerminalFormatter.ConfigManager", false);
                 // A static property holding a config entry object; GetValue(null) returns the entry
                 // itself, not its value.
-                var entryV = tfCfg != null ? AccessTools.Property(tfCfg, "AlwaysDisplayHiddenMoons")?.GetValue(null) : null;
+                var setting = configType != null ? AccessTools.Property(configType, "AlwaysDisplayHiddenMoons")?.GetValue(null) : null;
                 // The entry's generic type is not known here, so its Value property is fetched by
                 // name.
-                var valProp = entryV?.GetType().GetProperty("Value");
-                if (entryV != null && valProp != null)
+                var valProp = setting?.GetType().GetProperty("Value");
+                if (setting != null && valProp != null)
                 {
                     // Captures the entry rather than its current value, so each call reads the
                     // live setting and a change takes effect on the next catalog build.
-                    _getShowHiddenMoons = () => (bool)valProp.GetValue(entryV);
+                    _getShowHiddenMoons = () => (bool)valProp.GetValue(setting);
                     _hasFormatterHiddenSetting = true;
                 }
             }
@@ -491,10 +491,10 @@ internal static class StarMapCatalog
                 // tier and lock when both are installed.
                 tier = MoonListApi.GroupOf(level);
                 isLocked = MoonListApi.Hides(level);
-                string gt = MoonListApi.TitleOf(tier);
+                string title = MoonListApi.TitleOf(tier);
                 // An empty title falls back to "OPEN" for tier 0 or below, otherwise "TIER n". A
                 // title is stripped of rich-text tags and upper-cased.
-                tierLabel = !string.IsNullOrEmpty(gt) ? StripRichTags.Replace(gt, "").ToUpperInvariant() : (tier <= 0 ? "OPEN" : string.Format("TIER {0}", tier));
+                tierLabel = !string.IsNullOrEmpty(title) ? StripRichTags.Replace(title, "").ToUpperInvariant() : (tier <= 0 ? "OPEN" : string.Format("TIER {0}", tier));
                 // Any title starting with OPEN, such as "Open moons", is shortened to plain
                 // "OPEN".
                 if (tierLabel.StartsWith("OPEN", StringComparison.OrdinalIgnoreCase)) tierLabel = "OPEN";
@@ -750,7 +750,7 @@ internal static class StarMapCatalog
             // Price holds the displayed, discounted value that the sort and later pass read;
             // OriginalPrice keeps the route's own cost. RouteAskNode prefers the ask node and
             // falls back to the confirm node.
-            StarMapMoon mEntry = new StarMapMoon
+            StarMapMoon entry = new StarMapMoon
             {
                 Level = level,
                 LevelId = level.levelID,
@@ -800,13 +800,13 @@ internal static class StarMapCatalog
             {
                 // The buy rate is a fraction, so 0.8 becomes "BUYS SCRAP AT 80%".
                 int pct = Mathf.RoundToInt(sor.companyBuyingRate * 100f);
-                mEntry.SellingNote = string.Format("BUYS SCRAP AT {0}%", pct);
+                entry.SellingNote = string.Format("BUYS SCRAP AT {0}%", pct);
             }
             // Weather must come first: the telemetry's loot estimate uses ScrapValueMult and
             // ScrapAmountMult, and its danger note reads the weather fields.
-            PopulateWeather(mEntry);
-            PopulateTelemetry(mEntry, lll);
-            list.Add(mEntry);
+            PopulateWeather(entry);
+            PopulateTelemetry(entry, lll);
+            list.Add(entry);
         }
 
         // Pass 2: a mod with two or more moons gets a system body named after the mod; a lone mod moon goes to a shared bucket
@@ -819,28 +819,28 @@ internal static class StarMapCatalog
             var m = list[i];
             // Company, vanilla and keyless moons are never regrouped by mod.
             if (m.IsCompany || m.IsVanilla || string.IsNullOrEmpty(m.ModKey)) continue;
-            presenceByMod[m.ModKey] = presenceByMod.TryGetValue(m.ModKey, out int p0) ? p0 + 1 : 1;
+            presenceByMod[m.ModKey] = presenceByMod.TryGetValue(m.ModKey, out int count) ? count + 1 : 1;
         }
-        var attribution = StarMap.EffectiveGrouping;
+        var groupingMode = StarMap.EffectiveGrouping;
         for (int i = 0; i < list.Count; i++)
         {
             var m = list[i];
             if (m.IsCompany || m.IsVanilla || string.IsNullOrEmpty(m.ModKey)) continue;
             // A mod with two or more moons gets a shared body named after its display name, which
             // ResolveBodies later creates.
-            if (presenceByMod.TryGetValue(m.ModKey, out int p) && p >= 2)
+            if (presenceByMod.TryGetValue(m.ModKey, out int count) && count >= 2)
             {
                 // Fills the body only when neither lore nor config gave one.
                 if (!m.HasCustomOrbit && string.IsNullOrEmpty(m.OrbitBody)) m.OrbitBody = m.ModDisplayName;
             }
-            else if (!m.HasCustomGroup && (attribution == StarMapGrouping.Mod || (attribution == StarMapGrouping.Auto && !progression)))
+            else if (!m.HasCustomGroup && (groupingMode == StarMapGrouping.Mod || (groupingMode == StarMapGrouping.Auto && !progression)))
             {
                 // Cluster 850 sorts after every hashed mod cluster, since AssignModGroup keeps
                 // those within 10 to 809.
                 m.ClusterGroup = 850;
                 // The same bucket is called "OTHER MODS" under Mod grouping and "OUTER RIM" under
                 // Tier grouping without progression.
-                m.ClusterLabel = attribution == StarMapGrouping.Mod ? "OTHER MODS" : "OUTER RIM";
+                m.ClusterLabel = groupingMode == StarMapGrouping.Mod ? "OTHER MODS" : "OUTER RIM";
                 m.TierColor = DefaultTierColors[1];
             }
         }
@@ -1048,7 +1048,7 @@ internal static class StarMapCatalog
         // gives tier 4.
         int tier = isCompany ? -1 : (price <= 0 ? 0 : price < 550 ? 1 : price < 850 ? 2 : price < 1300 ? 3 : 4);
         StartOfRound sor = StartOfRound.Instance;
-        var mVsl = new StarMapMoon
+        var entry = new StarMapMoon
         {
             Level = level,
             LevelId = level.levelID,
@@ -1066,10 +1066,10 @@ internal static class StarMapCatalog
             ClusterLabel = isCompany ? "COMPANY" : "UNCHARTED SECTOR",
         };
         // Unlike the catalog, only the company moon gets a selling note here.
-        if (isCompany && sor != null) mVsl.SellingNote = string.Format("BUYS SCRAP AT {0}%", Mathf.RoundToInt(sor.companyBuyingRate * 100f));
-        PopulateWeather(mVsl);
-        PopulateTelemetry(mVsl, lll);
-        return mVsl;
+        if (isCompany && sor != null) entry.SellingNote = string.Format("BUYS SCRAP AT {0}%", Mathf.RoundToInt(sor.companyBuyingRate * 100f));
+        PopulateWeather(entry);
+        PopulateTelemetry(entry, lll);
+        return entry;
     }
 
     /// <summary>
@@ -1111,9 +1111,9 @@ internal static class StarMapCatalog
             {
                 // Options without a result, or whose result does not reroute, are passed over.
                 if (opt?.result == null || opt.result.buyRerouteToMoon < 0) continue;
-                int mid = opt.result.buyRerouteToMoon;
-                if (!askMap.ContainsKey(mid)) askMap[mid] = node;
-                if (!confirmMap.ContainsKey(mid)) confirmMap[mid] = opt.result;
+                int levelId = opt.result.buyRerouteToMoon;
+                if (!askMap.ContainsKey(levelId)) askMap[levelId] = node;
+                if (!confirmMap.ContainsKey(levelId)) confirmMap[levelId] = opt.result;
                 // Only the first rerouting option is used; any later option of the same node is
                 // never registered.
                 break;
@@ -1287,19 +1287,19 @@ internal static class StarMapCatalog
             if (colon > 0) fromUnique = lll.UniqueId.Substring(0, colon).Trim();
         }
 
-        string modL = !string.IsNullOrWhiteSpace(lll.ModName) ? lll.ModName.Trim() : "";
-        string authorL = !string.IsNullOrWhiteSpace(lll.AuthorName) ? lll.AuthorName.Trim() : "";
+        string modName = !string.IsNullOrWhiteSpace(lll.ModName) ? lll.ModName.Trim() : "";
+        string authorName = !string.IsNullOrWhiteSpace(lll.AuthorName) ? lll.AuthorName.Trim() : "";
 
         // LLL "guesses" with placeholder modName / Vanilla for zero-catalog or unnamed packs, Unique is the only honest lane then
-        bool nameIsPlaceholder = string.IsNullOrEmpty(modL) ||
-            modL.IndexOf("Lethal Company", StringComparison.OrdinalIgnoreCase) >= 0 ||
-            modL.Equals("Vanilla", StringComparison.OrdinalIgnoreCase) ||
-            modL.Equals("Unknown", StringComparison.OrdinalIgnoreCase);
+        bool nameIsPlaceholder = string.IsNullOrEmpty(modName) ||
+            modName.IndexOf("Lethal Company", StringComparison.OrdinalIgnoreCase) >= 0 ||
+            modName.Equals("Vanilla", StringComparison.OrdinalIgnoreCase) ||
+            modName.Equals("Unknown", StringComparison.OrdinalIgnoreCase);
 
         // Key sources in order: the UniqueId prefix, then a real mod name, then the author. All
         // three blank gives no key.
         string extractedKey = !string.IsNullOrEmpty(fromUnique) ? fromUnique :
-            (!nameIsPlaceholder ? modL : authorL);
+            (!nameIsPlaceholder ? modName : authorName);
 
         if (string.IsNullOrWhiteSpace(extractedKey))
         {
@@ -1313,7 +1313,7 @@ internal static class StarMapCatalog
         modKey = extractedKey.ToLowerInvariant().Replace(" ", "").Replace("_", "").Replace("-", "");
         // The shown name prefers a real mod name, then the author, then the UniqueId prefix. It
         // can therefore come from a different source than the key.
-        string pretty = FormatSystemName(!nameIsPlaceholder ? modL : (!string.IsNullOrEmpty(authorL) ? authorL : fromUnique));
+        string pretty = FormatSystemName(!nameIsPlaceholder ? modName : (!string.IsNullOrEmpty(authorName) ? authorName : fromUnique));
         // If formatting leaves nothing, the upper-cased raw key is shown.
         displayName = string.IsNullOrEmpty(pretty) ? extractedKey.ToUpperInvariant() : pretty;
     }
@@ -1425,7 +1425,7 @@ internal static class StarMapCatalog
                 string n = sr.enemyType.enemyName;
                 if (string.IsNullOrWhiteSpace(n)) continue;
                 // An enemy listed in both tables is counted once, at its larger rarity.
-                threats[n] = threats.TryGetValue(n, out int er) ? Math.Max(er, sr.rarity) : sr.rarity;
+                threats[n] = threats.TryGetValue(n, out int seen) ? Math.Max(seen, sr.rarity) : sr.rarity;
             }
         }
         Collect(lvl.Enemies);
@@ -1454,14 +1454,14 @@ internal static class StarMapCatalog
         {
             // Builds a rarity-weighted average of each item's midpoint value. For example, rarity
             // 1 at midpoint 40 and rarity 3 at midpoint 60 give 220 / 4 = 55.
-            float rarityTotal = 0f, weightedAvg = 0f;
+            float rarityTotal = 0f, weightedSum = 0f;
             foreach (var e in lvl.spawnableScrap)
             {
                 // Entries without an item, or with zero or negative rarity, are left out of both
                 // sums.
                 if (e?.spawnableItem == null || e.rarity <= 0) continue;
                 rarityTotal += e.rarity;
-                weightedAvg += e.rarity * (e.spawnableItem.minValue + e.spawnableItem.maxValue) * 0.5f;
+                weightedSum += e.rarity * (e.spawnableItem.minValue + e.spawnableItem.maxValue) * 0.5f;
             }
             if (rarityTotal > 0f)
             {
@@ -1471,7 +1471,7 @@ internal static class StarMapCatalog
                 // Worked example: min 10 and max 20 scrap with multipliers of 1 give 15 items; 15
                 // × 50 average × 0.4 = 300, then 300 / 10 rounds to 30, and × 10 gives 300, shown
                 // as "~$300 (15 items)". The rounding goes to the nearest 10.
-                int center = Mathf.RoundToInt(avgItems * (weightedAvg / rarityTotal) * 0.4f * valueMult / 10f) * 10;
+                int center = Mathf.RoundToInt(avgItems * (weightedSum / rarityTotal) * 0.4f * valueMult / 10f) * 10;
                 entry.LootSummary = string.Format("~${0:N0} ({1} items)", center, Mathf.RoundToInt(avgItems));
             }
         }
