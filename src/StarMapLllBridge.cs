@@ -60,12 +60,12 @@ namespace ZenlaVex
                 if (tags != null)
                 foreach (var tag in tags)
                 {
-                    var n = tag != null ? tag.contentTagName : null;
-                    if (string.IsNullOrEmpty(n)) continue;
+                    var tagName = tag != null ? tag.contentTagName : null;
+                    if (string.IsNullOrEmpty(tagName)) continue;
                     // Case-insensitive substring match, so a tag such as "Sellable" or
                     // "CompanyMoon" counts, and the first match ends the scan.
-                    if (n.IndexOf("company", StringComparison.OrdinalIgnoreCase) >= 0
-                        || n.IndexOf("sell", StringComparison.OrdinalIgnoreCase) >= 0)
+                    if (tagName.IndexOf("company", StringComparison.OrdinalIgnoreCase) >= 0
+                        || tagName.IndexOf("sell", StringComparison.OrdinalIgnoreCase) >= 0)
                     { companyTagged = true; break; }
                 }
             }
