@@ -41,9 +41,9 @@ namespace ZenlaVex
                 // blank save name all fall back to the shared "default" key.
                 try
                 {
-                    var gnm = GameNetworkManager.Instance;
-                    if (gnm != null && !string.IsNullOrWhiteSpace(gnm.currentSaveFileName))
-                        return gnm.currentSaveFileName.Trim();
+                    var manager = GameNetworkManager.Instance;
+                    if (manager != null && !string.IsNullOrWhiteSpace(manager.currentSaveFileName))
+                        return manager.currentSaveFileName.Trim();
                 }
                 catch { }
                 return "default";
@@ -116,8 +116,7 @@ namespace ZenlaVex
             // StarMapLllBridge.ReadLll returns for it. A blank result is rejected by the string
             // overload.
             var lll = StarMapLllBridge.ReadLll(level);
-            var sn = StarMapCatalog.ResolveShortNamePublic(level, lll);
-            return MarkDiscovered(sn);
+            return MarkDiscovered(StarMapCatalog.ResolveShortNamePublic(level, lll));
         }
 
         /// <summary>Chart every installed moon (starmap discover all), saves once.</summary>
@@ -135,10 +134,10 @@ namespace ZenlaVex
             int added = 0;
             if (shortNames != null)
             {
-                foreach (var sn in shortNames)
+                foreach (var name in shortNames)
                 {
-                    if (string.IsNullOrWhiteSpace(sn)) continue;
-                    if (set.Add(sn.Trim())) added++;
+                    if (string.IsNullOrWhiteSpace(name)) continue;
+                    if (set.Add(name.Trim())) added++;
                 }
             }
             if (added > 0)
@@ -202,7 +201,7 @@ namespace ZenlaVex
                 // and a comma after every entry except the last.
                 var sb = new StringBuilder();
                 sb.AppendLine("{");
-                int si = 0;
+                int written = 0;
                 foreach (var kv in BySave)
                 {
                     var names = new List<string>(kv.Value);
@@ -214,9 +213,9 @@ namespace ZenlaVex
                         sb.Append('"').Append(Escape(names[i])).Append('"');
                     }
                     sb.Append(']');
-                    // si counts the entries written so far. For example, with 3 saves, commas
+                    // Counts the entries written so far. For example, with 3 saves, commas
                     // follow the first and second entries only.
-                    if (++si < BySave.Count) sb.Append(',');
+                    if (++written < BySave.Count) sb.Append(',');
                     sb.AppendLine();
                 }
                 sb.AppendLine("}");
