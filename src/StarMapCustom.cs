@@ -343,8 +343,8 @@ namespace ZenlaVex
                 if (File.Exists(ExampleJsonPath))
                 {
                     // keep if it already looks up to date (contains our newest marker)
-                    string cur = File.ReadAllText(ExampleJsonPath);
-                    if (cur.Contains("\"hiddenUntilRouted\""))
+                    string existing = File.ReadAllText(ExampleJsonPath);
+                    if (existing.Contains("\"hiddenUntilRouted\""))
                         return;
                 }
 
@@ -463,8 +463,7 @@ namespace ZenlaVex
                 if (dict == null) throw new FormatException("no JSON object at its root");
                 // Relative icon paths resolve against the folder of the file that names them, so a
                 // mod can ship icons next to its own starmap file.
-                string? sourceDir = Path.GetDirectoryName(path);
-                string baseDir = sourceDir ?? ConfigDir;
+                string baseDir = Path.GetDirectoryName(path) ?? ConfigDir;
 
                 // Keys inside every object are case-insensitive because ReadObject builds its
                 // dictionaries that way, so 'Groups' or 'ORDER' also match.
@@ -538,7 +537,7 @@ namespace ZenlaVex
                             spec.Size = Mathf.Clamp(bSize, 0.4f, 4.5f);
                         }
                         if (TryColor(bd, "color", out var bCol)) { spec.HasColor = true; spec.Color = bCol; }
-                        if (TryColor(bd, "colorDark", out var bCol2)) { spec.HasColorDark = true; spec.ColorDark = bCol2; }
+                        if (TryColor(bd, "colorDark", out var bColDark)) { spec.HasColorDark = true; spec.ColorDark = bColDark; }
                         if (TryColor(bd, "accent", out var bAccent)) { spec.HasAccent = true; spec.Accent = bAccent; }
                         if (TryString(bd, "style", out var bStyle)) spec.Style = bStyle.ToLowerInvariant();
                         // Each Has* flag records that a file supplied the value, so a false ring
@@ -587,7 +586,7 @@ namespace ZenlaVex
                         if (TryString(md, "group", out var g)) spec.Group = g;
                         // Stored as given; the named body or moon is not checked here.
                         if (TryString(md, "orbit", out var orbit)) spec.OrbitBody = orbit;
-                        if (TryString(md, "sameBodyAs", out var sba)) spec.SameBodyAs = sba;
+                        if (TryString(md, "sameBodyAs", out var sameBodyAs)) spec.SameBodyAs = sameBodyAs;
                         if (TryString(md, "subtitle", out var sub)) spec.Subtitle = sub;
                         if (TryFloat(md, "x", out var x) && TryFloat(md, "y", out var y))
                         {
@@ -618,9 +617,9 @@ namespace ZenlaVex
                         if (TryFloat(md, "orbitDistance", out var oDist)) { spec.HasOrbitDistance = true; spec.OrbitDistance = Mathf.Clamp(oDist, 0.25f, 4f); }
                         if (TryBool(md, "hideOrbit", out var hOrbit)) { spec.HasHideOrbit = true; spec.HideOrbit = hOrbit; }
                         if (TryColor(md, "orbitColor", out var oCol)) { spec.HasOrbitColor = true; spec.OrbitColor = oCol; }
-                        if (TryBool(md, "hiddenUntilRouted", out var hUntil)) { spec.HasHiddenUntilRouted = true; spec.HiddenUntilRouted = hUntil; }
+                        if (TryBool(md, "hiddenUntilRouted", out var hiddenUntilRouted)) { spec.HasHiddenUntilRouted = true; spec.HiddenUntilRouted = hiddenUntilRouted; }
                         if (TryColor(md, "color", out var col)) { spec.HasColor = true; spec.Color = col; }
-                        if (TryColor(md, "colorDark", out var col2)) { spec.HasColorDark = true; spec.ColorDark = col2; }
+                        if (TryColor(md, "colorDark", out var colDark)) { spec.HasColorDark = true; spec.ColorDark = colDark; }
                         if (TryColor(md, "accent", out var accent)) { spec.HasAccent = true; spec.Accent = accent; }
                         if (TryString(md, "style", out var style)) spec.Style = style.ToLowerInvariant();
                         if (TryBool(md, "ring", out var ring)) { spec.HasRing = true; spec.Ring = ring; }
