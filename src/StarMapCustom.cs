@@ -720,7 +720,7 @@ namespace ZenlaVex
                         val = (float)dd;
                         return true;
                     case long ll:
-                        val = (float)ll;
+                        val = ll;
                         return true;
                     case string ss when float.TryParse(ss, NumberStyles.Float, CultureInfo.InvariantCulture, out val):
                         return true;
