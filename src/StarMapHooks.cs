@@ -388,12 +388,12 @@ namespace ZenlaVex
                 var names = new List<string>();
                 if (sor != null && sor.levels != null)
                 {
-                    foreach (SelectableLevel lv in sor.levels)
+                    foreach (SelectableLevel level in sor.levels)
                     {
-                        if (lv == null) continue;
-                        names.Add(StarMapCatalog.ResolveShortNamePublic(lv, default));
-                        if (!string.IsNullOrWhiteSpace(lv.PlanetName))
-                            names.Add(lv.PlanetName);
+                        if (level == null) continue;
+                        names.Add(StarMapCatalog.ResolveShortNamePublic(level, default));
+                        if (!string.IsNullOrWhiteSpace(level.PlanetName))
+                            names.Add(level.PlanetName);
                     }
                 }
                 StarMapDiscovery.DiscoverAll(names);
@@ -436,12 +436,12 @@ namespace ZenlaVex
                 // Takes the last word, so 'starmap group mod' gives "mod". Enum.TryParse ignores
                 // case, and any word it rejects returns the usage text instead.
                 string val = typed.Substring(typed.LastIndexOf(' ') + 1).Trim();
-                if (Enum.TryParse<StarMapGrouping>(val, true, out var gm))
+                if (Enum.TryParse<StarMapGrouping>(val, true, out var grouping))
                 {
-                    StarMap.Grouping.Value = gm;
+                    StarMap.Grouping.Value = grouping;
                     __result = StarMapUi.IsOpen
                         ? MakeStarMapNode()
-                        : MakeCmdNode($"\n\n[STAR MAP]\n\nMoon grouping set to: {gm}.\n\n");
+                        : MakeCmdNode($"\n\n[STAR MAP]\n\nMoon grouping set to: {grouping}.\n\n");
                     return false;
                 }
                 __result = MakeCmdNode(
@@ -456,12 +456,12 @@ namespace ZenlaVex
                 // case.
                 if (val == "hub") val = "HubOnly";
                 else if (val == "custom") val = "CustomOnly";
-                if (Enum.TryParse<StarMapConnections>(val, true, out var cm))
+                if (Enum.TryParse<StarMapConnections>(val, true, out var connections))
                 {
-                    StarMap.Connections.Value = cm;
+                    StarMap.Connections.Value = connections;
                     __result = StarMapUi.IsOpen
                         ? MakeStarMapNode()
-                        : MakeCmdNode($"\n\n[STAR MAP]\n\nMoon connections set to: {cm}.\n\n");
+                        : MakeCmdNode($"\n\n[STAR MAP]\n\nMoon connections set to: {connections}.\n\n");
                     return false;
                 }
                 __result = MakeCmdNode(
