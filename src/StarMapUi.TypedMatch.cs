@@ -181,10 +181,10 @@ internal sealed partial class StarMapUi : MonoBehaviour
         // no company entry, matching continues with the normal passes.
         if ("company".StartsWith(typed, StringComparison.OrdinalIgnoreCase) && typed.Length >= 3)
         {
-            int coIdx = list.FindIndex(m => m.IsCompany);
-            if (coIdx >= 0)
+            int companyIdx = list.FindIndex(m => m.IsCompany);
+            if (companyIdx >= 0)
             {
-                return coIdx;
+                return companyIdx;
             }
         }
 
@@ -233,8 +233,7 @@ internal sealed partial class StarMapUi : MonoBehaviour
                     continue;
                 }
 
-                var short2 = m.ShortName;
-                if (short2.IndexOf(typed, StringComparison.OrdinalIgnoreCase) >= 0)
+                if (m.ShortName.IndexOf(typed, StringComparison.OrdinalIgnoreCase) >= 0)
                 {
                     return i;
                 }
@@ -264,18 +263,18 @@ internal sealed partial class StarMapUi : MonoBehaviour
             var body = _layout.Bodies[_focusedBodyIdx];
             var nav = ActiveNavBody;
             _closeupBox.SetActive(true);
-            string bc = ColorUtility.ToHtmlStringRGB(body.Body.OrbitColor);
-            string bn = CleanBodyName(body.Body.Label).ToUpperInvariant();
-            _closeupTitle!.text = bn + "  <color=#" + bc + ">[PLANET]</color>";
-            var psb = new StringBuilder();
+            string bodyHex = ColorUtility.ToHtmlStringRGB(body.Body.OrbitColor);
+            string bodyName = CleanBodyName(body.Body.Label).ToUpperInvariant();
+            _closeupTitle!.text = bodyName + "  <color=#" + bodyHex + ">[PLANET]</color>";
+            var planetText = new StringBuilder();
             if (!string.IsNullOrEmpty(body.Body.Subtitle))
             {
-                psb.AppendLine("<color=#9AD8FF>" + body.Body.Subtitle + "</color>");
+                planetText.AppendLine("<color=#9AD8FF>" + body.Body.Subtitle + "</color>");
             }
 
             // When there is no nav body, the count is zero and the moon list is skipped.
             int orbiting = nav != null ? nav.ChildMoons.Count : 0;
-            psb.AppendLine($"ORBITING MOONS: <color=#{bc}>{orbiting}</color>");
+            planetText.AppendLine($"ORBITING MOONS: <color=#{bodyHex}>{orbiting}</color>");
             if (nav != null && orbiting > 0)
             {
                 int shown = 0;
@@ -292,28 +291,28 @@ internal sealed partial class StarMapUi : MonoBehaviour
                     var m = _moons[ci];
                     // The masked placeholder is used only when the moon is locked and masking is
                     // on; otherwise the short code is shown.
-                    string ln = m.IsLocked && StarMap.MaskLockedNames ? "??. ?????" : m.ShortName;
+                    string moonName = m.IsLocked && StarMap.MaskLockedNames ? "??. ?????" : m.ShortName;
                     // Locked takes precedence over free, and a price of zero or less reads as
                     // FREE.
                     string price = m.IsLocked ? "LOCKED" : m.Price <= 0 ? "FREE" : $"${m.Price}";
                     // Weather is left off the line for locked moons, hidden weather and clear
                     // weather.
-                    string wx = (m.IsLocked || m.WeatherHidden || m.IsClearWeather)
+                    string weather = (m.IsLocked || m.WeatherHidden || m.IsClearWeather)
                         ? ""
                         : " <color=" + WeatherLook.ColorOf(m.Level, m.WeatherName) + ">" + m.WeatherName + "</color>";
-                    psb.AppendLine("  • " + ln + " <color=#FFD859>" + price + "</color>" + wx);
+                    planetText.AppendLine("  • " + moonName + " <color=#FFD859>" + price + "</color>" + weather);
                     shown++;
                 }
 
                 if (orbiting > shown)
                 {
                     // For example, eight orbiting moons with six shown gives "+2 more...".
-                    psb.AppendLine($"  <color=#789A82>+{orbiting - shown} more...</color>");
+                    planetText.AppendLine($"  <color=#789A82>+{orbiting - shown} more...</color>");
                 }
             }
 
-            psb.Append("<color=#" + ColorUtility.ToHtmlStringRGB(_accent) + ">> PRESS ↓ OR ENTER FOR MOONS</color>");
-            _closeupBody!.text = psb.ToString();
+            planetText.Append("<color=#" + ColorUtility.ToHtmlStringRGB(_accent) + ">> PRESS ↓ OR ENTER FOR MOONS</color>");
+            _closeupBody!.text = planetText.ToString();
             return;
         }
 
@@ -366,19 +365,19 @@ internal sealed partial class StarMapUi : MonoBehaviour
         {
             // A negative SameBodyHost entry means the moon is its own host, so its own index is
             // used to look up the sibling list.
-            int h = _layout.SameBodyHost[_typedFocusIdx] >= 0 ? _layout.SameBodyHost[_typedFocusIdx] : _typedFocusIdx;
-            var sibs = h >= 0 && h < _layout.SiteSiblings.Length ? _layout.SiteSiblings[h] : null;
+            int hostIdx = _layout.SameBodyHost[_typedFocusIdx] >= 0 ? _layout.SameBodyHost[_typedFocusIdx] : _typedFocusIdx;
+            var siblings = hostIdx >= 0 && hostIdx < _layout.SiteSiblings.Length ? _layout.SiteSiblings[hostIdx] : null;
             // The site line appears only when the host has more than one site.
-            if (sibs != null && sibs.Count > 1)
+            if (siblings != null && siblings.Count > 1)
             {
                 // The position is 1-based; for example, being second in the sibling list shows
                 // "SITE 2/3".
-                int pos = sibs.IndexOf(_typedFocusIdx) + 1;
-                string host = _moons[h].ShortName.ToUpperInvariant();
+                int pos = siblings.IndexOf(_typedFocusIdx) + 1;
+                string host = _moons[hostIdx].ShortName.ToUpperInvariant();
                 // The key hint depends on the navigation level: at moon level, left and right
                 // switch between sites.
                 string hint = _navLevel == NavLevel.Moon ? "←/→ switch" : "↓ sites";
-                sb.AppendLine($"<color=#78E8FF>SITE {pos}/{sibs.Count} · {host} ({hint})</color>");
+                sb.AppendLine($"<color=#78E8FF>SITE {pos}/{siblings.Count} · {host} ({hint})</color>");
             }
         }
 
