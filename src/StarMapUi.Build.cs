@@ -623,21 +623,21 @@ internal sealed partial class StarMapUi : MonoBehaviour
     private static SideEntry BuildMoonEntry(StarMapMoon m, bool isFocused, bool indent, string prefix, string? marker, ref MoonRowContext ctx)
     {
         // With ctx.hideLocked set, a locked moon's name is replaced by a placeholder mask.
-        string nm = m.IsLocked && ctx.hideLocked ? "??. ?????" : m.ShortName;
-        string pre = marker ?? (isFocused ? "»" : m.IsCurrent ? "►" : " ");
+        string shownName = m.IsLocked && ctx.hideLocked ? "??. ?????" : m.ShortName;
+        string shownMarker = marker ?? (isFocused ? "»" : m.IsCurrent ? "►" : " ");
         string sell = (!m.IsLocked && m.IsSellingMoon) ? " <color=#7DFF9E>SELL</color>" : "";
         // Price 0 or less shows only the SELL tag, if the moon has one. Price 300 shows " $300" in
         // yellow followed by that tag. A locked moon shows neither.
         string price = m.IsLocked ? "" : (m.Price <= 0 ? sell : $" <color=#FFD859>${m.Price}</color>{sell}");
-        string t;
-        if (isFocused) t = $"<color=#{ctx.accentHex}><b>{prefix}{pre}{nm}</b></color>{price}";
-        else if (m.IsLocked) t = $"<color=#646B70>{prefix}{pre}{nm}</color>";
-        else if (indent) t = $"<color=#E6FAE8>{prefix}{pre}{nm}</color>{price}";
-        else t = $"<color=#708A78>{prefix}{pre}{nm}</color>{price}";
+        string text;
+        if (isFocused) text = $"<color=#{ctx.accentHex}><b>{prefix}{shownMarker}{shownName}</b></color>{price}";
+        else if (m.IsLocked) text = $"<color=#646B70>{prefix}{shownMarker}{shownName}</color>";
+        else if (indent) text = $"<color=#E6FAE8>{prefix}{shownMarker}{shownName}</color>{price}";
+        else text = $"<color=#708A78>{prefix}{shownMarker}{shownName}</color>{price}";
         // The weather icon only appears for unlocked moons when ctx asks for weather.
         // WeatherColor is copied either way.
-        Sprite sp = (ctx.showWeather && !m.IsLocked) ? StarMapArt.GetWeatherIcon(m) : null;
-        return new SideEntry { IsFocused = isFocused, Text = t, WeatherSprite = sp, WeatherColor = m.WeatherColor };
+        Sprite weatherIcon = (ctx.showWeather && !m.IsLocked) ? StarMapArt.GetWeatherIcon(m) : null;
+        return new SideEntry { IsFocused = isFocused, Text = text, WeatherSprite = weatherIcon, WeatherColor = m.WeatherColor };
     }
 
     /// <summary>
