@@ -283,10 +283,10 @@ namespace ZenlaVex
 
                     if (w.Entry.IsCurrent && w.ShipImage != null && w.ShipImage.enabled && anim)
                     {
-                        float ch = _animTime * 1.35f;
+                        float angle = _animTime * 1.35f;
                         w.ShipImage.rectTransform.anchoredPosition = new Vector2(
-                            Mathf.Cos(ch) * w.OrbitRadius, Mathf.Sin(ch) * w.OrbitRadius);
-                        w.ShipImage.rectTransform.localRotation = Quaternion.Euler(0f, 0f, ch * Mathf.Rad2Deg);
+                            Mathf.Cos(angle) * w.OrbitRadius, Mathf.Sin(angle) * w.OrbitRadius);
+                        w.ShipImage.rectTransform.localRotation = Quaternion.Euler(0f, 0f, angle * Mathf.Rad2Deg);
                     }
 
                     continue;
@@ -474,11 +474,11 @@ namespace ZenlaVex
             }
 
             // Auxiliary labels shrink fastest with zoom, so close-ups do not fill with site text.
-            foreach (GameObject al in _auxLabelObjs)
+            foreach (GameObject labelObj in _auxLabelObjs)
             {
-                if (al != null)
+                if (labelObj != null)
                 {
-                    al.transform.localScale = new Vector3(siteLabelFactor, siteLabelFactor, 1f);
+                    labelObj.transform.localScale = new Vector3(siteLabelFactor, siteLabelFactor, 1f);
                 }
             }
 
@@ -523,16 +523,16 @@ namespace ZenlaVex
 
             if (HasSystemNav)
             {
-                StarMapSystemInfo si = ActiveSystem;
+                StarMapSystemInfo system = ActiveSystem;
 
-                if (si != null)
+                if (system != null)
                 {
-                    Rect b = si.CellRect;
-                    center = b.center;
+                    Rect cell = system.CellRect;
+                    center = cell.center;
                     // The zoom fits the cell inside the viewport with a 6% margin, clamped to [1,
                     // 4.5]. An 800×600 viewport and a 400×200 cell give min(2, 3) × 0.94 = 1.88.
                     zoom = Mathf.Clamp(
-                        Mathf.Min(vw / Mathf.Max(1f, b.width), vh / Mathf.Max(1f, b.height)) * 0.94f,
+                        Mathf.Min(vw / Mathf.Max(1f, cell.width), vh / Mathf.Max(1f, cell.height)) * 0.94f,
                         1f, 4.5f);
                 }
             }
@@ -565,20 +565,20 @@ namespace ZenlaVex
 
             if (_focusedBodyIdx >= 0 && _focusedBodyIdx < _layout.Bodies.Count)
             {
-                StarMapBodyNode bn = _layout.Bodies[_focusedBodyIdx];
+                StarMapBodyNode body = _layout.Bodies[_focusedBodyIdx];
 
                 // The framed area covers the body, its orbiting family and room for the page
                 // label. The zoom is clamped to [1.5, 4.8] and the body appears 17% of the width
                 // left of center.
-                float familyHalf = Mathf.Max(bn.Footprint * 2.25f, bn.Size * 2.5f);
-                float familyVert = Mathf.Max(bn.Footprint * 1.75f + _pageLabelH * 1.6f, bn.Size * 2.3f);
+                float familyHalf = Mathf.Max(body.Footprint * 2.25f, body.Size * 2.5f);
+                float familyVert = Mathf.Max(body.Footprint * 1.75f + _pageLabelH * 1.6f, body.Size * 2.3f);
                 zoom = Mathf.Clamp(
                     Mathf.Min(vw * 0.62f / Mathf.Max(1f, familyHalf),
                               vh * 0.86f / Mathf.Max(1f, familyVert)),
                     1.5f, 4.8f);
 
                 Vector2 nudge = new Vector2(-vw * 0.17f, 4f);
-                center = bn.Live - nudge / zoom;
+                center = body.Live - nudge / zoom;
             }
         }
 
@@ -634,12 +634,12 @@ namespace ZenlaVex
 
             if (HasSystemNav && ActiveSystem != null)
             {
-                StarMapSystemInfo si = ActiveSystem;
-                _pageSystems.Add(si.SystemId);
+                StarMapSystemInfo system = ActiveSystem;
+                _pageSystems.Add(system.SystemId);
                 // Moon indices outside _moons are skipped, not thrown on.
-                for (int i = 0; i < si.AllMoons.Count; i++)
+                for (int i = 0; i < system.AllMoons.Count; i++)
                 {
-                    int mi = si.AllMoons[i];
+                    int mi = system.AllMoons[i];
                     if (mi >= 0 && mi < _moons.Count)
                     {
                         _pageLevelIds.Add(_moons[mi].LevelId);
@@ -931,15 +931,15 @@ namespace ZenlaVex
                 return "PLANET";
             }
 
-            string n = label.Trim();
+            string cleaned = label.Trim();
             const string gasPrefix = "GAS GIANT:";
 
-            if (n.StartsWith(gasPrefix, StringComparison.OrdinalIgnoreCase))
+            if (cleaned.StartsWith(gasPrefix, StringComparison.OrdinalIgnoreCase))
             {
-                n = n.Substring(gasPrefix.Length).Trim();
+                cleaned = cleaned.Substring(gasPrefix.Length).Trim();
             }
 
-            return n;
+            return cleaned;
         }
 
         /// <summary>
@@ -984,7 +984,7 @@ namespace ZenlaVex
             string keys = active ? ReadTypedCommand() : string.Empty;
 
             int typed = -1;
-            int typedBody = -1;
+            int focusBody = -1;
 
             if (active && !string.IsNullOrEmpty(keys))
             {
@@ -996,14 +996,14 @@ namespace ZenlaVex
                 }
                 else
                 {
-                    List<StarMapMoon> vis = PageMoons;
+                    List<StarMapMoon> pageMoons = PageMoons;
                     // Moons on the visible page are tried first, so a name shared across pages
                     // resolves to the page in view.
-                    int vi = MatchTypedMoonInList(keys, vis);
+                    int pageMatch = MatchTypedMoonInList(keys, pageMoons);
 
-                    if (vi >= 0)
+                    if (pageMatch >= 0)
                     {
-                        typed = _moons.IndexOf(vis[vi]);
+                        typed = _moons.IndexOf(pageMoons[pageMatch]);
                     }
                     else
                     {
@@ -1040,12 +1040,12 @@ namespace ZenlaVex
                 else if (HasSystemNav && _navLevel == NavLevel.Body
                     && ActiveNavBody != null && ActiveNavBody.BodyIdx >= 0)
                 {
-                    typedBody = ActiveNavBody.BodyIdx;
+                    focusBody = ActiveNavBody.BodyIdx;
                 }
             }
 
             _typedFocusIdx = typed;
-            _focusedBodyIdx = typedBody;
+            _focusedBodyIdx = focusBody;
             // The close-up zoom applies to an arrow-selected moon, or when the typed text names
             // exactly one moon.
             _focusClose = typed >= 0 && (string.IsNullOrEmpty(keys) || TypedNamesOneMoon(keys));
