@@ -318,28 +318,28 @@ internal sealed partial class StarMapUi : MonoBehaviour
             // Compact operational line: risk grade + sector.
             body.AppendLine($"<color=#{labelHex}>RISK GRADE</color>  <color=#{tierHex}>{m.RiskGrade}</color>   <color=#{labelHex}>SECTOR:</color> {m.ClusterLabel}");
 
-            string wColStr    = WeatherLook.ColorOf(m.Level, m.WeatherName);
+            string weatherHex = WeatherLook.ColorOf(m.Level, m.WeatherName);
             // Hidden weather shows "???" with no bonus icons and no bonus row, so nothing about
             // the scrap multipliers leaks out.
             string icons      = m.WeatherHidden ? "" : WeatherLook.BonusIcons(m.ScrapValueMult, m.ScrapAmountMult);
 
-            string wDisplay;
+            string weatherLine;
             if (m.WeatherHidden)
-                wDisplay = "<color=#888888>???</color>";
+                weatherLine = "<color=#888888>???</color>";
             else if (m.IsClearWeather)
-                wDisplay = "<color=#7DFF9E>Clear</color>";
+                weatherLine = "<color=#7DFF9E>Clear</color>";
             else
-                wDisplay = $"<color={wColStr}>{m.WeatherName}</color>";
+                weatherLine = $"<color={weatherHex}>{m.WeatherName}</color>";
 
             if (!string.IsNullOrEmpty(icons))
-                wDisplay += "  " + icons;
+                weatherLine += "  " + icons;
 
             // Surface the active Clear Skies clock when a Clear Skies mod is installed,
             // so "WEATHER NONE" explains itself instead of reading as a bug.
             if (m.ClearSkiesDays > 0)
-                wDisplay += $"  <color=#64FF98>[CLEAR SKIES {m.ClearSkiesDays}d]</color>";
+                weatherLine += $"  <color=#64FF98>[CLEAR SKIES {m.ClearSkiesDays}d]</color>";
 
-            body.AppendLine($"<color=#{labelHex}>WEATHER</color>     {wDisplay}");
+            body.AppendLine($"<color=#{labelHex}>WEATHER</color>     {weatherLine}");
 
             string bonusText = m.WeatherHidden
                 ? ""
@@ -387,17 +387,16 @@ internal sealed partial class StarMapUi : MonoBehaviour
         // TrimEnd removes the newline that the last AppendLine leaves behind.
         _briefingInfoBody!.text = body.ToString().TrimEnd();
 
-        var planetSprite = StarMapArt.GetPlanetSprite(m);
-        _briefingPlanetImg!.sprite = planetSprite;
+        _briefingPlanetImg!.sprite = StarMapArt.GetPlanetSprite(m);
         _briefingReticleImg!.color = new Color(m.TierColor.r, m.TierColor.g, m.TierColor.b, 0.85f);
 
-        var wIcon = StarMapArt.GetWeatherIcon(m);
+        var weatherIcon = StarMapArt.GetWeatherIcon(m);
         // With no weather icon, the image is disabled and the label falls back to the company hub
         // text or the clear skies text.
-        if (wIcon != null)
+        if (weatherIcon != null)
         {
             _briefingWeatherIcon!.enabled = true;
-            _briefingWeatherIcon.sprite   = wIcon;
+            _briefingWeatherIcon.sprite   = weatherIcon;
             _briefingWeatherIcon.color    = m.WeatherColor;
             _briefingWeatherText!.text    = m.WeatherName.ToUpperInvariant();
             _briefingWeatherText.color    = m.WeatherColor;
@@ -544,8 +543,8 @@ internal sealed partial class StarMapUi : MonoBehaviour
         // Returns null without a terminal or its screen; otherwise the "MainContainer" child is
         // preferred over the screen transform itself.
         if (terminal == null || terminal.terminalUIScreen == null) return null;
-        var mc = terminal.terminalUIScreen.transform.Find("MainContainer");
-        return mc != null ? mc : terminal.terminalUIScreen.transform;
+        var mainContainer = terminal.terminalUIScreen.transform.Find("MainContainer");
+        return mainContainer != null ? mainContainer : terminal.terminalUIScreen.transform;
     }
 
     private void ReadTerminalTheme(Terminal terminal)
