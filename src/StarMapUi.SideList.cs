@@ -76,8 +76,8 @@ internal sealed partial class StarMapUi
         // The count leaves out company moons and is used only by the "MOONS (n)" headers of the
         // two non-system-specific modes.
         int totalMoons = 0;
-        foreach (var mm in _allMoons)
-            if (!mm.IsCompany) totalMoons++;
+        foreach (var moon in _allMoons)
+            if (!moon.IsCompany) totalMoons++;
 
         var pageIds = _pageLevelIds;
         // A typed focus wins when its index is valid. Otherwise the arrow-focused level id is
@@ -256,28 +256,28 @@ internal sealed partial class StarMapUi
             bool showAll = IsCurrentPageAll;
             for (int i = 0; i < _allMoons.Count; i++)
             {
-                var mm = _allMoons[i];
-                if (mm.IsCompany) continue;
+                var moon = _allMoons[i];
+                if (moon.IsCompany) continue;
                 // Off the "All" page, only moons whose ids are on the current page are listed.
-                if (!showAll && !pageIds.Contains(mm.LevelId)) continue;
+                if (!showAll && !pageIds.Contains(moon.LevelId)) continue;
 
-                if (mm.ClusterGroup != lastGroup)
+                if (moon.ClusterGroup != lastGroup)
                 {
-                    lastGroup = mm.ClusterGroup;
-                    string tierHex = ColorUtility.ToHtmlStringRGB(mm.TierColor);
-                    string shortLabel = ShortenTabLabel(mm.ClusterLabel);
+                    lastGroup = moon.ClusterGroup;
+                    string tierHex = ColorUtility.ToHtmlStringRGB(moon.TierColor);
+                    string shortLabel = ShortenTabLabel(moon.ClusterLabel);
                     entries.Add(new SideEntry { IsHeader = true, Text = $"<color=#{tierHex}><b>{shortLabel}</b></color>" });
                 }
 
-                bool isFoc = mm.LevelId == focusId;
-                bool inPage = pageIds.Contains(mm.LevelId);
-                if (isFoc)
+                bool focused = moon.LevelId == focusId;
+                bool inPage = pageIds.Contains(moon.LevelId);
+                if (focused)
                     focusEntryIndex = entries.Count;
                 else if (inPage && listScrollFallback < 0)
                     listScrollFallback = entries.Count;
                 // `inPage` is passed as `indent`, which picks the bright colour, so on the "All"
                 // page only the moons of the current sector stand out.
-                entries.Add(BuildMoonEntry(mm, isFoc, inPage, prefix: "", marker: null, ref ctx));
+                entries.Add(BuildMoonEntry(moon, focused, inPage, prefix: "", marker: null, ref ctx));
             }
         }
 
@@ -365,8 +365,8 @@ internal sealed partial class StarMapUi
         var result = new List<StarMapMoon>();
         for (int i = 0; i < _allMoons.Count; i++)
         {
-            StarMapMoon mm = _allMoons[i];
-            if (mm.IsSellingMoon && !mm.IsLocked) result.Add(mm);
+            StarMapMoon moon = _allMoons[i];
+            if (moon.IsSellingMoon && !moon.IsLocked) result.Add(moon);
         }
         // Company moon, Galetry, then the rest by short name.
         result.Sort((a, b) =>
@@ -386,13 +386,13 @@ internal sealed partial class StarMapUi
         // The first ranked seller fills the main card, and a second one, if present, fills its own
         // row.
         var sellers = GetDockedSellingMoons();
-        bool has = sellers.Count > 0;
-        StarMapMoon primary = has ? sellers[0] : null;
+        bool hasSeller = sellers.Count > 0;
+        StarMapMoon primary = hasSeller ? sellers[0] : null;
         bool hasDual = sellers.Count >= 2;
 
         if (_gordionDockObj != null)
         {
-            _gordionDockObj.SetActive(has);
+            _gordionDockObj.SetActive(hasSeller);
 
             // Layout: dual = taller card, single = compact card; side rows sit above it.
             float cardHeight = hasDual ? 52f : 29f;
@@ -401,20 +401,19 @@ internal sealed partial class StarMapUi
             if (_gordionDockRect != null)
                 _gordionDockRect.offsetMax = new Vector2(-1f, cardHeight);
             if (_sideRowsRect != null)
-                _sideRowsRect.offsetMin = new Vector2(3f, has ? cardHeight + 1f : 3f);
+                _sideRowsRect.offsetMin = new Vector2(3f, hasSeller ? cardHeight + 1f : 3f);
 
-            if (has)
+            if (hasSeller)
             {
-                var mm = primary;
                 if (_gordionDockIcon != null)
-                    _gordionDockIcon.sprite = StarMapArt.GetPlanetSprite(mm);
+                    _gordionDockIcon.sprite = StarMapArt.GetPlanetSprite(primary);
 
                 // "► " marks the moon the ship is currently at.
-                string current = mm.IsCurrent ? "► " : "";
+                string current = primary.IsCurrent ? "► " : "";
                 if (_gordionDockTitle != null)
-                    _gordionDockTitle.text = current + mm.FullName.ToUpperInvariant();
+                    _gordionDockTitle.text = current + primary.FullName.ToUpperInvariant();
                 if (_gordionDockSub != null)
-                    _gordionDockSub.text = mm.SellingNote ?? "BUYS SCRAP";
+                    _gordionDockSub.text = primary.SellingNote ?? "BUYS SCRAP";
             }
 
             if (_sell2RowObj != null)
@@ -422,33 +421,32 @@ internal sealed partial class StarMapUi
                 _sell2RowObj.SetActive(hasDual);
                 if (hasDual)
                 {
-                    var mm = sellers[1];
+                    var second = sellers[1];
                     if (_sell2Icon != null)
-                        _sell2Icon.sprite = StarMapArt.GetPlanetSprite(mm);
-                    string current = mm.IsCurrent ? "► " : "";
+                        _sell2Icon.sprite = StarMapArt.GetPlanetSprite(second);
+                    string current = second.IsCurrent ? "► " : "";
                     // Sellers beyond the second are counted on the second row's title, so four
                     // sellers add " +2".
                     string moreNote = sellers.Count > 2 ? $" +{sellers.Count - 2}" : "";
                     if (_sell2Title != null)
-                        _sell2Title.text = current + mm.FullName.ToUpperInvariant() + moreNote;
+                        _sell2Title.text = current + second.FullName.ToUpperInvariant() + moreNote;
                     if (_sell2Sub != null)
-                        _sell2Sub.text = mm.SellingNote ?? "BUYS SCRAP";
+                        _sell2Sub.text = second.SellingNote ?? "BUYS SCRAP";
                 }
             }
         }
 
         // The corner badge shows the primary seller's short name, plus the second seller's name
         // when there is one, over its selling note.
-        if (_gordionCornerObj != null && has)
+        if (_gordionCornerObj != null && hasSeller)
         {
-            var mm = primary;
             if (_gordionCornerIcon != null)
-                _gordionCornerIcon.sprite = StarMapArt.GetPlanetSprite(mm);
-            string current = mm.IsCurrent ? "► " : "";
+                _gordionCornerIcon.sprite = StarMapArt.GetPlanetSprite(primary);
+            string current = primary.IsCurrent ? "► " : "";
             string secondNote = hasDual ? " + " + sellers[1].ShortName.ToUpperInvariant() : "";
             if (_gordionCornerText != null)
-                _gordionCornerText.text = "<b>" + current + mm.ShortName.ToUpperInvariant() + secondNote
-                    + "</b>\n<color=#7DFF9E>" + (mm.SellingNote ?? "BUYS SCRAP") + "</color>";
+                _gordionCornerText.text = "<b>" + current + primary.ShortName.ToUpperInvariant() + secondNote
+                    + "</b>\n<color=#7DFF9E>" + (primary.SellingNote ?? "BUYS SCRAP") + "</color>";
         }
     }
 
@@ -458,13 +456,13 @@ internal sealed partial class StarMapUi
     {
         // Derives alpha and brightness variants of `_accent`, so each frame, rule and border keeps
         // its own strength in any theme.
-        var accentA         = new Color(_accent.r, _accent.g, _accent.b, 0.72f);
+        var accentFrame     = new Color(_accent.r, _accent.g, _accent.b, 0.72f);
         var accentBright    = Color.Lerp(_accent, Color.white, 0.25f);
         var accentRuleFaint = new Color(_accent.r, _accent.g, _accent.b, 0.42f);
         var accentRuleDim   = new Color(_accent.r, _accent.g, _accent.b, 0.26f);
         var accentRuleSide  = new Color(_accent.r, _accent.g, _accent.b, 0.36f);
 
-        if (_frameBorder != null) _frameBorder.color = accentA;
+        if (_frameBorder != null) _frameBorder.color = accentFrame;
         if (_frameFill != null)   _frameFill.color   = _bgDark;
         if (_topRule != null)     _topRule.color     = accentRuleFaint;
         if (_tabRule != null)     _tabRule.color     = accentRuleDim;
