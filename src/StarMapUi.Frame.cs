@@ -357,7 +357,7 @@ namespace ZenlaVex
                         StarMapMoon site = siteMi >= 0 && siteMi < _moons.Count
                             ? _moons[siteMi]
                             : w.Entry;
-                        Color pc = pinTyped
+                        Color pinColor = pinTyped
                             ? Color.Lerp(_accent, Color.white, 0.55f)
                             : Color.Lerp(site.TierColor, Color.white, 0.35f);
                         // A typed pin grows to about 1.45 and pulses quickly. The others idle near
@@ -366,7 +366,7 @@ namespace ZenlaVex
                             ? (pinTyped ? 1.45f + 0.22f * Mathf.Sin(_animTime * 6.5f)
                                 : 0.95f + 0.08f * Mathf.Sin(_animTime * 2.4f + pi * 1.9f))
                             : (pinTyped ? 1.45f : 1f);
-                        pin.color = new Color(pc.r, pc.g, pc.b, pinTyped ? 1f : 0.8f);
+                        pin.color = new Color(pinColor.r, pinColor.g, pinColor.b, pinTyped ? 1f : 0.8f);
                         pin.rectTransform.localScale = Vector3.one * sitePulse;
                     }
                 }
@@ -399,16 +399,16 @@ namespace ZenlaVex
                         float pulse = anim
                             ? 0.72f + Mathf.Sin(_animTime * (strong ? 6.5f : 4.2f)) * 0.28f
                             : 1f;
-                        Color ac = strong
+                        Color ringColor = strong
                             ? Color.Lerp(_accent, Color.white, 0.35f)
                             : _accent;
                         // The current moon's reticle alone is drawn at 72% of the pulse alpha, so
                         // the focused reticle reads brighter.
-                        w.ReticleImage.color = new Color(ac.r, ac.g, ac.b, strong ? pulse : pulse * 0.72f);
-                        float rs = strong
+                        w.ReticleImage.color = new Color(ringColor.r, ringColor.g, ringColor.b, strong ? pulse : pulse * 0.72f);
+                        float ringScale = strong
                             ? 1.06f + Mathf.Sin(_animTime * 6.5f) * 0.05f
                             : 1f;
-                        w.ReticleImage.rectTransform.localScale = Vector3.one * rs;
+                        w.ReticleImage.rectTransform.localScale = Vector3.one * ringScale;
                     }
                 }
 
