@@ -23,26 +23,26 @@ internal sealed partial class StarMapUi : MonoBehaviour
     private void UpdateNoMatchHint(string typed, int focus)
     {
         // A null input becomes empty here, so it can never produce a warning.
-        string t = (typed ?? "").Trim().ToLowerInvariant();
+        string input = (typed ?? "").Trim().ToLowerInvariant();
         // A negative focus means no moon was resolved for this input; anything shorter than three
         // characters never warns.
-        bool noMatch = focus < 0 && t.Length >= 3;
+        bool noMatch = focus < 0 && input.Length >= 3;
         if (noMatch)
         {
             // Strip a leading read verb ("route"/"info") so "info yalls" matches "yalls".
-            string word = t.StartsWith("route ") ? t.Substring(6)
-                        : t.StartsWith("info ")  ? t.Substring(5)
-                        : t;
+            string word = input.StartsWith("route ") ? input.Substring(6)
+                        : input.StartsWith("info ")  ? input.Substring(5)
+                        : input;
             // A bare command without its verb (e.g. "info" while still typing "info moons")
             // is not a typo — suppress so the hint doesn't falsely warn mid-command.
-            if (ReferenceEquals(word, t))
+            if (ReferenceEquals(word, input))
             {
                 // The check runs both ways: a partial verb such as "inf" is a prefix of a command
                 // start, and input that already begins with a command start is also treated as a
                 // command rather than a typo.
                 foreach (string c in CommandStarts)
                 {
-                    if (t.StartsWith(c, StringComparison.Ordinal) || c.StartsWith(t, StringComparison.Ordinal))
+                    if (input.StartsWith(c, StringComparison.Ordinal) || c.StartsWith(input, StringComparison.Ordinal))
                     {
                         noMatch = false;
                         break;
@@ -62,7 +62,7 @@ internal sealed partial class StarMapUi : MonoBehaviour
             _noMatchShown = true;
             if (_hintText != null)
             {
-                _hintText.text = "<color=#FF9C8A>no moon matches \"" + t + "\"</color>  |  ↑/↓ browse | ←/→ sectors";
+                _hintText.text = "<color=#FF9C8A>no moon matches \"" + input + "\"</color>  |  ↑/↓ browse | ←/→ sectors";
             }
         }
         else if (_noMatchShown)
