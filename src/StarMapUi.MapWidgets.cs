@@ -84,8 +84,8 @@ namespace ZenlaVex
             _moons = _pages.Count > 0 ? _pages[0].Moons : _allMoons;
             // The viewport size is floored at 220 by 140 so a collapsed or not-yet-sized rect
             // still gives the layout usable space. Without a viewport a fixed 440 by 240 is
-            // assumed. The values are cached in _lastVpW and _lastVpH, presumably so a later size
-            // change can be detected.
+            // assumed. The values are cached in _lastVpW and _lastVpH, so that Update can detect a
+            // later size change.
             float vpW = _viewportRect != null ? Mathf.Max(220f, _viewportRect.rect.width) : 440f;
             float vpH = _viewportRect != null ? Mathf.Max(140f, _viewportRect.rect.height) : 240f;
             _lastVpW = vpW;
