@@ -51,7 +51,7 @@ namespace ZenlaVex
         public Color Color;          // system colour
         public bool Hidden;          // hidden orbit: not drawn
         public float Flat = 1f;      // vertical scale of the ring; 1 = circular
-        // Editor pick aid: index of the ring's child body, or -1.
+        // Index of the moon at the ring's centre, or -1.
         // HostBody is the ring-centre body's index.
         public int HostIndex = -1;
         /// <summary>
